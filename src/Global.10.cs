@@ -12,6 +12,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
 using System.Web;
 using System.Xml.Serialization;
+using AESEncryptDecrypt;
 
 namespace ReconciliationService
 {

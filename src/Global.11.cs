@@ -122,7 +122,19 @@ namespace ReconciliationService
             GLToPhiloshopic             = 20,
             InvitationToGL              = 21,
             GULToAccount                = 22,
-            GLToMerchant                = 23
+            GLToMerchant                = 23,
+            CashBack                    = 24,
+            WalletToVeltavel            = 25,
+            GLToVeltavel                = 26
+        }
+        public enum Channel
+        {
+            SYSTEM      = 6
+        }
+        public enum isReconciled
+        {
+            NO          = 0,
+            YES         = 1
         }
 
         /// <summary>

@@ -11,6 +11,7 @@ using System.Web.UI.WebControls;
 using ReconciliationService.Model;
 using System.Net.Mail;
 using System.Security.Cryptography.X509Certificates;
+using AESEncryptDecrypt;
 
 namespace ReconciliationService
 {

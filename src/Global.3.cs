@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Web;
 using System.Data;
 using System.Web.Script.Serialization;
-using capturepayv1;
 using System.Data.SqlClient;
 using ReconciliationService.Model;
 

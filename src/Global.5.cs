@@ -7,6 +7,7 @@ using System.Web.Script.Serialization;
 using System.Linq;
 using System.Data.SqlClient;
 using System.Data;
+using AESEncryptDecrypt;
 
 namespace ReconciliationService
 {

@@ -6,7 +6,6 @@ using System.Data.SqlClient;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Data;
-using XServer;
 using System.Web.Script.Serialization;
 
 

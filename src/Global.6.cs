@@ -5,6 +5,7 @@ using System.Net.Security;
 using System.Data.SqlClient;
 using ReconciliationService.Model;
 using Microsoft.VisualBasic;
+using AESEncryptDecrypt;
 
 namespace ReconciliationService
 {

@@ -18,7 +18,7 @@ namespace ReconciliationService
     /// storing API calls and calling the bank's REST API; one instance is shared through
     /// getInstance.
     /// </summary>
-    public class Global
+    public partial class Global
     {
 
         //******************************************************

@@ -1,4 +1,3 @@
-using ReconciliationService.Repository;
 using System;
 
 namespace ReconciliationService.Model
