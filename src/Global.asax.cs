@@ -27,10 +27,10 @@ namespace ReconciliationService
           Log("getReconciliationAction", "START", "TranSimID : " + tranSimID + ", reconciliationStatus : " + reconciliationStatus + ", transactions : " + serializeToJSON(transactions), DateTime.Now);
           bool IsWallet = false;
 
-          // Only a WALLETTOPHONE type looks for GLTOSKASH legs first. Any other type, including
+          // Only a WALLETTOPHONE type looks for GLTOIXRIRIO legs first. Any other type, including
           // the default empty one, goes straight to the wallet rules.
           if (type.ToUpper().Equals("WALLETTOPHONE")) {
-            Predicate<Transaction> transactionPredicate = delegate(Transaction t) { return t.TranSimID == tranSimID && t.Type.ToUpper().Equals("GLTOSKASH"); };
+            Predicate<Transaction> transactionPredicate = delegate(Transaction t) { return t.TranSimID == tranSimID && t.Type.ToUpper().Equals("GLTOIXRIRIO"); };
             List<Transaction> TransactionsListToIXRIRIO = transactions.FindAll(transactionPredicate);
             if (TransactionsListToIXRIRIO == null || TransactionsListToIXRIRIO.Count == 0)
             { 
@@ -47,7 +47,7 @@ namespace ReconciliationService
               Predicate<Transaction> transactionPredicateRejected = delegate(Transaction t) { return t.Status.ToUpper().Equals("REJECTED"); };
               List<Transaction> TransactionsListToIXRIRIO_Rejected = TransactionsListToIXRIRIO.FindAll(transactionPredicateRejected);
 
-              // Pending GLTOSKASH legs are checked before approved ones. A pending leg therefore
+              // Pending GLTOIXRIRIO legs are checked before approved ones. A pending leg therefore
               // decides the action even when approved or rejected legs also exist.
               if (TransactionsListToIXRIRIO_Pending != null && TransactionsListToIXRIRIO_Pending.Count != 0)
               {
@@ -59,7 +59,7 @@ namespace ReconciliationService
                 {
                   action = "Full Reconciliation Needed";
                 }
-                // If the GLTOSKASH legs are neither pending, approved nor rejected, IsWallet stays
+                // If the GLTOIXRIRIO legs are neither pending, approved nor rejected, IsWallet stays
                 // false and the method returns an empty action.
                 IsWallet = false;
               }
@@ -77,7 +77,7 @@ namespace ReconciliationService
               }
               else if (TransactionsListToIXRIRIO_Rejected != null && TransactionsListToIXRIRIO_Rejected.Count != 0)
               {
-                // Rejected GLTOSKASH legs fall back to the wallet rules, which ignore GLTOSKASH
+                // Rejected GLTOIXRIRIO legs fall back to the wallet rules, which ignore GLTOIXRIRIO
                 // legs.
                 IsWallet = true;
               }
@@ -91,9 +91,10 @@ namespace ReconciliationService
 
           if (IsWallet)
           {
-            // GLTOSKASH legs are excluded so that only wallet legs are counted for the 1, 2 and
-            // 3-or-more leg rules.
-            Predicate<Transaction> transactionPredicate = delegate(Transaction t) { return t.TranSimID == tranSimID && !t.Type.ToUpper().Equals("GLTOSKASH"); };
+            // For a WALLETTOPHONE type, the GLTOIXRIRIO legs the branch above looked at are excluded
+            // so that only wallet legs are counted for the 1, 2 and 3-or-more leg rules; for the
+            // other types a GLTOIXRIRIO leg is the counter-entry and counts as a leg.
+            Predicate<Transaction> transactionPredicate = delegate(Transaction t) { return t.TranSimID == tranSimID && !(type.ToUpper().Equals("WALLETTOPHONE") && t.Type.ToUpper().Equals("GLTOIXRIRIO")); };
             List<Transaction> Transactions = transactions.FindAll(transactionPredicate);
 
             if (Transactions != null && Transactions.Count != 0)

@@ -8,8 +8,8 @@ namespace ReconciliationService
         private readonly object tickLock = new object();
 
         /// <summary>
-        /// One timer tick: loads the settings into Global, then goes on only when this instance is
-        /// the active one. A tick that finds the previous one still running returns at once, so
+        /// One timer tick: loads the settings into Global, then, only when this instance is the
+        /// active one, reconciles wallet transactions and the card acquirer's window. A tick that finds the previous one still running returns at once, so
         /// ticks never overlap, and the tick never enables the timer, so OnStop's stop holds.
         /// </summary>
         public void WorkProcess(object sender, ElapsedEventArgs e)
@@ -32,6 +32,8 @@ namespace ReconciliationService
                 {
                     return;
                 }
+                new handlers.WalletReconciliationHandler().reconcile(global);
+                new handlers.JCCReconciliationHandler().reconcile(global);
             }
             catch (Exception ex)
             {

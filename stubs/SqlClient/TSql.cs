@@ -222,7 +222,7 @@ create function dateadd(part text, n int, d timestamp) returns timestamp languag
 create function sqlclient_format(d timestamp, pattern text) returns varchar language sql
     as 'select to_char(d, replace(replace(replace(replace(replace(replace(replace(pattern, ''yyyy'', ''YYYY''), ''yy'', ''YY''), ''dd'', ''DD''), ''HH'', ''HH24''), ''mm'', ''MI''), ''ss'', ''SS''), ''fff'', ''MS''))';
 create function sqlclient_convert_datetime(s text) returns timestamp language sql
-    as 'select (case when s ~ ''^\d{6}( |$)'' then (case when left(s, 2) < ''50'' then ''20'' else ''19'' end) || s else s end)::timestamp';
+    as 'select (case when (s collate ""C"") ~ ''^\d{6}( |$)'' then (case when left(s, 2) < ''50'' then ''20'' else ''19'' end) || s else s end)::timestamp';
 ";
 
         internal static void Create(string connectionString)
@@ -271,7 +271,8 @@ create function sqlclient_convert_datetime(s text) returns timestamp language sq
 
         private static string FindScript(string database)
         {
-            for (DirectoryInfo dir = new DirectoryInfo(Path.GetDirectoryName(typeof(TSqlDatabase).Assembly.Location)); dir != null; dir = dir.Parent)
+            string assembly = new Uri(typeof(TSqlDatabase).Assembly.CodeBase).LocalPath;
+            for (DirectoryInfo dir = new DirectoryInfo(Path.GetDirectoryName(assembly)); dir != null; dir = dir.Parent)
             {
                 string script = Path.Combine(dir.FullName, "sql", database + ".sql");
                 if (File.Exists(script))
@@ -279,11 +280,12 @@ create function sqlclient_convert_datetime(s text) returns timestamp language sq
                     return script;
                 }
             }
-            throw new FileNotFoundException("No sql/" + database + ".sql above " + typeof(TSqlDatabase).Assembly.Location);
+            throw new FileNotFoundException("No sql/" + database + ".sql above " + assembly);
         }
 
         private static void RunBatch(NpgsqlConnection connection, string batch)
         {
+            batch = Regex.Replace(batch, @"^(\s*--[^\n]*\n)+", "");
             Match procedure = Regex.Match(batch, @"^\s*create\s+proc(?:edure)?\s+(?:\[?dbo\]?\.)?\[?(\w+)\]?.*?\bas\s+begin\b(.*)\bend\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Multiline);
             if (procedure.Success)
             {
