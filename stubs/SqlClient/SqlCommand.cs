@@ -62,6 +62,11 @@ namespace System.Data.SqlClient
             }
             foreach (KeyValuePair<string, object> parameter in Parameters.Values)
             {
+                // As SqlClient does, a parameter whose value is null (not DBNull) is not sent.
+                if (parameter.Value == null)
+                {
+                    throw new InvalidOperationException("The parameterized query expects the parameter '" + parameter.Key + "', which was not supplied.");
+                }
                 command.Parameters.Add(new NpgsqlParameter(parameter.Key, NpgsqlDbType.Unknown) { Value = AsText(parameter.Value) });
             }
             return command;
@@ -86,9 +91,9 @@ namespace System.Data.SqlClient
 
         private static object AsText(object value)
         {
-            if (value == null || value == DBNull.Value)
+            if (value == DBNull.Value)
             {
-                return DBNull.Value;
+                return value;
             }
             if (value is DateTime)
             {
