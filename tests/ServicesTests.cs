@@ -1,0 +1,110 @@
+using System.IO;
+using System.Linq;
+using ReconciliationService;
+using ReconciliationService.Model;
+using Xunit;
+
+namespace tests
+{
+    /// <summary>
+    /// SMS, push and the bank API's token through Global, against the services stand-in, which
+    /// appends what it accepts to /tmp/reconciliation-sent.log.
+    /// </summary>
+    public class ServicesTests
+    {
+        private readonly Global global = Db.Global;
+
+        private static string LastSent()
+        {
+            return File.ReadAllLines("/tmp/reconciliation-sent.log").Last();
+        }
+
+        [Fact]
+        public void ShortSmsGoesOutByTemplateSms()
+        {
+            Assert.True(global.SendDirectSMS("35799000001", "Your wallet was credited"));
+            Assert.Contains("\"operation\": \"templateSMS\", \"numbers\": [\"35799000001\"], \"message\": \"Your wallet was credited\"", LastSent());
+        }
+
+        [Fact]
+        public void LongSmsCarriesItsHexParts()
+        {
+            string message = new string('B', 170);
+            Assert.True(global.SendDirectSMS("35799000002", message));
+            Assert.Contains("\"unicodeMessage\": \"" + global.GetLongMessage(message) + "\", \"sms_type_id\": \"2\"", LastSent());
+        }
+
+        [Fact]
+        public void NumberListGoesOutByBroadcast()
+        {
+            Assert.True(global.SendDirectSMS("35799000003,35799000004", "Maintenance tonight"));
+            Assert.Contains("\"operation\": \"broadcast\", \"numbers\": [\"35799000003\", \"35799000004\"]", LastSent());
+        }
+
+        [Fact]
+        public void WrongSmsPasswordIsNotSent()
+        {
+            string password = global.SMSPassword;
+            global.SMSPassword = new AESEncryptDecrypt.AESEncDecryption().AesEncryptString("wrong", "");
+            try
+            {
+                Assert.False(global.SendDirectSMS("35799000005", "Not sent"));
+            }
+            finally
+            {
+                global.SMSPassword = password;
+            }
+            Assert.DoesNotContain("35799000005", LastSent());
+        }
+
+        [Fact]
+        public void PushGoesToTheOperationOfTheDeviceModel()
+        {
+            PushNotification push = new PushNotification { model = "iPhone 15", token = "apple-token", text = "Credited", flag = "1", timestamp = "20261214" };
+            Assert.Equal("PASSED", global.sendPushNotificationToUser(push));
+            Assert.Contains("\"operation\": \"SendPushMsg2iPhone\"", LastSent());
+            push.model = "Pixel 8";
+            push.token = "android-token";
+            Assert.Equal("PASSED", global.sendPushNotificationToUser(push));
+            Assert.Contains("\"token\": \"android-token\", \"text\": \"Credited\", \"timestamp\": \"20261214\", \"operation\": \"SendPushMsg2Android\"", LastSent());
+        }
+
+        private static long TokenRequests()
+        {
+            return (long)Db.Scalar(Db.Logs, "select count(*) from rec_api_requests where url = '/oauth/token'");
+        }
+
+        [Fact]
+        public void TokenIsCreatedStoredAndThenCached()
+        {
+            Db.Scalar(Db.Main, "delete from rec_api_tokens");
+            global.APIToken = null;
+            long requests = TokenRequests();
+
+            Token token = global.getExistingToken();
+            Assert.Equal("Bearer", token.token_type);
+            Assert.Equal(1L, Db.Count("rec_api_tokens where access_token = @p0", token.access_token));
+            Assert.Same(token, global.getExistingToken());
+            Assert.Equal(requests + 1, TokenRequests());
+            Assert.Equal(1L, (long)Db.Scalar(Db.Logs, "select count(*) from rec_api_requests where response collate \"C\" like @p0 and httpstatus = 'OK'", "%" + token.access_token + "%"));
+        }
+
+        [Fact]
+        public void RefusedTokenRequestLeavesItsErrorText()
+        {
+            Db.Scalar(Db.Main, "delete from rec_api_tokens");
+            global.APIToken = null;
+            string secret = global.client_secret;
+            global.client_secret = "wrong-secret";
+            try
+            {
+                Assert.Null(global.getExistingToken());
+            }
+            finally
+            {
+                global.client_secret = secret;
+            }
+            Assert.Equal("{\"error\": \"invalid_client\"}", (string)Db.Scalar(Db.Logs, "select response from rec_api_requests where url = '/oauth/token' order by id desc limit 1"));
+        }
+    }
+}
