@@ -43,10 +43,7 @@ namespace ReconciliationService.handlers
                 if (firstLeg.Status.Trim().ToUpper().Equals(Global.transactionStatus.SIMULATING.ToString()))
                 {
                     firstLeg.ReasonForTransfer = global.GetCardType(row.CardNumber) + "!#!" + row.CardNumber;
-                    if (!global.approveCardToWalletTansaction(firstLeg).Equals("success"))
-                    {
-                        continue;
-                    }
+                    global.approveCardToWalletTansaction(firstLeg);
                 }
                 if (global.reconcileJCCTransaction(firstLeg, row).Equals("success"))
                 {
