@@ -54,6 +54,11 @@ namespace System.Data.SqlClient
 
         private NpgsqlCommand Prepare()
         {
+            // As SqlClient does, an empty command text is refused rather than run as no statement.
+            if (string.IsNullOrEmpty(CommandText))
+            {
+                throw new InvalidOperationException("CommandText property has not been initialized");
+            }
             string sql = CommandType == CommandType.StoredProcedure ? ProcedureBody() : CommandText;
             NpgsqlCommand command = new NpgsqlCommand(TSql.ToPostgres(sql), Connection.Npgsql);
             if (Transaction != null)
