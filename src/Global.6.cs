@@ -347,8 +347,8 @@ namespace ReconciliationService
                     case "approve asb cash in - maxbalancereached":
                     case "reminder cash in exceeded limit - liteuser - 0day":
                     case "reminder cash in exceeded limit - 0day":
-                    case "reminder PSD2 refill exceeded limit - liteuser - 0day":
-                    case "reminder PSD2 refill exceeded limit - 0day":
+                    case "reminder psd2 refill exceeded limit - liteuser - 0day":
+                    case "reminder psd2 refill exceeded limit - 0day":
                     case "cash in expired":
                         dynamicText = dynamicText.Replace("{Currency}", transaction.Currency);
                         dynamicText = dynamicText.Replace("{Amount}", FormatAmount(transaction.Amount.ToString(), transaction.Currency));
@@ -357,10 +357,10 @@ namespace ReconciliationService
                     case "reminder cash in exceeded limit":
                     case "reminder cash in exceeded limit - liteuser - 1day":
                     case "reminder cash in exceeded limit - 1day":
-                    case "reminder PSD2 refill exceeded limit - liteuser":
-                    case "reminder PSD2 refill exceeded limit":
-                    case "reminder PSD2 refill exceeded limit - liteuser - 1day":
-                    case "reminder PSD2 refill exceeded limit - 1day":
+                    case "reminder psd2 refill exceeded limit - liteuser":
+                    case "reminder psd2 refill exceeded limit":
+                    case "reminder psd2 refill exceeded limit - liteuser - 1day":
+                    case "reminder psd2 refill exceeded limit - 1day":
                         dynamicText = dynamicText.Replace("{Currency}", transaction.Currency);
                         dynamicText = dynamicText.Replace("{Amount}", FormatAmount(transaction.Amount.ToString(), transaction.Currency));
                         // Days left are counted in whole calendar days from creation plus the

@@ -21,6 +21,11 @@ namespace AESEncryptDecrypt
 
         public string AesDecryptString(string text, string key)
         {
+            // The service decrypts a NULL column as "" and expects "" back (Global.5.cs).
+            if (text.Length == 0)
+            {
+                return "";
+            }
             using (Aes aes = Create(key))
             {
                 byte[] cipher = Convert.FromBase64String(text);
