@@ -112,9 +112,8 @@ namespace ReconciliationService
                         }
                         cmd.Parameters.Clear();
                         cmd.Parameters.AddWithValue("@Balance", balance);
-                        // Upper-cased so lower-case bank ids still match the stored key; the log
-                        // line further down indexes BankNamesDB with the original, unmodified
-                        // bankId.
+                        // Upper-cased so lower-case bank ids still match the stored key, here
+                        // and in the BankNamesDB lookup of the log line further down.
                         cmd.Parameters.AddWithValue("@BankId", bankId.ToUpper());
                         cmd.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
                     }
@@ -132,7 +131,7 @@ namespace ReconciliationService
                         // Only the first output row is read; if the WHERE matched several
                         // accounts, all of them are still updated, but only one balance is logged.
                         reader.Read();
-                        logBalance = logBalance + (bankId.Equals("") ? (transferType.ToLower().Contains("jcc") ? "/JCC GL Account" : "/GL Account" ) : BankNamesDB[bankId])+", "+transferType+": "+balance+", Balance:" + reader[0];
+                        logBalance = logBalance + (bankId.Equals("") ? (transferType.ToLower().Contains("jcc") ? "/JCC GL Account" : "/GL Account" ) : BankNamesDB[bankId.ToUpper()])+", "+transferType+": "+balance+", Balance:" + reader[0];
                         // The reader must be closed before the same command and connection run the
                         // history insert, because a connection without MARS cannot execute a
                         // second command while a reader is open.
