@@ -9,8 +9,9 @@ namespace ReconciliationService
 
         /// <summary>
         /// One timer tick: loads the settings into Global, then, only when this instance is the
-        /// active one, reconciles wallet transactions and the card acquirer's window. A tick that finds the previous one still running returns at once, so
-        /// ticks never overlap, and the tick never enables the timer, so OnStop's stop holds.
+        /// active one, reconciles wallet transactions and the card acquirer's window. A tick that
+        /// finds the previous one still running returns at once, so ticks never overlap, and the
+        /// tick never enables the timer, so OnStop's stop holds.
         /// </summary>
         public void WorkProcess(object sender, ElapsedEventArgs e)
         {
