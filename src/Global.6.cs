@@ -382,8 +382,8 @@ namespace ReconciliationService
                         dynamicText = dynamicText.Replace("{Amount}", FormatAmount(transaction.Amount.ToString(), transaction.Currency));
                         // The bank label comes from the sender bank's stored name. A name
                         // containing "ASTRO" maps to the first label and one containing "BOC" maps
-                        // to "BOC". A missing name or any other bank gives an empty string.
-                        dynamicText = dynamicText.Replace("{BankName}", BankNamesDB[transaction.SenderBankID] == null ? "" :
+                        // to "BOC". A bank not in BankNamesDB or any other bank gives an empty string.
+                        dynamicText = dynamicText.Replace("{BankName}", !BankNamesDB.ContainsKey(transaction.SenderBankID) ? "" :
                         BankNamesDB[transaction.SenderBankID].ToUpper().Contains("ASTRO") ? "Talmevo" :
                             BankNamesDB[transaction.SenderBankID].ToUpper().Contains("BOC") ? "BOC" : "");
                         // Inserts the configured hour count as it stands.
@@ -396,7 +396,7 @@ namespace ReconciliationService
                     case "approve psd2 refill":
                         dynamicText = dynamicText.Replace("{Currency}", transaction.Currency);
                         dynamicText = dynamicText.Replace("{Amount}", FormatAmount(transaction.Amount.ToString(), transaction.Currency));
-                        dynamicText = dynamicText.Replace("{BankName}", BankNamesDB[transaction.SenderBankID] == null ? "" :
+                        dynamicText = dynamicText.Replace("{BankName}", !BankNamesDB.ContainsKey(transaction.SenderBankID) ? "" :
                         BankNamesDB[transaction.SenderBankID].ToUpper().Contains("ASTRO") ? "Talmevo" :
                             BankNamesDB[transaction.SenderBankID].ToUpper().Contains("BOC") ? "BOC" : "");
                         break;

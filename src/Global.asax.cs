@@ -523,8 +523,7 @@ namespace ReconciliationService
 
               cmd.Parameters.Clear();
               cmd.Parameters.AddWithValue("@Balance", balance);
-              // The bank id is upper-cased for the query. The log label lookup below uses bankId
-              // exactly as passed.
+              // The bank id is upper-cased for the query and for the log label lookup below.
               cmd.Parameters.AddWithValue("@BankId", bankId.ToUpper());
               cmd.Parameters.AddWithValue("@DateChanged", System.DateTime.Now.ToString("yyMMddHHmmssfff"));
             }
@@ -538,9 +537,9 @@ namespace ReconciliationService
             else
             {
               reader.Read();
-              // If bankId is not a key of BankNamesDB, the lookup throws. The exception path then
-              // rolls back the balance change.
-              log += (bankId.Equals("") ? ( transferType.ToLower().Contains("jcc") ? "/JCC GL Account" : "/GL Account") : this.BankNamesDB[bankId]) + ", " + transferType + ": " + balance + ", Balance:" + reader[0];
+              // Looked up upper-cased, as the query matched it; an id unknown to BankNamesDB still
+              // throws, and the exception path then rolls back the balance change.
+              log += (bankId.Equals("") ? ( transferType.ToLower().Contains("jcc") ? "/JCC GL Account" : "/GL Account") : this.BankNamesDB[bankId.ToUpper()]) + ", " + transferType + ": " + balance + ", Balance:" + reader[0];
               reader.Close();
             }
 

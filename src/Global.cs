@@ -856,6 +856,7 @@ namespace ReconciliationService
                 HttpWebResponse response = (request.GetResponse() as HttpWebResponse);
                 StreamReader responsestream = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("UTF-8"));
                 String apiResult = responsestream.ReadToEnd();
+                responsestream.Close();
 
 
                 // pushAPIRequestToDB returns "error" on failure and the inserted id otherwise;
@@ -897,6 +898,7 @@ namespace ReconciliationService
                 {
                     StreamReader rd1 = new StreamReader(httpResponse.GetResponseStream(), Encoding.GetEncoding("UTF-8"));
                     strError = rd1.ReadToEnd();
+                    rd1.Close();
                 }
 
 

@@ -250,6 +250,16 @@ namespace tests
         }
 
         [Fact]
+        public void ReconcileGLPostsToABankGivenInLowerCaseAndFlagsTheLeg()
+        {
+            Transaction leg = Added("GLToWallet", "APPROVED", 18m);
+            var before = Balances();
+            Assert.Equal("true", global.reconcileGL(18m, "credit", leg.TranSimID.ToString(), leg.Type, leg.Status, 1, "bank01", true, leg.TranID.ToString()));
+            Moved(before, "ASTRO PSD2 Bank", 18m);
+            Assert.Equal(1L, Legs(leg.TranSimID, "isreconciled = 1"));
+        }
+
+        [Fact]
         public void PointsBalanceMovesTheTotalLessTheDebitAndRecordsAllFigures()
         {
             string tranSimID = Db.NewTranSimID().ToString();

@@ -90,6 +90,17 @@ namespace tests
         }
 
         [Fact]
+        public void ThreeTokenRequestsInARowAllSucceed()
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                Db.Scalar(Db.Main, "delete from rec_api_tokens");
+                global.APIToken = null;
+                Assert.NotNull(global.getExistingToken());
+            }
+        }
+
+        [Fact]
         public void RefusedTokenRequestLeavesItsErrorText()
         {
             Db.Scalar(Db.Main, "delete from rec_api_tokens");

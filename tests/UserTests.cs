@@ -275,6 +275,14 @@ namespace tests
         }
 
         [Fact]
+        public void Psd2RefillTextOfAnUnknownBankHasAnEmptyBankName()
+        {
+            Texts("UserTests", "approve psd2 refill", 1, "{Amount} {Currency} from [{BankName}]");
+            Transaction refill = new Transaction { Amount = 50m, Currency = "EUR", SenderBankID = "BANK99" };
+            Assert.Equal("50.00 € from []", global.generateDynamicText("approve psd2 refill", "UserTests", new User_Master { isLatinText = 1 }, refill));
+        }
+
+        [Fact]
         public void DynamicTextIsEmptyWithoutTemplateOrUser()
         {
             Texts("UserTests", "approve card refill", 1, "{Name}");
