@@ -1,5 +1,10 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using ReconciliationService;
 using ReconciliationService.Model;
 using Xunit;
@@ -89,14 +94,42 @@ namespace tests
             Assert.Equal(1L, (long)Db.Scalar(Db.Logs, "select count(*) from rec_api_requests where response collate \"C\" like @p0 and httpstatus = 'OK'", "%" + token.access_token + "%"));
         }
 
+        // A bank host that answers each request with a fresh token but, as a host may, leaves the
+        // connection to the client to close; a response left open then keeps holding it.
         [Fact]
         public void ThreeTokenRequestsInARowAllSucceed()
         {
-            for (int i = 0; i < 3; i++)
+            TcpListener host = new TcpListener(IPAddress.Loopback, 0);
+            host.Start();
+            new Thread(() =>
             {
-                Db.Scalar(Db.Main, "delete from rec_api_tokens");
-                global.APIToken = null;
-                Assert.NotNull(global.getExistingToken());
+                while (true)
+                {
+                    TcpClient client;
+                    try { client = host.AcceptTcpClient(); } catch (SocketException) { return; }
+                    StreamReader request = new StreamReader(client.GetStream());
+                    while (!string.IsNullOrEmpty(request.ReadLine())) { }
+                    string body = "{\"token_type\": \"Bearer\", \"access_token\": \"" + Guid.NewGuid() + "\", \"expires_in\": \"3600\", \"consented_on\": \"0\", "
+                        + "\"refresh_token_expires_in\": \"7200\", \"scope\": \"\", \"refresh_Token\": \"" + Guid.NewGuid() + "\"}";
+                    byte[] response = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n" + body);
+                    client.GetStream().Write(response, 0, response.Length);
+                }
+            }) { IsBackground = true }.Start();
+            string uri = global.talvirioBankApiURI;
+            global.talvirioBankApiURI = "http://127.0.0.1:" + ((IPEndPoint)host.LocalEndpoint).Port + "/bank";
+            try
+            {
+                for (int i = 0; i < 3; i++)
+                {
+                    Db.Scalar(Db.Main, "delete from rec_api_tokens");
+                    global.APIToken = null;
+                    Assert.NotNull(global.getExistingToken());
+                }
+            }
+            finally
+            {
+                global.talvirioBankApiURI = uri;
+                host.Stop();
             }
         }
 
