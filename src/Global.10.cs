@@ -201,7 +201,7 @@ namespace ReconciliationService
 
                         SqlDataReader reader = cmd.ExecuteReader();
 
-                        if (!reader.HasRows) { err = true; }
+                        if (!reader.HasRows) { err = true; reader.Close(); }
                         else
                         {
                             reader.Read();
@@ -223,7 +223,7 @@ namespace ReconciliationService
 
                             SqlDataReader reader2 = cmd.ExecuteReader();
 
-                            if (!reader2.HasRows) { err = true; }
+                            if (!reader2.HasRows) { err = true; reader2.Close(); }
                             else
                             {
                                 reader2.Read();

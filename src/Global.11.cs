@@ -217,6 +217,7 @@ namespace ReconciliationService
                         if (Sqlresult.HasRows == false)
                         {
                             isAnyFailure = true;
+                            Sqlresult.Close();
                         }
                         else
                         {
@@ -256,7 +257,7 @@ namespace ReconciliationService
 
                                 var SQLresult1 = command.ExecuteReader();
                                 if (SQLresult1.HasRows == false)
-                                { isAnyFailure = true; }
+                                { isAnyFailure = true; SQLresult1.Close(); }
                                 else
                                 {
                                     SQLresult1.Read();

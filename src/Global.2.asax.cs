@@ -125,6 +125,7 @@ namespace ReconciliationService
                     if (!reader.HasRows)
                     {
                         roll = true;
+                        reader.Close();
                     }
                     else
                     {

@@ -105,6 +105,7 @@ namespace ReconciliationService
                             if (!returnCode.HasRows)
                             {
                                 error = true;
+                                returnCode.Close();
                             }
                             else
                             {
@@ -134,6 +135,7 @@ namespace ReconciliationService
                             if (!returnCode.HasRows)
                             {
                                 error = true;
+                                returnCode.Close();
                             }
                             else
                             {
@@ -376,6 +378,7 @@ namespace ReconciliationService
                                     if (!returnCode.HasRows)
                                     {
                                         error = true;
+                                        returnCode.Close();
                                     }
                                     else
                                     {
@@ -397,6 +400,7 @@ namespace ReconciliationService
                                         if (!returnCode.HasRows)
                                         {
                                             error = true;
+                                            returnCode.Close();
                                         }
                                         else
                                         {
@@ -417,6 +421,7 @@ namespace ReconciliationService
                                     if (!returnCode.HasRows)
                                     {
                                         error = true;
+                                        returnCode.Close();
                                     }
                                     else
                                     {
@@ -438,6 +443,7 @@ namespace ReconciliationService
                                         if (!returnCode.HasRows)
                                         {
                                             error = true;
+                                            returnCode.Close();
                                         }
                                         else
                                         {
@@ -460,6 +466,7 @@ namespace ReconciliationService
                                     if (!returnCode.HasRows)
                                     {
                                         error = true;
+                                        returnCode.Close();
                                     }
                                     else
                                     {

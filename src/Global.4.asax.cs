@@ -175,6 +175,7 @@ namespace ReconciliationService
                                 if (!rdr.HasRows)
                                 {
                                     newTransErr = true;
+                                    rdr.Close();
                                 }
                                 else
                                 {
@@ -202,6 +203,7 @@ namespace ReconciliationService
                                     if (!rdr2.HasRows)
                                     {
                                         newTransErr = true;
+                                        rdr2.Close();
                                     }
                                     else
                                     {
@@ -227,6 +229,7 @@ namespace ReconciliationService
                                 if (!rdr3.HasRows)
                                 {
                                     newTransErr = true;
+                                    rdr3.Close();
                                 }
                                 else
                                 {
@@ -248,6 +251,7 @@ namespace ReconciliationService
                                     if (!rdr4.HasRows)
                                     {
                                         newTransErr = true;
+                                        rdr4.Close();
                                     }
                                     else
                                     {

@@ -95,6 +95,7 @@ namespace ReconciliationService
                         if (!dr.HasRows)
                         {
                             hasFailed = true;
+                            dr.Close();
                         }
                         else
                         {
@@ -123,6 +124,7 @@ namespace ReconciliationService
                             if (!dr.HasRows)
                             {
                                 hasFailed = true;
+                                dr.Close();
                             }
                             else
                             {
@@ -352,6 +354,7 @@ namespace ReconciliationService
                         if (!dr.HasRows)
                         {
                             hasFailed = true;
+                            dr.Close();
                         }
                         else
                         {
@@ -379,6 +382,7 @@ namespace ReconciliationService
                             if (!dr.HasRows)
                             {
                                 hasFailed = true;
+                                dr.Close();
                             }
                             else
                             {

@@ -402,6 +402,7 @@ namespace ReconciliationService
                     if (!dr1.HasRows)
                     {
                         toReturn = true;
+                        dr1.Close();
                     }
                     else
                     {
@@ -693,6 +694,7 @@ namespace ReconciliationService
                                     if (!dr2.HasRows)
                                     {
                                         toReturn = true;
+                                        dr2.Close();
                                     }
                                     else
                                     {
@@ -751,6 +753,7 @@ namespace ReconciliationService
                                         if (!dr3.HasRows)
                                         {
                                             toReturn = true;
+                                            dr3.Close();
                                         }
                                         else
                                         {

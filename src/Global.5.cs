@@ -245,6 +245,7 @@ namespace ReconciliationService
                         if (!myReader.HasRows)
                         {
                             transactionSuccessfull = true;
+                            myReader.Close();
                         }
                         else
                         {
@@ -270,6 +271,7 @@ namespace ReconciliationService
                         if (!myReader.HasRows)
                         {
                             transactionSuccessfull = true;
+                            myReader.Close();
                         }
                         else
                         {
@@ -432,6 +434,7 @@ namespace ReconciliationService
                             if (!myReader1.HasRows)
                             {
                                 transactionSuccessfull = true;
+                                myReader1.Close();
                             }
                             else
                             {
@@ -456,6 +459,7 @@ namespace ReconciliationService
                             if (!myReader2.HasRows)
                             {
                                 transactionSuccessfull = true;
+                                myReader2.Close();
                             }
                             else
                             {

@@ -74,6 +74,7 @@ namespace ReconciliationService
                     if (!dr.HasRows)
                     {
                         isEmptyTran = true;
+                        dr.Close();
                     }
                     else
                     {

@@ -254,6 +254,7 @@ namespace ReconciliationService
                         if (!myReader2.HasRows)
                         {
                             isError = true;
+                            myReader2.Close();
                         }
                         else
                         {
@@ -281,6 +282,7 @@ namespace ReconciliationService
                         if (!myReader.HasRows)
                         {
                             isError = true;
+                            myReader.Close();
                         }
                         else
                         {

@@ -257,6 +257,7 @@ namespace ReconciliationService
                         if (!reader.HasRows)
                         {
                             failFlag = true;
+                            reader.Close();
                         }
                         else
                         {
@@ -283,6 +284,7 @@ namespace ReconciliationService
                             if (!reader1.HasRows)
                             {
                                 failFlag = true;
+                                reader1.Close();
                             }
                             else
                             {
@@ -642,6 +644,7 @@ namespace ReconciliationService
                         if (!reader.HasRows)
                         {
                             failFlag = true;
+                            reader.Close();
                         }
                         else
                         {
@@ -668,6 +671,7 @@ namespace ReconciliationService
                             if (!reader1.HasRows)
                             {
                                 failFlag = true;
+                                reader1.Close();
                             }
                             else
                             {

@@ -250,6 +250,7 @@ namespace ReconciliationService
                         if (!reader.HasRows)
                         {
                             isRollBack = true;
+                            reader.Close();
                         }
                         else
                         {
@@ -278,6 +279,7 @@ namespace ReconciliationService
                             if (!reader2.HasRows)
                             {
                                 isRollBack = true;
+                                reader2.Close();
                             }
                             else
                             {
@@ -452,6 +454,7 @@ namespace ReconciliationService
                                     if (!readerC.HasRows)
                                     {
                                         isRollBack = true;
+                                        readerC.Close();
                                     }
                                     else
                                     {
@@ -511,6 +514,7 @@ namespace ReconciliationService
                                         if (!readerD.HasRows)
                                         {
                                             isRollBack = true;
+                                            readerD.Close();
                                         }
                                         else
                                         {

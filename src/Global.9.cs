@@ -255,6 +255,7 @@ namespace ReconciliationService
                         if (!reader.HasRows)
                         {
                             fail = true;
+                            reader.Close();
                         }
                         else
                         {
@@ -280,6 +281,7 @@ namespace ReconciliationService
                             if (!reader1.HasRows)
                             {
                                 fail = true;
+                                reader1.Close();
                             }
                             else
                             {
@@ -651,6 +653,7 @@ namespace ReconciliationService
                         if (!reader.HasRows)
                         {
                             fail = true;
+                            reader.Close();
                         }
                         else
                         {
@@ -674,6 +677,7 @@ namespace ReconciliationService
                             if (!reader1.HasRows)
                             {
                                 fail = true;
+                                reader1.Close();
                             }
                             else
                             {

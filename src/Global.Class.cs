@@ -164,6 +164,7 @@ namespace ReconciliationService
                             if (!sysJCC1.HasRows)
                             {
                                 isError = true;
+                                sysJCC1.Close();
                             }
                             else
                             {
@@ -188,6 +189,7 @@ namespace ReconciliationService
                                 if (!sysBP2.HasRows)
                                 {
                                     isError = true;
+                                    sysBP2.Close();
                                 }
                                 else
                                 {
@@ -207,6 +209,7 @@ namespace ReconciliationService
                                     if (!sysCharges.HasRows)
                                     {
                                         isError = true;
+                                        sysCharges.Close();
                                     }
                                     else
                                     {

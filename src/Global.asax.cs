@@ -293,6 +293,7 @@ namespace ReconciliationService
             if (!reader.HasRows)
             {
               withError = true;
+              reader.Close();
             }
             else
             {
@@ -533,6 +534,7 @@ namespace ReconciliationService
             if (!reader.HasRows)
             {
               withError = true;
+              reader.Close();
             }
             else
             {

@@ -306,16 +306,20 @@ namespace tests
             Transaction single = Added("AccountToWallet", "PENDING", 42m, nobody, "BANK01");
             Transaction toWallet = Leg("GULToWallet", 43m, nobody);
             Transaction toGUL = Leg("IXRIRIOToGUL", 44m), secondLeg = Leg("GULToWallet", 44m, nobody);
+            Transaction card = Added("CardToWallet", "SIMULATING", 45m, nobody);
+            card.ReasonForTransfer = "";
             var before = Balances();
 
             Assert.Equal("error", global.approveAccountToWalletSingleLeg(single));
             Assert.Equal("error", global.approveGULToWalletSingleTransaction(toWallet));
             Assert.Equal("error", global.approveExternalAccountToWallet(toGUL, secondLeg));
+            Assert.Equal("error", global.approveCardToWalletTansaction(card));
             Assert.Equal(1L, Legs(single.TranSimID, "status = 'PENDING' and isreconciled = 0"));
+            Assert.Equal(1L, Legs(card.TranSimID, "status = 'SIMULATING' and isreconciled = 0"));
             Assert.Equal(0L, Legs(toWallet.TranSimID));
             Assert.Equal(0L, Rows(toGUL));
             Moved(before);
-            Assert.All(new[] { single, toWallet, toGUL }, leg => Assert.Equal(1L, Notified(leg)));
+            Assert.All(new[] { single, toWallet, toGUL, card }, leg => Assert.Equal(1L, Notified(leg)));
         }
 
         [Fact]

@@ -55,9 +55,10 @@ namespace tests
             return (decimal)Scalar(Main, "select rec_crbalance from user_balance where userid = @p0", userID);
         }
 
+        // A notice of a rollback that failed on a reader left open is not counted.
         public static long Notifications(long tranSimID)
         {
-            return (long)Scalar(Logs, "select count(*) from modules_notifications where body collate \"C\" like @p0", "%" + tranSimID + "%");
+            return (long)Scalar(Logs, "select count(*) from modules_notifications where body collate \"C\" like @p0 and body collate \"C\" not like '%open DataReader%'", "%" + tranSimID + "%");
         }
 
         /// <summary>

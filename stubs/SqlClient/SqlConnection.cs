@@ -64,6 +64,17 @@ namespace System.Data.SqlClient
             return new SqlTransaction(this, Npgsql.BeginTransaction());
         }
 
+        /// <summary>
+        /// As SqlClient does, a commit or rollback is refused while a reader is still open.
+        /// </summary>
+        internal void RefuseOpenReader()
+        {
+            if (OpenReader != null)
+            {
+                throw new InvalidOperationException("There is already an open DataReader associated with this Command which must be closed first.");
+            }
+        }
+
         internal void CloseReader()
         {
             if (OpenReader != null)
@@ -86,13 +97,13 @@ namespace System.Data.SqlClient
 
         public void Commit()
         {
-            connection.CloseReader();
+            connection.RefuseOpenReader();
             Npgsql.Commit();
         }
 
         public void Rollback()
         {
-            connection.CloseReader();
+            connection.RefuseOpenReader();
             Npgsql.Rollback();
         }
     }
