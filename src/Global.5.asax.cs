@@ -232,8 +232,8 @@ namespace ReconciliationService
         }
 
         /// <summary>
-        /// Starts from the new amount and adds each past CrAmount in sorted order, checking the
-        /// running total against the first limit window the item falls into. An empty result means
+        /// Checks the new amount, then adds each past CrAmount in sorted order, checking the
+        /// running total against every limit window the item falls into. An empty result means
         /// no limit was exceeded, and "error" is returned on an exception, including a null list.
         /// </summary>
         public string CheckCreditLimits(List<Transaction> transactions, decimal amount, Wallet wallet)
@@ -250,15 +250,21 @@ namespace ReconciliationService
 
                 Log("CheckCreditLimits", "START", "Transactions : " + serializeToJSON(transactions) + ", amount = " + amount + ", wallet : " + serializeToJSON(wallet), DateTime.Now);
 
-                for (int i = 0; i < transactions.Count; i++)
+                // The new amount alone falls in every window, so it is checked first, also when
+                // there are no past credits.
+                if (wallet.MaxMonthlyAmountReceived != 0 && amount > wallet.MaxMonthlyAmountReceived) { result = "monthly limit exceeded"; }
+                else if (wallet.MaxWeeklyAmountReceived != 0 && amount > wallet.MaxWeeklyAmountReceived) { result = "weekly limit exceeded"; }
+                else if (wallet.MaxDailyAmountReceived != 0 && amount > wallet.MaxDailyAmountReceived) { result = "daily limit exceeded"; }
+
+                for (int i = 0; result.Equals("") && i < transactions.Count; i++)
                 {
                     userCummulativeAmount = userCummulativeAmount + transactions[i].CrAmount;
                     // The windows are checked in monthly, weekly, daily order, and a zero limit
-                    // means no limit. An item newer than one month is only ever tested against the
-                    // monthly cap, because the else-if chain stops there. For example, with a
-                    // monthly cap of 500, an amount of 100 and past credits of 300 and 150, the
-                    // running total reaches 550 on the second credit and the result is "monthly
-                    // limit exceeded".
+                    // means no limit. As the credits come newest first, the running total at an
+                    // item of a window holds only credits of that window, and the item is tested
+                    // against each window it falls into. For example, with a monthly cap of 500,
+                    // an amount of 100 and past credits of 300 and 150, the running total reaches
+                    // 550 on the second credit and the result is "monthly limit exceeded".
                     if (wallet.MaxMonthlyAmountReceived != 0 && transactions[i].TimeStampTreated > DateTime.Now.AddMonths(-1))
                     {
                         if (userCummulativeAmount > wallet.MaxMonthlyAmountReceived)
@@ -269,7 +275,7 @@ namespace ReconciliationService
                             break;
                         }
                     }
-                    else if (wallet.MaxWeeklyAmountReceived != 0 && transactions[i].TimeStampTreated > DateTime.Now.AddDays(-7))
+                    if (wallet.MaxWeeklyAmountReceived != 0 && transactions[i].TimeStampTreated > DateTime.Now.AddDays(-7))
                     {
                         if (userCummulativeAmount > wallet.MaxWeeklyAmountReceived)
                         {
@@ -278,7 +284,7 @@ namespace ReconciliationService
                             break;
                         }
                     }
-                    else if (wallet.MaxDailyAmountReceived != 0 && transactions[i].TimeStampTreated > DateTime.Now.AddDays(-1))
+                    if (wallet.MaxDailyAmountReceived != 0 && transactions[i].TimeStampTreated > DateTime.Now.AddDays(-1))
                     {
                         if (userCummulativeAmount > wallet.MaxDailyAmountReceived)
                         {

@@ -386,7 +386,7 @@ namespace ReconciliationService
                         myCommand.Parameters.AddWithValue("@SenderAccount", transactionGULToWallet.SenderAccount);
                         myCommand.Parameters.AddWithValue("@ReceiverAccount", transactionGULToWallet.ReceiverAccount);
                         myCommand.Parameters.AddWithValue("@SenderPhone", DBNull.Value);
-                        myCommand.Parameters.AddWithValue("@ReceiverPhone", transactionGULToWallet.ReceiverPhone);
+                        myCommand.Parameters.AddWithValue("@ReceiverPhone", (object)transactionGULToWallet.ReceiverPhone ?? DBNull.Value);
                         myCommand.Parameters.AddWithValue("@SenderLocation", DBNull.Value);
                         myCommand.Parameters.AddWithValue("@ReceiverLocation", DBNull.Value);
                         myCommand.Parameters.AddWithValue("@SenderBankID", DBNull.Value);

@@ -391,10 +391,9 @@ namespace ReconciliationService
                                 objCmd.Parameters.AddWithValue("@SenderAccount", transactionGULToAccount.SenderAccount);
                                 objCmd.Parameters.AddWithValue("@ReceiverAccount", transactionGULToAccount.ReceiverAccount);
                                 objCmd.Parameters.AddWithValue("@SenderPhone", DBNull.Value);
-                                // In the second leg, ReceiverPhone is passed straight from the
-                                // input. A null value here makes ExecuteNonQuery throw, which
-                                // leads to the exception rollback path.
-                                objCmd.Parameters.AddWithValue("@ReceiverPhone", transactionGULToAccount.ReceiverPhone);
+                                // In the second leg, ReceiverPhone is passed from the input; a
+                                // receiver without a phone is stored as NULL.
+                                objCmd.Parameters.AddWithValue("@ReceiverPhone", (object)transactionGULToAccount.ReceiverPhone ?? DBNull.Value);
                                 objCmd.Parameters.AddWithValue("@SenderLocation", DBNull.Value);
                                 objCmd.Parameters.AddWithValue("@ReceiverLocation", DBNull.Value);
                                 objCmd.Parameters.AddWithValue("@SenderBankID", DBNull.Value);

@@ -384,9 +384,9 @@ namespace ReconciliationService
                 }
                 int ret = cmd.ExecuteNonQuery();
                 conn.Close();
-                // "True" only when exactly one row changed. Updating several ids, or ids that do
-                // not exist, returns "False" even though matching rows were updated.
-                string retVal = (ret == 1).ToString();
+                // "True" only when every listed id changed a row; an id that does not exist
+                // returns "False".
+                string retVal = (ret == ids.Length).ToString();
                 if (this.isTrace)
                 {
                     this.Log("UpdateTempJCCStatus", "DBConnection", "Closed", DateTime.Now);
@@ -560,9 +560,9 @@ namespace ReconciliationService
         }
 
         /// <summary>
-        /// Checks the wallet's approved cash-out total against MaxCashoutAmount. Returns an empty
-        /// string when within the limit, a message when the limit is exceeded, and "error" on an
-        /// exception.
+        /// Checks the wallet's approved cash-out total plus the new amount against
+        /// MaxCashoutAmount. Returns an empty string when within the limit, a message when the
+        /// limit is exceeded, and "error" on an exception.
         /// </summary>
         public string validateCashOut(Wallet wallet, decimal transactionAmount, long TranSimID)
         {
@@ -628,13 +628,13 @@ namespace ReconciliationService
                         if (wallet.Type.Trim().ToLower().Equals("lite"))
                         {
                             // The limit is inclusive: a total equal to MaxCashoutAmount passes.
-                            // The amount of the pending transaction is not added to the total
+                            // The amount of the pending transaction is added to the total
                             // before the comparison.
-                            exceedingError = ((totalAmount <= wallet.MaxCashoutAmount) ? "" : ("Lite Wallet-TotalCashoutAmounts : " + transactionAmount));
+                            exceedingError = ((totalAmount + transactionAmount <= wallet.MaxCashoutAmount) ? "" : ("Lite Wallet-TotalCashoutAmounts : " + transactionAmount));
                         }
                         else
                         {
-                            exceedingError = ((totalAmount <= wallet.MaxCashoutAmount) ? "" : ("Upgraded Wallet-TotalCashoutAmounts since 24 hours: " + transactionAmount));
+                            exceedingError = ((totalAmount + transactionAmount <= wallet.MaxCashoutAmount) ? "" : ("Upgraded Wallet-TotalCashoutAmounts since 24 hours: " + transactionAmount));
                         }
                     }
                 }

@@ -165,6 +165,7 @@ namespace tests
         {
             Db.Scalar(Db.Main, "delete from sysaccounts where accountno = 'INT7103'; insert into sysaccounts (description, accountno, balance) values ('Internal 7103', 'INT7103', 0)");
             Transaction toGUL = Leg("IXRIRIOToGUL", 70m), toAccount = Leg("GULToAccount", 70m, 0, "INT7103");
+            toAccount.ReceiverPhone = null; // an internal account has no phone
             var before = Balances();
 
             Assert.Equal("success", global.approveExternalAccountToInternalAccount(toGUL, toAccount));

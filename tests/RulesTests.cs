@@ -53,16 +53,18 @@ namespace tests
         [Fact]
         public void CreditLimitsCountEachPastCreditInItsWindow()
         {
-            Wallet wallet = new Wallet { MaxMonthlyAmountReceived = 500, MaxWeeklyAmountReceived = 100 };
+            Wallet wallet = new Wallet { MaxMonthlyAmountReceived = 500, MaxWeeklyAmountReceived = 400 };
             List<Transaction> recent = new List<Transaction>
             {
-                new Transaction { CrAmount = 300, TimeStampTreated = DateTime.Now.AddDays(-2) },
-                new Transaction { CrAmount = 150, TimeStampTreated = DateTime.Now.AddDays(-3) }
+                new Transaction { CrAmount = 150, TimeStampTreated = DateTime.Now.AddDays(-10) },
+                new Transaction { CrAmount = 300, TimeStampTreated = DateTime.Now.AddDays(-2) }
             };
             Assert.Equal("", global.CheckCreditLimits(recent, 40, wallet));
             Assert.Equal("monthly limit exceeded", global.CheckCreditLimits(recent, 100, wallet));
-            wallet.MaxMonthlyAmountReceived = 0;
-            Assert.Equal("weekly limit exceeded", global.CheckCreditLimits(recent, 1, wallet));
+            // A credit of this week counts for the weekly cap as well, and the new amount alone
+            // for every cap.
+            Assert.Equal("weekly limit exceeded", global.CheckCreditLimits(recent, 150, wallet));
+            Assert.Equal("monthly limit exceeded", global.CheckCreditLimits(new List<Transaction>(), 600, wallet));
             Assert.Equal("error", global.CheckCreditLimits(null, 1, wallet));
         }
 

@@ -132,10 +132,10 @@ namespace tests
             CashOut(7304, 30m, "APPROVED", DateTime.Now, "APPROVED");
             CashOut(7304, 50m, "APPROVED", DateTime.Now, "PENDING");
             CashOut(7304, 20m, "PENDING", DateTime.Now);
-            Wallet wallet = new Wallet { UserID = 7304, Type = "Lite ", MaxCashoutAmount = 70m };
+            Wallet wallet = new Wallet { UserID = 7304, Type = "Lite ", MaxCashoutAmount = 85m };
 
             Assert.Equal("", global.validateCashOut(wallet, 15m, Db.NewTranSimID()));
-            wallet.MaxCashoutAmount = 69.99m;
+            wallet.MaxCashoutAmount = 84.99m;
             Assert.Equal("Lite Wallet-TotalCashoutAmounts : 15", global.validateCashOut(wallet, 15m, Db.NewTranSimID()));
         }
 
@@ -144,10 +144,10 @@ namespace tests
         {
             CashOut(7305, 40m, "APPROVED", DateTime.Now.AddHours(-23));
             CashOut(7305, 100m, "APPROVED", DateTime.Now.AddHours(-25));
-            Wallet wallet = new Wallet { UserID = 7305, Type = "full", MaxCashoutAmount = 40m };
+            Wallet wallet = new Wallet { UserID = 7305, Type = "full", MaxCashoutAmount = 50m };
 
             Assert.Equal("", global.validateCashOut(wallet, 10m, Db.NewTranSimID()));
-            wallet.MaxCashoutAmount = 39m;
+            wallet.MaxCashoutAmount = 49m;
             Assert.Equal("Upgraded Wallet-TotalCashoutAmounts since 24 hours: 10", global.validateCashOut(wallet, 10m, Db.NewTranSimID()));
             wallet.Type = null;
             Assert.Equal("error", global.validateCashOut(wallet, 10m, Db.NewTranSimID()));
