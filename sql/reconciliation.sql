@@ -498,7 +498,7 @@ INSERT INTO psd2_banks (id, ispsd2) VALUES ('BANK02', 1);
 GO
 INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES ('talvirioBankApiURI', 'http://127.0.0.1:8085/bank', 'False');
 INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES ('client_id', 'reconciliation-client', 'False');
-INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES ('client_secret', 'reconciliation-secret', 'False');
+INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES ('client_secret', 'reconciliation+secret', 'False');
 INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES ('grant_type', 'password', 'False');
 INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES ('scope', 'accounts', 'False');
 INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES ('username', 'reconciliation', 'False');
@@ -512,7 +512,7 @@ INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES ('JCCQuery
 INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES ('PushNotificationURL', 'http://127.0.0.1:8085/push', 'False');
 INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES ('talvirioBankApiURI', 'http://127.0.0.1:8085/bank', 'True');
 INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES ('client_id', 'reconciliation-client', 'True');
-INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES ('client_secret', 'reconciliation-secret', 'True');
+INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES ('client_secret', 'reconciliation+secret', 'True');
 INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES ('grant_type', 'password', 'True');
 INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES ('scope', 'accounts', 'True');
 INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES ('username', 'reconciliation', 'True');

@@ -121,7 +121,7 @@ namespace ReconciliationService
         }
         /// <summary>
         /// Builds a form-urlencoded body such as "a=1&amp;b=2" by dropping the trailing '&amp;'.
-        /// Keys and values are not escaped, and an empty dictionary makes Substring(0, -1) throw
+        /// Keys and values are URL-encoded, and an empty dictionary makes Substring(0, -1) throw
         /// ArgumentOutOfRangeException.
         /// </summary>
         public string convertBodyToString(Dictionary<String, String> body)
@@ -129,7 +129,7 @@ namespace ReconciliationService
             string bodyString = "";
             foreach (KeyValuePair<String, String> o in body)
             {
-                bodyString += o.Key + "=" + o.Value + "&";
+                bodyString += HttpUtility.UrlEncode(o.Key) + "=" + HttpUtility.UrlEncode(o.Value) + "&";
             }
             // Removes the trailing '&' added by the last loop pass.
             return bodyString.Substring(0, bodyString.Length - 1);
@@ -237,7 +237,8 @@ namespace ReconciliationService
                 con.Close();
                 if (isTrace) { Log("getAppUtilities", "DBConnection", "Closed", DateTime.Now); }
 
-                Log("getAppUtilities", "END", "Returned Utilities : " + serializeToJSON(list), DateTime.Now);
+                // Only the keys are logged: the values hold the bank API's credentials.
+                Log("getAppUtilities", "END", "Returned Utilities : " + string.Join(", ", list.Select(u => u.utilityKey)), DateTime.Now);
                 return list;
 
             }

@@ -7,6 +7,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
 using AESEncryptDecrypt;
@@ -466,9 +467,8 @@ namespace ReconciliationService
                 if (res != 1)
                 {
                     // logTextFile returns false once the line is written and true when writing
-                    // throws, so this loop keeps retrying the file write until it succeeds and
-                    // does not return before then.
-                    while (logTextFile(eventName, eventType, description, date)) { }
+                    // throws, so this loop retries the file write up to three times.
+                    for (int retry = 0; retry < 3 && logTextFile(eventName, eventType, description, date); retry++) { }
                 }
 
             }
@@ -476,9 +476,9 @@ namespace ReconciliationService
             {
                 logTextFile("ERROR", "Exception in LogService Function", ex.Message, DateTime.Now);
                 // The exception text is written to the file first, then the original event is
-                // retried in a loop until it reaches the file, so the event survives when the log
-                // database cannot be reached.
-                while (logTextFile(eventName, eventType, description, date)) { }
+                // tried up to three times, so the event survives when the log database cannot be
+                // reached, and a file that cannot be written does not hold the caller.
+                for (int retry = 0; retry < 3 && logTextFile(eventName, eventType, description, date); retry++) { }
             }
             finally
             {
@@ -494,7 +494,7 @@ namespace ReconciliationService
 
         /// <summary>
         /// Returns true on failure and false on success, the reverse of the usual convention,
-        /// because Log uses the result as a "retry again" flag in its while loops.
+        /// because Log uses the result as a "retry again" flag in its loops.
         /// </summary>
         public bool logTextFile(String eventName, String eventType, String description, DateTime date)
         {
@@ -518,9 +518,11 @@ namespace ReconciliationService
                     Append(", description : \"").Append(description).
                     Append("\", date : ").Append(date);
 
-                StreamWriter sw = new StreamWriter(file);
-                sw.WriteLine(messageToWrite.ToString());
-                sw.Close();
+                // Closing the writer closes the file, also when writing throws.
+                using (StreamWriter sw = new StreamWriter(file))
+                {
+                    sw.WriteLine(messageToWrite.ToString());
+                }
                 return false;
             }
             catch (Exception)
@@ -540,8 +542,8 @@ namespace ReconciliationService
             try
             {
                 // The whole request, body and headers included, is written to the log as JSON
-                // before the insert.
-                Log("pushAPIRequestToDB", "START", serializeToJSON(APIrequest), DateTime.Now);
+                // before the insert, with its credentials and tokens masked.
+                Log("pushAPIRequestToDB", "START", hideSecrets(serializeToJSON(APIrequest)), DateTime.Now);
 
                 con = new SqlConnection(this.LogConString);
                 cmd = new System.Data.SqlClient.SqlCommand();
@@ -575,10 +577,10 @@ namespace ReconciliationService
                 cmd.Parameters.AddWithValue("@methodType", string.IsNullOrEmpty(APIrequest.methodType) ? "" : APIrequest.methodType);
                 cmd.Parameters.AddWithValue("@URL", string.IsNullOrEmpty(APIrequest.URL) ? "" : APIrequest.URL);
                 cmd.Parameters.AddWithValue("@contentType", string.IsNullOrEmpty(APIrequest.contentType) ? "" : APIrequest.contentType);
-                cmd.Parameters.AddWithValue("@body", string.IsNullOrEmpty(APIrequest.body) ? "" : APIrequest.body);
+                cmd.Parameters.AddWithValue("@body", string.IsNullOrEmpty(APIrequest.body) ? "" : hideSecrets(APIrequest.body));
                 // Null headers serialize to the text null, not to an empty string, so the column
                 // then holds null as text.
-                cmd.Parameters.AddWithValue("@headers", string.IsNullOrEmpty(serializeToJSON(APIrequest.headers)) ? "" : serializeToJSON(APIrequest.headers));
+                cmd.Parameters.AddWithValue("@headers", string.IsNullOrEmpty(serializeToJSON(APIrequest.headers)) ? "" : hideSecrets(serializeToJSON(APIrequest.headers)));
                 cmd.Parameters.AddWithValue("@response", string.IsNullOrEmpty(APIrequest.response) ? "" : APIrequest.response);
                 cmd.Parameters.AddWithValue("@requireAuthorization", APIrequest.requireAuthorization);
                 cmd.Parameters.AddWithValue("@DateCreated", DateTime.Now.ToString("yyyyMMddHHmmssfff"));
@@ -801,6 +803,15 @@ namespace ReconciliationService
         }
 
         /// <summary>
+        /// Masks the values of credentials and tokens in a form body, a JSON text or a header list,
+        /// so that bank API requests and responses are logged and stored without them.
+        /// </summary>
+        public String hideSecrets(String text)
+        {
+            return Regex.Replace(text, "(?<![a-z])((?:client_secret|password|access_token|refresh_token|authorization)\\\\?\"?\\s*[=:]\\s*\\\\?\"?)[^&\"\\\\,}]*", "$1***", RegexOptions.IgnoreCase);
+        }
+
+        /// <summary>
         /// Sends one request to the bank API, records it in REC_API_Requests, and returns the
         /// outcome through the ref parameter.
         /// </summary>
@@ -809,7 +820,7 @@ namespace ReconciliationService
             String apiid = "";
             try
             {
-                Log("callWebService", "START", "Parameters : " + serializeToJSON(api), DateTime.Now);
+                Log("callWebService", "START", "Parameters : " + hideSecrets(serializeToJSON(api)), DateTime.Now);
 
                 // The request goes to the production base URI or the other base URI depending on
                 // isProduction, and api.URL is appended directly, so it must carry its own leading
@@ -863,7 +874,7 @@ namespace ReconciliationService
                 // only a real id leads to an update, so int.Parse never sees "error".
                 if (!string.IsNullOrEmpty(apiid) && !apiid.Equals("0") && !apiid.Equals("error"))
                 {
-                    updateAPIRequestResponse(apiResult, int.Parse(apiid), response.StatusCode.ToString());
+                    updateAPIRequestResponse(hideSecrets(apiResult), int.Parse(apiid), response.StatusCode.ToString());
                 }
                 else
                 {
@@ -879,7 +890,7 @@ namespace ReconciliationService
                 api.response = apiResult;
                 api.httpStatus = response.StatusCode.ToString();
 
-                Log("callWebService", "END", "Response : " + apiResult, DateTime.Now);
+                Log("callWebService", "END", "Response : " + hideSecrets(apiResult), DateTime.Now);
             }
             catch (WebException wex)
             {

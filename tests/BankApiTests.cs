@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using ReconciliationService;
 using ReconciliationService.Model;
 using Xunit;
@@ -195,6 +196,21 @@ namespace tests
             string file = Path.GetDirectoryName(executable) + "/ReconciliationLogs/" + DateTime.Now.ToString("yyyy/MM/dd/dd") + ".txt";
             Assert.Contains("eventName : BankApiTests, eventType : TEST, description : \"" + description + "\"", File.ReadAllText(file));
             Assert.Equal(0L, (long)Db.Scalar(Db.Logs, "select count(*) from rec_logs where description = @p0", description));
+
+            // A dated file that cannot be written either does not hold the caller.
+            File.Move(file, file + ".kept");
+            Directory.CreateDirectory(file);
+            global.LogConString = Db.Logs.Replace("reconciliation_logs", "reconciliation_nolog");
+            try
+            {
+                Assert.True(Task.Run(() => global.Log("BankApiTests", "TEST", description, DateTime.Now)).Wait(30000));
+            }
+            finally
+            {
+                global.LogConString = logs;
+                Directory.Delete(file);
+                File.Move(file + ".kept", file);
+            }
         }
     }
 }

@@ -91,7 +91,11 @@ namespace tests
             Assert.Equal(1L, Db.Count("rec_api_tokens where access_token = @p0", token.access_token));
             Assert.Same(token, global.getExistingToken());
             Assert.Equal(requests + 1, TokenRequests());
-            Assert.Equal(1L, (long)Db.Scalar(Db.Logs, "select count(*) from rec_api_requests where response collate \"C\" like @p0 and httpstatus = 'OK'", "%" + token.access_token + "%"));
+            Assert.Contains("\"access_token\": \"***\"", (string)Db.Scalar(Db.Logs, "select response from rec_api_requests where url = '/oauth/token' and httpstatus = 'OK' order by id desc limit 1"));
+            // Neither the credentials nor the token are written to the request table or the log.
+            string[] secrets = { "%" + token.access_token.ToLower() + "%", "%" + Uri.EscapeDataString(global.client_secret).ToLower() + "%", "%" + global.password + "%" };
+            Assert.Equal(0L, (long)Db.Scalar(Db.Logs, "select (select count(*) from rec_logs where lower(description) collate \"C\" like any(@p0)) "
+                + "+ (select count(*) from rec_api_requests where lower(body || response) collate \"C\" like any(@p0))", (object)secrets));
         }
 
         // A bank host that answers each request with a fresh token but, as a host may, leaves the

@@ -23,7 +23,7 @@ from xml.sax.saxutils import escape
 SOAP = "http://schemas.xmlsoap.org/soap/envelope/"
 TNS = "http://tempuri.org/"
 SMS_USER, SMS_PASSWORD = "reconciliation", "sms-password"
-CLIENT_ID, CLIENT_SECRET = "reconciliation-client", "reconciliation-secret"
+CLIENT_ID, CLIENT_SECRET = "reconciliation-client", "reconciliation+secret"
 SOAP_OPERATIONS = {"/sms": ("templateSMS", "broadcast"), "/push": ("SendPushMsg2iPhone", "SendPushMsg2Android")}
 
 PORT = int(sys.argv[1]) if len(sys.argv) > 1 else 8085
