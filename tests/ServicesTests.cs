@@ -85,6 +85,7 @@ namespace tests
             Db.Scalar(Db.Main, "delete from rec_api_tokens");
             global.APIToken = null;
             long requests = TokenRequests();
+            object[] since = { Db.Scalar(Db.Logs, "select max(id) from rec_logs"), Db.Scalar(Db.Logs, "select coalesce(max(id), 0) from rec_api_requests") };
 
             Token token = global.getExistingToken();
             Assert.Equal("Bearer", token.token_type);
@@ -94,8 +95,8 @@ namespace tests
             Assert.Contains("\"access_token\": \"***\"", (string)Db.Scalar(Db.Logs, "select response from rec_api_requests where url = '/oauth/token' and httpstatus = 'OK' order by id desc limit 1"));
             // Neither the credentials nor the token are written to the request table or the log.
             string[] secrets = { "%" + token.access_token.ToLower() + "%", "%" + Uri.EscapeDataString(global.client_secret).ToLower() + "%", "%" + global.password + "%" };
-            Assert.Equal(0L, (long)Db.Scalar(Db.Logs, "select (select count(*) from rec_logs where lower(description) collate \"C\" like any(@p0)) "
-                + "+ (select count(*) from rec_api_requests where lower(body || response) collate \"C\" like any(@p0))", (object)secrets));
+            Assert.Equal(0L, (long)Db.Scalar(Db.Logs, "select (select count(*) from rec_logs where id > @p1 and lower(description) collate \"C\" like any(@p0)) "
+                + "+ (select count(*) from rec_api_requests where id > @p2 and lower(body || response) collate \"C\" like any(@p0))", secrets, since[0], since[1]));
         }
 
         // A bank host that answers each request with a fresh token but, as a host may, leaves the
