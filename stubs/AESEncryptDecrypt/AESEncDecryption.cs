@@ -21,7 +21,7 @@ namespace AESEncryptDecrypt
 
         public string AesDecryptString(string text, string key)
         {
-            // The service decrypts a NULL column as "" and expects "" back (Global.5.cs).
+            // The service decrypts a NULL column as "" and expects "" back (getUserDetailsByUserID, getUserDetailsByIdentifier).
             if (text.Length == 0)
             {
                 return "";
