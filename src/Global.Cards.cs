@@ -84,7 +84,7 @@ namespace ReconciliationService
             MAESTRO    = 9
         }
         /// <summary>
-        /// The SQL in approveCardToWalletTansaction writes these statuses as text literals such as
+        /// The SQL in approveCardToWalletTransaction writes these statuses as text literals such as
         /// 'SIMULATING' and 'APPROVED', not as these numeric values.
         /// </summary>
         public enum transactionStatus
@@ -143,7 +143,7 @@ namespace ReconciliationService
         /// that affects the wrong number of rows rolls back all of them. Returns "success" or
         /// "error".
         /// </summary>
-        public string approveCardToWalletTansaction(Transaction CardToWalletTansaction)
+        public string approveCardToWalletTransaction(Transaction cardToWalletTransaction)
         {
             SqlCommand command = null;
             SqlConnection dbConnection = null;
@@ -153,7 +153,7 @@ namespace ReconciliationService
             {
                 string status = "";
                 string balance = "";
-                Log("approveCardToWalletTansaction", "START", "Parameters : CardToWalletTansaction:" + serializeToJSON(CardToWalletTansaction), DateTime.Now);
+                Log("approveCardToWalletTransaction", "START", "Parameters : cardToWalletTransaction:" + serializeToJSON(cardToWalletTransaction), DateTime.Now);
 
                 dbConnection = new SqlConnection(conString);
 
@@ -163,7 +163,7 @@ namespace ReconciliationService
 
                 if (isTrace)
                 {
-                    Log("approveCardToWalletTansaction", "DBConnection", "Opened", DateTime.Now);
+                    Log("approveCardToWalletTransaction", "DBConnection", "Opened", DateTime.Now);
                     dbConnection.Open();
                 }
                 else { dbConnection.Open(); }
@@ -171,7 +171,7 @@ namespace ReconciliationService
                 command = dbConnection.CreateCommand();
                 // Every step reuses this one command, so each step clears and re-adds its
                 // parameters before running.
-                sqlTrans = dbConnection.BeginTransaction("approveCardToWalletTansaction");
+                sqlTrans = dbConnection.BeginTransaction("approveCardToWalletTransaction");
                 command.Connection = dbConnection;
                 command.Transaction = sqlTrans;
 
@@ -183,9 +183,9 @@ namespace ReconciliationService
                     // TranSimID.
                     command.CommandText = "Update transactions set isReconciled=1, status='APPROVED' , ReferenceNo=TranSimID, TimestampTreated=format(getdate(),'yyMMddHHmmssfff'), comments ='Overriden by Reconciliation Service on '+format(getDate(),'yyMMddHHmmss') +' for Transaction kept Simulating in the system while it was approved in JCC''s system', reasonForTransfer=@reasonForTransfer  where transimID=@transimID  and TranID=@TranID  and status='SIMULATING'";
                     command.Parameters.Clear();
-                    command.Parameters.AddWithValue("@reasonForTransfer", CardToWalletTansaction.ReasonForTransfer);
-                    command.Parameters.AddWithValue("@transimID", CardToWalletTansaction.TranSimID);
-                    command.Parameters.AddWithValue("@TranID", CardToWalletTansaction.TranID);
+                    command.Parameters.AddWithValue("@reasonForTransfer", cardToWalletTransaction.ReasonForTransfer);
+                    command.Parameters.AddWithValue("@transimID", cardToWalletTransaction.TranSimID);
+                    command.Parameters.AddWithValue("@TranID", cardToWalletTransaction.TranID);
 
                     Int32 affectedNoOfRows = command.ExecuteNonQuery();
                     // Zero rows means the TranSimID/TranID pair was not found or is no longer
@@ -202,7 +202,7 @@ namespace ReconciliationService
                         // is the failure signal.
                         command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance - @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
                         command.Parameters.Clear();
-                        command.Parameters.AddWithValue("@Balance", CardToWalletTansaction.Amount);
+                        command.Parameters.AddWithValue("@Balance", cardToWalletTransaction.Amount);
                         command.Parameters.AddWithValue("@Description", JCCGLDescription);
                         command.Parameters.AddWithValue("@AccountNo", JCCGLAccountNo);
                         // Stored as 15-character text, for example yyMMddHHmmssfff gives
@@ -222,7 +222,7 @@ namespace ReconciliationService
                         else
                         {
                             Sqlresult.Read();
-                            balance += "/JCCGL Account, jccDebit:" + CardToWalletTansaction.Amount + ", Balance:" + Sqlresult[0];
+                            balance += "/JCCGL Account, jccDebit:" + cardToWalletTransaction.Amount + ", Balance:" + Sqlresult[0];
                             Sqlresult.Close();
                         }
                         if (!isAnyFailure)
@@ -233,10 +233,10 @@ namespace ReconciliationService
                             // timestamps in the other tables.
                             command.CommandText = "Insert Into GL_TranHistory (TranSimID,TranType,TranStatus,Amount,TransferType,DateCreated) values (@TranSimID,@TranType,@TranStatus,@Amount,@TransferType,@DateCreated)";
                             command.Parameters.Clear();
-                            command.Parameters.AddWithValue("@TranSimID", (object)CardToWalletTansaction.TranSimID);
-                            command.Parameters.AddWithValue("@TranType", (object)CardToWalletTansaction.Type);
+                            command.Parameters.AddWithValue("@TranSimID", (object)cardToWalletTransaction.TranSimID);
+                            command.Parameters.AddWithValue("@TranType", (object)cardToWalletTransaction.Type);
                             command.Parameters.AddWithValue("@TranStatus", (object)"APPROVED");
-                            command.Parameters.AddWithValue("@Amount", (object)CardToWalletTansaction.Amount);
+                            command.Parameters.AddWithValue("@Amount", (object)cardToWalletTransaction.Amount);
                             command.Parameters.AddWithValue("@TransferType", (object)"jccDebit");
                             command.Parameters.AddWithValue("@DateCreated", (object)System.DateTime.Now.ToString("yyyyMMddHHmmssfff"));
                             int rowCount = command.ExecuteNonQuery();
@@ -251,8 +251,8 @@ namespace ReconciliationService
                                 // with no User_Balance row returns nothing and causes a rollback.
                                 command.CommandText = "update User_Balance set Rec_CrBalance =Rec_CrBalance + @Rec_CrBalance, DateChanged=@DateChanged output inserted.Rec_CrBalance where UserID=@UserID";
                                 command.Parameters.Clear();
-                                command.Parameters.AddWithValue("@userID", CardToWalletTansaction.ReceiverID);
-                                command.Parameters.AddWithValue("@Rec_CrBalance", CardToWalletTansaction.Amount);
+                                command.Parameters.AddWithValue("@userID", cardToWalletTransaction.ReceiverID);
+                                command.Parameters.AddWithValue("@Rec_CrBalance", cardToWalletTransaction.Amount);
                                 command.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
 
                                 var SQLresult1 = command.ExecuteReader();
@@ -261,7 +261,7 @@ namespace ReconciliationService
                                 else
                                 {
                                     SQLresult1.Read();
-                                    balance += "/User " + CardToWalletTansaction.ReceiverID + ", Credit: " + CardToWalletTansaction.Amount + ", Rec_CrBalance:" + SQLresult1[0];
+                                    balance += "/User " + cardToWalletTransaction.ReceiverID + ", Credit: " + cardToWalletTransaction.Amount + ", Rec_CrBalance:" + SQLresult1[0];
                                     SQLresult1.Close();
                                 }
                             }
@@ -275,8 +275,8 @@ namespace ReconciliationService
                         dbConnection.Close();
                         if (isTrace)
                         {
-                            Log("approveCardToWalletTansaction", "DBConnection", "Closed", DateTime.Now);
-                            Log("approveCardToWalletTansaction", "LOG BALANCE", balance, DateTime.Now);
+                            Log("approveCardToWalletTransaction", "DBConnection", "Closed", DateTime.Now);
+                            Log("approveCardToWalletTransaction", "LOG BALANCE", balance, DateTime.Now);
                         }
                         status = "success";
                     }
@@ -284,10 +284,10 @@ namespace ReconciliationService
                     {
                         sqlTrans.Rollback();
 
-                        Log("approveCardToWalletTansaction", "ERROR-Transaction RollBack. Reference Number : " + CardToWalletTansaction.ReferenceNo, "Wrong Number Of RowsAffected", DateTime.Now);
+                        Log("approveCardToWalletTransaction", "ERROR-Transaction RollBack. Reference Number : " + cardToWalletTransaction.ReferenceNo, "Wrong Number Of RowsAffected", DateTime.Now);
                         ModuleNotification mn = new ModuleNotification();
-                        mn.subject = "Transaction Roll Back-"+ CardToWalletTansaction.Type ?? "";
-                        mn.body = "Wrong Number Of RowsAffected during " + CardToWalletTansaction.Type + " Transaction approval sql transaction. Reference Number : " + CardToWalletTansaction.ReferenceNo;
+                        mn.subject = "Transaction Roll Back-"+ cardToWalletTransaction.Type ?? "";
+                        mn.body = "Wrong Number Of RowsAffected during " + cardToWalletTransaction.Type + " Transaction approval sql transaction. Reference Number : " + cardToWalletTransaction.ReferenceNo;
                         mn.date = DateTime.Now;
                         mn.module_name = "RECONCILIATION";
                         mn.priority = 1;
@@ -296,11 +296,11 @@ namespace ReconciliationService
                         // is logged as notified.
                         if (notifyresult.ToLower().Trim().Equals("false") || notifyresult.ToLower().Equals("error"))
                         {
-                            Log("approveCardToWalletTansaction", "ERROR", "NOT NOTIFIED => Wrong Number Of RowsAffected during " + CardToWalletTansaction.Type + " Transaction approval sql transaction. Reference Number : " + CardToWalletTansaction.ReferenceNo, DateTime.Now);
+                            Log("approveCardToWalletTransaction", "ERROR", "NOT NOTIFIED => Wrong Number Of RowsAffected during " + cardToWalletTransaction.Type + " Transaction approval sql transaction. Reference Number : " + cardToWalletTransaction.ReferenceNo, DateTime.Now);
                         }
                         else
                         {
-                            Log("approveCardToWalletTansaction", "ERROR", "NOTIFIED => Wrong Number Of RowsAffected during " + CardToWalletTansaction.Type + " Transaction approval sql transaction. Reference Number : " + CardToWalletTansaction.ReferenceNo, DateTime.Now);
+                            Log("approveCardToWalletTransaction", "ERROR", "NOTIFIED => Wrong Number Of RowsAffected during " + cardToWalletTransaction.Type + " Transaction approval sql transaction. Reference Number : " + cardToWalletTransaction.ReferenceNo, DateTime.Now);
                         }
                         status = "error";
                     }
@@ -315,21 +315,21 @@ namespace ReconciliationService
                         sqlTrans.Rollback();
                         dbConnection.Close();
 
-                        Log("approveCardToWalletTansaction", "ERROR-Transaction RollBack. Reference Number : " + CardToWalletTansaction.ReferenceNo, "Exception Message : " + e.Message, DateTime.Now);
+                        Log("approveCardToWalletTransaction", "ERROR-Transaction RollBack. Reference Number : " + cardToWalletTransaction.ReferenceNo, "Exception Message : " + e.Message, DateTime.Now);
                         ModuleNotification mn = new ModuleNotification();
-                        mn.subject = "Transaction Roll Back-"+ CardToWalletTansaction.Type ?? "";
-                        mn.body = "Exception occurred during " + CardToWalletTansaction.Type + " Transaction approval sql transaction : " + e.Message + ". Reference Number : " + CardToWalletTansaction.ReferenceNo;
+                        mn.subject = "Transaction Roll Back-"+ cardToWalletTransaction.Type ?? "";
+                        mn.body = "Exception occurred during " + cardToWalletTransaction.Type + " Transaction approval sql transaction : " + e.Message + ". Reference Number : " + cardToWalletTransaction.ReferenceNo;
                         mn.date = DateTime.Now;
                         mn.module_name = "RECONCILIATION";
                         mn.priority = 1;
                         string notifyresult = pushBOModuleNotification(mn); //Push Notification
                         if (notifyresult.ToLower().Trim().Equals("false") || notifyresult.ToLower().Equals("error"))
                         {
-                            Log("approveCardToWalletTansaction", "ERROR", "NOT NOTIFIED => Exception occurred during " + CardToWalletTansaction.Type + " Transaction approval sql transaction : " + e.Message + ". Reference Number : " + CardToWalletTansaction.ReferenceNo, DateTime.Now);
+                            Log("approveCardToWalletTransaction", "ERROR", "NOT NOTIFIED => Exception occurred during " + cardToWalletTransaction.Type + " Transaction approval sql transaction : " + e.Message + ". Reference Number : " + cardToWalletTransaction.ReferenceNo, DateTime.Now);
                         }
                         else
                         {
-                            Log("approveCardToWalletTansaction", "ERROR", "NOTIFIED => Exception occurred during " + CardToWalletTansaction.Type + " Transaction approval sql transaction : " + e.Message + ". Reference Number : " + CardToWalletTansaction.ReferenceNo, DateTime.Now);
+                            Log("approveCardToWalletTransaction", "ERROR", "NOTIFIED => Exception occurred during " + cardToWalletTransaction.Type + " Transaction approval sql transaction : " + e.Message + ". Reference Number : " + cardToWalletTransaction.ReferenceNo, DateTime.Now);
                         }
                         status = "error";
                     }
@@ -337,35 +337,35 @@ namespace ReconciliationService
                     {
                         dbConnection.Close();
 
-                        Log("approveCardToWalletTansaction", "ERROR-Could Not Roll Back Transaction, Reference Number : " + CardToWalletTansaction.ReferenceNo, "Exception Message : " + ec.Message, DateTime.Now);
+                        Log("approveCardToWalletTransaction", "ERROR-Could Not Roll Back Transaction, Reference Number : " + cardToWalletTransaction.ReferenceNo, "Exception Message : " + ec.Message, DateTime.Now);
                         ModuleNotification mn = new ModuleNotification();
                         // Unlike the other two alerts, this subject does not include the
                         // transaction type.
                         mn.subject = "Transaction Roll Back";
-                        mn.body = "Exception occurred during " + CardToWalletTansaction.Type + " Transaction approval sql transaction-could not roll back transaction : " + ec.Message + ". Reference Number : " + CardToWalletTansaction.ReferenceNo;
+                        mn.body = "Exception occurred during " + cardToWalletTransaction.Type + " Transaction approval sql transaction-could not roll back transaction : " + ec.Message + ". Reference Number : " + cardToWalletTransaction.ReferenceNo;
                         mn.date = DateTime.Now;
                         mn.module_name = "RECONCILIATION";
                         mn.priority = 1;
                         string notifyresult = pushBOModuleNotification(mn); //Push Notification
                         if (notifyresult.ToLower().Trim().Equals("false") || notifyresult.ToLower().Equals("error"))
                         {
-                            Log("approveCardToWalletTansaction", "ERROR", "NOT NOTIFIED => Exception occurred during " + CardToWalletTansaction.Type + " Transaction approval sql transaction-could not roll back transaction : " + ec.Message + ". Reference Number : " + CardToWalletTansaction.ReferenceNo, DateTime.Now);
+                            Log("approveCardToWalletTransaction", "ERROR", "NOT NOTIFIED => Exception occurred during " + cardToWalletTransaction.Type + " Transaction approval sql transaction-could not roll back transaction : " + ec.Message + ". Reference Number : " + cardToWalletTransaction.ReferenceNo, DateTime.Now);
                         }
                         else
                         {
-                            Log("approveCardToWalletTansaction", "ERROR", "NOTIFIED => Exception occurred during " + CardToWalletTansaction.Type + " Transaction approval sql transaction-could not roll back transaction : " + ec.Message + ". Reference Number : " + CardToWalletTansaction.ReferenceNo, DateTime.Now);
+                            Log("approveCardToWalletTransaction", "ERROR", "NOTIFIED => Exception occurred during " + cardToWalletTransaction.Type + " Transaction approval sql transaction-could not roll back transaction : " + ec.Message + ". Reference Number : " + cardToWalletTransaction.ReferenceNo, DateTime.Now);
                         }
                         status = "error";
                     }
                 }
-                Log("approveCardToWalletTansaction", "END", "Update Status : " + status, DateTime.Now);
+                Log("approveCardToWalletTransaction", "END", "Update Status : " + status, DateTime.Now);
                 return status; ;
             }
             catch (Exception e)
             {
                 // Reached for failures outside the SQL transaction block, such as opening the
                 // connection or beginning the transaction. No rollback or alert is sent from here.
-                Log("approveCardToWalletTansaction", "ERROR", "Exception message : " + e.Message, DateTime.Now);
+                Log("approveCardToWalletTransaction", "ERROR", "Exception message : " + e.Message, DateTime.Now);
                 return "error";
             }
             finally

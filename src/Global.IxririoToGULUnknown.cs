@@ -22,7 +22,7 @@ namespace ReconciliationService
         /// expected row. Any other outcome returns "error" after rolling back, logging and
         /// notifying back office.
         /// </summary>
-        public string approveIxririoToGULUnkown(Transaction transactionIxririoToGULUnkown)
+        public string approveIxririoToGULUnknown(Transaction transactionIxririoToGULUnknown)
         {
             SqlCommand sqlCommand = null;
             SqlConnection sqlCon = null;
@@ -37,7 +37,7 @@ namespace ReconciliationService
 
                 // The whole input object is serialized into the START log, so every field the
                 // caller sends ends up in the log.
-                Log("approveIxririoToGULUnkown", "START", "Parameters : transactionIxririoToGULUnkown:" + serializeToJSON(transactionIxririoToGULUnkown), DateTime.Now);
+                Log("approveIxririoToGULUnknown", "START", "Parameters : transactionIxririoToGULUnknown:" + serializeToJSON(transactionIxririoToGULUnknown), DateTime.Now);
 
                 // connect to database
                 sqlCon = new SqlConnection(conString);
@@ -52,7 +52,7 @@ namespace ReconciliationService
                 // is logged.
                 if (isTrace)
                 {
-                    Log("approveIxririoToGULUnkown", "DBConnection", "Opened", DateTime.Now);
+                    Log("approveIxririoToGULUnknown", "DBConnection", "Opened", DateTime.Now);
                     sqlCon.Open();
                 }
                 else
@@ -171,7 +171,7 @@ namespace ReconciliationService
                     sqlCommand.Parameters.Clear();
                     sqlCommand.Parameters.AddWithValue("@TranID", GetTranIDonSimulation());
                     sqlCommand.Parameters.AddWithValue("@TranSimID", SimulatedTransactionSKSKID10);
-                    sqlCommand.Parameters.AddWithValue("@Type", transactionIxririoToGULUnkown.Type.ToString());
+                    sqlCommand.Parameters.AddWithValue("@Type", transactionIxririoToGULUnknown.Type.ToString());
                     // The status is fixed by this method and does not depend on the caller's
                     // value. Approval always writes APPROVED.
                     sqlCommand.Parameters.AddWithValue("@Status", transactionStatus.APPROVED.ToString());
@@ -180,10 +180,10 @@ namespace ReconciliationService
                     sqlCommand.Parameters.AddWithValue("@SenderID", 0);
                     sqlCommand.Parameters.AddWithValue("@ReceiverID", 0);
                     sqlCommand.Parameters.AddWithValue("@MerchantUserID", 0);
-                    sqlCommand.Parameters.AddWithValue("@SenderName", transactionIxririoToGULUnkown.SenderName);
-                    sqlCommand.Parameters.AddWithValue("@ReceiverName", transactionIxririoToGULUnkown.ReceiverName);
-                    sqlCommand.Parameters.AddWithValue("@SenderAccount", transactionIxririoToGULUnkown.SenderAccount);
-                    sqlCommand.Parameters.AddWithValue("@ReceiverAccount", transactionIxririoToGULUnkown.ReceiverAccount);
+                    sqlCommand.Parameters.AddWithValue("@SenderName", transactionIxririoToGULUnknown.SenderName);
+                    sqlCommand.Parameters.AddWithValue("@ReceiverName", transactionIxririoToGULUnknown.ReceiverName);
+                    sqlCommand.Parameters.AddWithValue("@SenderAccount", transactionIxririoToGULUnknown.SenderAccount);
+                    sqlCommand.Parameters.AddWithValue("@ReceiverAccount", transactionIxririoToGULUnknown.ReceiverAccount);
                     sqlCommand.Parameters.AddWithValue("@SenderPhone", DBNull.Value);
                     sqlCommand.Parameters.AddWithValue("@ReceiverPhone", DBNull.Value);
                     sqlCommand.Parameters.AddWithValue("@SenderLocation", DBNull.Value);
@@ -193,13 +193,13 @@ namespace ReconciliationService
                     // Amount is the only figure that drives the balance updates below. DrAmount
                     // and CrAmount are recorded on the row as given but never applied to any
                     // balance.
-                    sqlCommand.Parameters.AddWithValue("@Amount", transactionIxririoToGULUnkown.Amount);
+                    sqlCommand.Parameters.AddWithValue("@Amount", transactionIxririoToGULUnknown.Amount);
                     sqlCommand.Parameters.AddWithValue("@Tips", 0);
                     // Currency, debit currency and credit currency are all fixed to EUR, whatever
                     // the input says.
                     sqlCommand.Parameters.AddWithValue("@Currency", "EUR");
-                    sqlCommand.Parameters.AddWithValue("@DrAmount", transactionIxririoToGULUnkown.DrAmount);
-                    sqlCommand.Parameters.AddWithValue("@CrAmount", transactionIxririoToGULUnkown.CrAmount);
+                    sqlCommand.Parameters.AddWithValue("@DrAmount", transactionIxririoToGULUnknown.DrAmount);
+                    sqlCommand.Parameters.AddWithValue("@CrAmount", transactionIxririoToGULUnknown.CrAmount);
                     sqlCommand.Parameters.AddWithValue("@DrCurrency", "EUR");
                     sqlCommand.Parameters.AddWithValue("@CrCurrency", "EUR");
                     sqlCommand.Parameters.AddWithValue("@Rate", 0);
@@ -212,7 +212,7 @@ namespace ReconciliationService
                     // DateTime.Now calls, so they can differ by a millisecond or more.
                     sqlCommand.Parameters.AddWithValue("@TimeStampCreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
                     sqlCommand.Parameters.AddWithValue("@TimeStampTreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                    sqlCommand.Parameters.AddWithValue("@ReferenceNo", transactionIxririoToGULUnkown.ReferenceNo);
+                    sqlCommand.Parameters.AddWithValue("@ReferenceNo", transactionIxririoToGULUnknown.ReferenceNo);
                     // Evaluates to -1001. Together with the "UNKNOWN CASH IN" description, it tags
                     // the approved row as an unidentified cash-in. The reversal method writes NULL
                     // to both columns instead.
@@ -221,13 +221,13 @@ namespace ReconciliationService
 
                     // A null or empty comment is stored as database NULL, never as an empty
                     // string.
-                    if (String.IsNullOrEmpty(transactionIxririoToGULUnkown.Comments))
+                    if (String.IsNullOrEmpty(transactionIxririoToGULUnknown.Comments))
                     {
                         sqlCommand.Parameters.AddWithValue("@Comments", DBNull.Value);
                     }
                     else
                     {
-                        sqlCommand.Parameters.AddWithValue("@Comments", transactionIxririoToGULUnkown.Comments);
+                        sqlCommand.Parameters.AddWithValue("@Comments", transactionIxririoToGULUnknown.Comments);
                     }
                     // The row is written as already reconciled.
                     sqlCommand.Parameters.AddWithValue("@isReconciled", 1);
@@ -245,7 +245,7 @@ namespace ReconciliationService
                         // # Credit GUL
                         sqlCommand.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance=Balance + @Balance output inserted.balance where description=@Description and AccountNo=@AccountNo";
                         sqlCommand.Parameters.Clear();
-                        sqlCommand.Parameters.AddWithValue("@Balance", transactionIxririoToGULUnkown.Amount);
+                        sqlCommand.Parameters.AddWithValue("@Balance", transactionIxririoToGULUnknown.Amount);
                         sqlCommand.Parameters.AddWithValue("@Description", GULDescription);
                         sqlCommand.Parameters.AddWithValue("@AccountNo", GULAccountNo);
                         sqlCommand.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
@@ -263,7 +263,7 @@ namespace ReconciliationService
                             // connection. SqlClient allows only one open reader per connection
                             // unless multiple active result sets are enabled.
                             reader.Read();
-                            Log_Balance += "/GUL Account, Credit:" + transactionIxririoToGULUnkown.Amount + ", Balance:" + reader[0];
+                            Log_Balance += "/GUL Account, Credit:" + transactionIxririoToGULUnknown.Amount + ", Balance:" + reader[0];
                             reader.Close();
 
                         }
@@ -273,7 +273,7 @@ namespace ReconciliationService
                             //#### Debit From IXRIRIO ACCOUNT
                             sqlCommand.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance=Balance - @Balance output inserted.balance where description=@Description and AccountNo=@AccountNo";
                             sqlCommand.Parameters.Clear();
-                            sqlCommand.Parameters.AddWithValue("@Balance", transactionIxririoToGULUnkown.Amount);
+                            sqlCommand.Parameters.AddWithValue("@Balance", transactionIxririoToGULUnknown.Amount);
                             sqlCommand.Parameters.AddWithValue("@Description", IXRIRIODescription);
                             sqlCommand.Parameters.AddWithValue("@AccountNo", IXRIRIOAccountNo);
                             sqlCommand.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
@@ -286,7 +286,7 @@ namespace ReconciliationService
                             else
                             {
                                 reader1.Read();
-                                Log_Balance += "/GUL Account, Debit:" + transactionIxririoToGULUnkown.Amount + ", Balance:" + reader1[0];
+                                Log_Balance += "/GUL Account, Debit:" + transactionIxririoToGULUnknown.Amount + ", Balance:" + reader1[0];
                                 reader1.Close();
                             }
                         }
@@ -302,8 +302,8 @@ namespace ReconciliationService
 
                         if (isTrace)
                         {
-                            Log("approveIxririoToGULUnkown", "DBConnection", "Closed", DateTime.Now);
-                            Log("approveIxririoToGULUnkown", "LOG BALANCE", Log_Balance, DateTime.Now);
+                            Log("approveIxririoToGULUnknown", "DBConnection", "Closed", DateTime.Now);
+                            Log("approveIxririoToGULUnknown", "LOG BALANCE", Log_Balance, DateTime.Now);
                         }
                         return_Value = "success";
                     }
@@ -313,11 +313,11 @@ namespace ReconciliationService
                         // count or update result was missing.
                         sqlTransaction.Rollback();
 
-                        Log("approveIxririoToGULUnkown", "ERROR-Transaction RollBack. Reference Number : " + transactionIxririoToGULUnkown.ReferenceNo, "Wrong Number Of RowsAffected", DateTime.Now);
+                        Log("approveIxririoToGULUnknown", "ERROR-Transaction RollBack. Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, "Wrong Number Of RowsAffected", DateTime.Now);
 
                         ModuleNotification not1 = new ModuleNotification();
                         not1.subject = "Transaction Roll Back-Ixririo To GUL Unkown";
-                        not1.body = "Wrong Number Of RowsAffected during Ixririo To GUL Unkown Transaction approval sql transaction. Reference Number : " + transactionIxririoToGULUnkown.ReferenceNo;
+                        not1.body = "Wrong Number Of RowsAffected during Ixririo To GUL Unkown Transaction approval sql transaction. Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo;
                         not1.date = DateTime.Now;
                         not1.module_name = "RECONCILIATION";
                         not1.priority = 1;
@@ -328,11 +328,11 @@ namespace ReconciliationService
 
                         if (res1.ToLower().Trim().Equals("false") || res1.ToLower().Equals("error"))
                         {
-                            Log("approveIxririoToGULUnkown", "ERROR", "NOT NOTIFIED => Wrong Number Of RowsAffected during Ixririo To GUL Unkown Transaction approval sql transaction. Reference Number : " + transactionIxririoToGULUnkown.ReferenceNo, DateTime.Now);
+                            Log("approveIxririoToGULUnknown", "ERROR", "NOT NOTIFIED => Wrong Number Of RowsAffected during Ixririo To GUL Unkown Transaction approval sql transaction. Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, DateTime.Now);
                         }
                         else
                         {
-                            Log("approveIxririoToGULUnkown", "ERROR", "NOTIFIED => Wrong Number Of RowsAffected during Ixririo To GUL Unkown Transaction approval sql transaction. Reference Number : " + transactionIxririoToGULUnkown.ReferenceNo, DateTime.Now);
+                            Log("approveIxririoToGULUnknown", "ERROR", "NOTIFIED => Wrong Number Of RowsAffected during Ixririo To GUL Unkown Transaction approval sql transaction. Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, DateTime.Now);
 
                         }
 
@@ -352,11 +352,11 @@ namespace ReconciliationService
                         sqlTransaction.Rollback();
                         sqlCon.Close();
 
-                        Log("approveIxririoToGULUnkown", "ERROR-Transaction RollBack. Reference Number : " + transactionIxririoToGULUnkown.ReferenceNo, "Exception Message : " + ex.Message, DateTime.Now);
+                        Log("approveIxririoToGULUnknown", "ERROR-Transaction RollBack. Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, "Exception Message : " + ex.Message, DateTime.Now);
 
                         ModuleNotification not1 = new ModuleNotification();
                         not1.subject = "Transaction Roll Back-Ixririo To GUL Unkown";
-                        not1.body = "Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction : " + ex.Message + ". Reference Number : " + transactionIxririoToGULUnkown.ReferenceNo;
+                        not1.body = "Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction : " + ex.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo;
                         not1.date = DateTime.Now;
                         not1.module_name = "RECONCILIATION";
                         not1.priority = 1;
@@ -364,11 +364,11 @@ namespace ReconciliationService
 
                         if (res1.ToLower().Trim().Equals("false") || res1.ToLower().Equals("error"))
                         {
-                            Log("approveIxririoToGULUnkown", "ERROR", "NOT NOTIFIED => Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction : " + ex.Message + ". Reference Number : " + transactionIxririoToGULUnkown.ReferenceNo, DateTime.Now);
+                            Log("approveIxririoToGULUnknown", "ERROR", "NOT NOTIFIED => Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction : " + ex.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, DateTime.Now);
                         }
                         else
                         {
-                            Log("approveIxririoToGULUnkown", "ERROR", "NOTIFIED => Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction : " + ex.Message + ". Reference Number : " + transactionIxririoToGULUnkown.ReferenceNo, DateTime.Now);
+                            Log("approveIxririoToGULUnknown", "ERROR", "NOTIFIED => Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction : " + ex.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, DateTime.Now);
 
                         }
 
@@ -380,11 +380,11 @@ namespace ReconciliationService
                         // connection leaves SQL Server to discard the uncommitted work.
                         sqlCon.Close();
 
-                        Log("approveIxririoToGULUnkown", "ERROR-Could Not Roll Back Transaction, Reference Number : " + transactionIxririoToGULUnkown.ReferenceNo, "Exception Message : " + ex2.Message, DateTime.Now);
+                        Log("approveIxririoToGULUnknown", "ERROR-Could Not Roll Back Transaction, Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, "Exception Message : " + ex2.Message, DateTime.Now);
 
                         ModuleNotification not1 = new ModuleNotification();
                         not1.subject = "Transaction Roll Back";
-                        not1.body = "Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + transactionIxririoToGULUnkown.ReferenceNo;
+                        not1.body = "Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo;
                         not1.date = DateTime.Now;
                         not1.module_name = "RECONCILIATION";
                         not1.priority = 1;
@@ -392,11 +392,11 @@ namespace ReconciliationService
 
                         if (res1.ToLower().Trim().Equals("false") || res1.ToLower().Equals("error"))
                         {
-                            Log("approveIxririoToGULUnkown", "ERROR", "NOT NOTIFIED => Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + transactionIxririoToGULUnkown.ReferenceNo, DateTime.Now);
+                            Log("approveIxririoToGULUnknown", "ERROR", "NOT NOTIFIED => Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, DateTime.Now);
                         }
                         else
                         {
-                            Log("approveIxririoToGULUnkown", "ERROR", "NOTIFIED => Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + transactionIxririoToGULUnkown.ReferenceNo, DateTime.Now);
+                            Log("approveIxririoToGULUnknown", "ERROR", "NOTIFIED => Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, DateTime.Now);
 
                         }
 
@@ -406,7 +406,7 @@ namespace ReconciliationService
 
                 // The END log is written only after the inner block has set a result. Failures
                 // caught by the outer handler return "error" without this line.
-                Log("approveIxririoToGULUnkown", "END", "Update Status : " + return_Value, DateTime.Now);
+                Log("approveIxririoToGULUnknown", "END", "Update Status : " + return_Value, DateTime.Now);
                 return return_Value;
 
             }
@@ -415,7 +415,7 @@ namespace ReconciliationService
                 // This catches failures before the transaction starts, such as opening the
                 // connection. There is then nothing to roll back and no back-office notification
                 // is sent.
-                Log("approveIxririoToGULUnkown", "ERROR", "Exception message : " + ex.Message, DateTime.Now);
+                Log("approveIxririoToGULUnknown", "ERROR", "Exception message : " + ex.Message, DateTime.Now);
                 return "error";
             }
             finally

@@ -179,7 +179,7 @@ namespace tests
             Transaction leg = Leg("IXRIRIOToGUL", 35m);
             var before = Balances();
 
-            Assert.Equal("success", global.approveIxririoToGULUnkown(leg));
+            Assert.Equal("success", global.approveIxririoToGULUnknown(leg));
             Assert.Equal(1L, Rows(leg, "errcode = -1001 and errdesc = 'UNKNOWN CASH IN' and " + Approved));
             Moved(before, "GUL Account", 35m, "IXRIRIO Account", -35m);
         }
@@ -314,7 +314,7 @@ namespace tests
             Assert.Equal("error", global.approveAccountToWalletSingleLeg(single));
             Assert.Equal("error", global.approveGULToWalletSingleTransaction(toWallet));
             Assert.Equal("error", global.approveExternalAccountToWallet(toGUL, secondLeg));
-            Assert.Equal("error", global.approveCardToWalletTansaction(card));
+            Assert.Equal("error", global.approveCardToWalletTransaction(card));
             Assert.Equal(1L, Legs(single.TranSimID, "status = 'PENDING' and isreconciled = 0"));
             Assert.Equal(1L, Legs(card.TranSimID, "status = 'SIMULATING' and isreconciled = 0"));
             Assert.Equal(0L, Legs(toWallet.TranSimID));
@@ -336,7 +336,7 @@ namespace tests
             Missing(account => global.GULAccountNo = account, global.GULAccountNo, () =>
             {
                 Assert.Equal("error", global.approveIxririoToGULSingleTransaction(single));
-                Assert.Equal("error", global.approveIxririoToGULUnkown(unknown));
+                Assert.Equal("error", global.approveIxririoToGULUnknown(unknown));
             });
             Assert.Equal(1L, Legs(bankLeg.TranSimID));
             Assert.Equal(0L, Rows(toGUL) + Rows(toAccount) + Rows(single) + Rows(unknown));

@@ -43,7 +43,7 @@ namespace ReconciliationService.handlers
                 if (firstLeg.Status.Trim().ToUpper().Equals(Global.transactionStatus.SIMULATING.ToString()))
                 {
                     firstLeg.ReasonForTransfer = global.GetCardType(row.CardNumber) + "!#!" + row.CardNumber;
-                    global.approveCardToWalletTansaction(firstLeg);
+                    global.approveCardToWalletTransaction(firstLeg);
                 }
                 if (global.reconcileJCCTransaction(firstLeg, row).Equals("success"))
                 {
