@@ -23,7 +23,7 @@ namespace ReconciliationService
         /// in a single transaction. Returns "true" on commit and "error" on any rollback or
         /// exception, so callers must compare the string, not parse it as a bool.
         /// </summary>
-        public string updateGLBalance(decimal balance , string transferType, string tranSimID, string tranType, string tranStatus, string bankId = "")
+        public string updateGLBalance(decimal amount, string transferType, string tranSimID, string tranType, string tranStatus, string bankId = "")
         {
             SqlCommand cmd = null;
             SqlConnection con = null;
@@ -33,7 +33,7 @@ namespace ReconciliationService
             try
             {
                 string returned = "";
-                Log("updateGLBalance", "START", "Parameters : balance = " + balance+"transferType : "+transferType+"transimID : "+tranSimID+",TRANSTATUS : "+tranStatus, DateTime.Now);
+                Log("updateGLBalance", "START", "Parameters : balance = " + amount+"transferType : "+transferType+"transimID : "+tranSimID+",TRANSTATUS : "+tranStatus, DateTime.Now);
                 con = new SqlConnection(conString);
                 #region close connection
                 if (con != null)
@@ -73,7 +73,7 @@ namespace ReconciliationService
                         {
                             cmd.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance = Balance - @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
                             cmd.Parameters.Clear();
-                            cmd.Parameters.AddWithValue("@Balance", balance);
+                            cmd.Parameters.AddWithValue("@Balance", amount);
                             cmd.Parameters.AddWithValue("@Description", JCCGLDescription);
                             cmd.Parameters.AddWithValue("@AccountNo", JCCGLAccountNo);
                             // Stored as yyMMddHHmmssfff, for example 240105143015123 for 5 Jan
@@ -94,7 +94,7 @@ namespace ReconciliationService
                                 cmd.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance = Balance - @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
                             }
                             cmd.Parameters.Clear();
-                            cmd.Parameters.AddWithValue("@Balance", balance);
+                            cmd.Parameters.AddWithValue("@Balance", amount);
                             cmd.Parameters.AddWithValue("@Description", GLDescription);
                             cmd.Parameters.AddWithValue("@AccountNo", GLAccountNo);
                             cmd.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
@@ -111,7 +111,7 @@ namespace ReconciliationService
                             cmd.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance = Balance - @Balance output inserted.balance where bankid =@BankId";
                         }
                         cmd.Parameters.Clear();
-                        cmd.Parameters.AddWithValue("@Balance", balance);
+                        cmd.Parameters.AddWithValue("@Balance", amount);
                         // Upper-cased so lower-case bank ids still match the stored key, here
                         // and in the BankNamesDB lookup of the log line further down.
                         cmd.Parameters.AddWithValue("@BankId", bankId.ToUpper());
@@ -132,7 +132,7 @@ namespace ReconciliationService
                         // Only the first output row is read; if the WHERE matched several
                         // accounts, all of them are still updated, but only one balance is logged.
                         reader.Read();
-                        logBalance = logBalance + (bankId.Equals("") ? (transferType.ToLower().Contains("jcc") ? "/JCC GL Account" : "/GL Account" ) : BankNamesDB[bankId.ToUpper()])+", "+transferType+": "+balance+", Balance:" + reader[0];
+                        logBalance = logBalance + (bankId.Equals("") ? (transferType.ToLower().Contains("jcc") ? "/JCC GL Account" : "/GL Account" ) : BankNamesDB[bankId.ToUpper()])+", "+transferType+": "+amount+", Balance:" + reader[0];
                         // The reader must be closed before the same command and connection run the
                         // history insert, because a connection without MARS cannot execute a
                         // second command while a reader is open.
@@ -148,13 +148,13 @@ namespace ReconciliationService
                         cmd.Parameters.AddWithValue("@TranSimID", tranSimID);
                         cmd.Parameters.AddWithValue("@TranType", tranType);
                         cmd.Parameters.AddWithValue("@TranStatus", tranStatus);
-                        cmd.Parameters.AddWithValue("@Amount", balance);
+                        cmd.Parameters.AddWithValue("@Amount", amount);
                         cmd.Parameters.AddWithValue("@TransferType", transferType);
                         cmd.Parameters.AddWithValue("@DateCreated", DateTime.Now.ToString("yyyyMMddHHmmssfff"));
-                        int x = cmd.ExecuteNonQuery();
+                        int insertedRows = cmd.ExecuteNonQuery();
                         // Anything other than exactly one inserted row is treated as a failure and
                         // rolls back the balance change as well.
-                        if (x != 1)
+                        if (insertedRows != 1)
                         {
                             roll = true;
                         }
@@ -288,7 +288,7 @@ namespace ReconciliationService
                 Log("getUserDetailsByAccountNumber", "START", "Parameters : userAccount : " + userAccount, DateTime.Now);
                 con = new SqlConnection(conString);
                 cmd = new SqlCommand();
-                string queryForOTU = "";
+                string query = "";
                 cmd.Connection = con;
                 #region close connection
                 if (con != null)
@@ -310,8 +310,8 @@ namespace ReconciliationService
                     con.Open();
                 }
                 #endregion
-                queryForOTU = "select * from user_balance b inner join user_master u on u.userid=b.userid where userNumber=@userNumber " ;
-                cmd.CommandText = queryForOTU;
+                query = "select * from user_balance b inner join user_master u on u.userid=b.userid where userNumber=@userNumber " ;
+                cmd.CommandText = query;
                 cmd.Parameters.Clear();
                 // Account numbers are stored encrypted, so the lookup encrypts the upper-cased
                 // input and compares ciphertexts. This only matches if the encryption is
@@ -374,7 +374,7 @@ namespace ReconciliationService
                 Log("getUserDetailsByMobileNumber", "START", "Parameters : mobileNbr : " + mobileNbr, DateTime.Now);
                 con = new SqlConnection(conString);
                 cmd = new SqlCommand();
-                string queryForOTU = "";
+                string query = "";
                 cmd.Connection = con;
                 #region close connection
                 if (con != null)
@@ -396,8 +396,8 @@ namespace ReconciliationService
                     con.Open();
                 }
                 #endregion
-                queryForOTU = "select * from user_balance b inner join user_master u on u.userid=b.userid where u.mobileNo=@mobileNo ";
-                cmd.CommandText = queryForOTU;
+                query = "select * from user_balance b inner join user_master u on u.userid=b.userid where u.mobileNo=@mobileNo ";
+                cmd.CommandText = query;
                 cmd.Parameters.Clear();
                 // Unlike the account lookup, the input is trimmed as well as upper-cased before
                 // encryption, so surrounding spaces do not prevent a match.
@@ -453,7 +453,7 @@ namespace ReconciliationService
                 Log("isAPITransactionAlreadyReversed", "START", "Parameters : referenceNo : " + referenceNo, DateTime.Now);
                 con = new SqlConnection(conString);
                 cmd = new SqlCommand();
-                string queryForOTU = "";
+                string query = "";
                 cmd.Connection = con;
                 #region close connection
                 if (con != null)
@@ -476,8 +476,8 @@ namespace ReconciliationService
                     con.Open();
                 }
                 #endregion
-                queryForOTU = "select * from transactions  where referenceNo=@referenceNo  order by status";
-                cmd.CommandText = queryForOTU;
+                query = "select * from transactions  where referenceNo=@referenceNo  order by status";
+                cmd.CommandText = query;
                 cmd.Parameters.Clear();
                 cmd.Parameters.AddWithValue("@referenceNo", referenceNo);
                 List<Transaction> listOfTrans = null;
@@ -612,7 +612,7 @@ namespace ReconciliationService
                 Log("isStandingOrderAlreadyExecuted", "START", "Parameters : uniqueNumber : " + uniqueNumber, DateTime.Now);
                 con = new SqlConnection(conString);
                 cmd = new SqlCommand();
-                string queryForOTU = "";
+                string query = "";
                 cmd.Connection = con;
                 #region close connection
                 if (con != null)
@@ -634,8 +634,8 @@ namespace ReconciliationService
                     con.Open();
                 }
                 #endregion
-                queryForOTU = "select MapToTrans,isExecuted from so_history  where SOUniqueNumber=@SOUniqueNumber ";
-                cmd.CommandText = queryForOTU;
+                query = "select MapToTrans,isExecuted from so_history  where SOUniqueNumber=@SOUniqueNumber ";
+                cmd.CommandText = query;
                 cmd.Parameters.Clear();
                 cmd.Parameters.AddWithValue("@SOUniqueNumber", uniqueNumber);
                 reader = cmd.ExecuteReader();
@@ -695,7 +695,7 @@ namespace ReconciliationService
                 Log("isAPITransactionAlreadyAdded", "START", "Parameters : referenceNo : " + referenceNo, DateTime.Now);
                 con = new SqlConnection(conString);
                 cmd = new SqlCommand();
-                string queryForOTU = "";
+                string query = "";
                 cmd.Connection = con;
                 #region close connection
                 if (con != null)
@@ -717,8 +717,8 @@ namespace ReconciliationService
                     con.Open();
                 }
                 #endregion
-                queryForOTU = "select * from transactions  where referenceNo=@referenceNo ";
-                cmd.CommandText = queryForOTU;
+                query = "select * from transactions  where referenceNo=@referenceNo ";
+                cmd.CommandText = query;
                 cmd.Parameters.Clear();
                 cmd.Parameters.AddWithValue("@referenceNo", referenceNo);
                 reader = cmd.ExecuteReader();
@@ -794,10 +794,10 @@ namespace ReconciliationService
                 cmd.Parameters.AddWithValue("@ErrCode", ErrCode);
                 cmd.Parameters.AddWithValue("@ErrDesc", ErrDesc);
                 cmd.Parameters.AddWithValue("@TranID", TranID);
-                int reader = cmd.ExecuteNonQuery();
+                int updatedRows = cmd.ExecuteNonQuery();
                 con.Close();
 
-                string returned = (reader == 1).ToString();
+                string returned = (updatedRows == 1).ToString();
                 if (isTrace)
                 {
                     Log("rejectGLToIXRIRIO", "DBConnection", "Closed", DateTime.Now);

@@ -444,7 +444,7 @@ namespace ReconciliationService
         }
         public string getInstaCashIDByTranSimID(string tranSimID)
         {
-            string InstaCashID = null; SqlCommand command = null; SqlConnection con = null; SqlDataReader dr = null;
+            string instantCashID = null; SqlCommand command = null; SqlConnection con = null; SqlDataReader dr = null;
 
             try
             {
@@ -465,16 +465,16 @@ namespace ReconciliationService
                 {
                     while (dr.Read())
                     {
-                        InstaCashID= dr["InstantCashID"].ToString();
+                        instantCashID= dr["InstantCashID"].ToString();
                        
                     }
                 }
                 con.Close();
                 if (isTrace) { Log("getInstaCashIDByTranSimID", "DBConnection", "Closed", DateTime.Now); }
-                Log("getInstaCashIDByTranSimID", "END", "Returned InstantCashID : "+ InstaCashID, DateTime.Now);
+                Log("getInstaCashIDByTranSimID", "END", "Returned InstantCashID : "+ instantCashID, DateTime.Now);
                 // Returns null when no row matches, the last row's value when several rows match,
                 // and the string "error" on any exception, so callers must tell all three apart.
-                return InstaCashID;
+                return instantCashID;
 
             }
             catch (Exception ex)
@@ -495,7 +495,7 @@ namespace ReconciliationService
         }
         public string getInstantCashStatusByTranSimID(string tranSimID)
         {
-            string InstaCashID = null; SqlCommand command = null; SqlConnection con = null; SqlDataReader dr = null;
+            string instantCashStatus = null; SqlCommand command = null; SqlConnection con = null; SqlDataReader dr = null;
 
             try
             {
@@ -518,14 +518,14 @@ namespace ReconciliationService
                     {
                         // Result is "status,withdrawalWithin", for example "0,24", taken from the
                         // last matching row; it is null when no row matches.
-                        InstaCashID = dr["InstantCashStatus"].ToString();
-                        InstaCashID += "," + dr["WithdrawalWithin"].ToString();
+                        instantCashStatus = dr["InstantCashStatus"].ToString();
+                        instantCashStatus += "," + dr["WithdrawalWithin"].ToString();
                     }
                 }
                 con.Close();
                 if (isTrace) { Log("getInstantCashStatusByTranSimID", "DBConnection", "Closed", DateTime.Now); }
-                Log("getInstantCashStatusByTranSimID", "END", "Returned InstantCashID : " + InstaCashID, DateTime.Now);
-                return InstaCashID;
+                Log("getInstantCashStatusByTranSimID", "END", "Returned InstantCashID : " + instantCashStatus, DateTime.Now);
+                return instantCashStatus;
 
             }
             catch (Exception ex)
@@ -572,7 +572,7 @@ namespace ReconciliationService
                 
                 command.Parameters.AddWithValue("@InstantCashStatus", instantCashStatus);
                 command.Parameters.AddWithValue("@TranSimID", tranSimID);
-                int ret = (int)command.ExecuteNonQuery();
+                int ret = command.ExecuteNonQuery();
                 con.Close();
                 // Only exactly one updated row counts as "True"; zero or several matching rows
                 // give "False". Failures return "error".
@@ -640,7 +640,7 @@ namespace ReconciliationService
                     command.Parameters.AddWithValue("@tranSimID", tranSimID);
                     command.Parameters.AddWithValue("@LastTransactionIDRead", lastTransactionIDRead);
                 }
-                int ret = (int)command.ExecuteNonQuery();
+                int ret = command.ExecuteNonQuery();
                 con.Close();
                 // Any number of affected rows counts as success here, because one TranSimID can
                 // match more than one transaction row.
@@ -678,8 +678,7 @@ namespace ReconciliationService
             // Each call seeds a new Random from the clock, so calls made close together can return
             // the same digits. Leading zeros are kept, and a value of 0 for intDigits gives an
             // empty string.
-            String output = new String(Enumerable.Repeat("0123456789", intDigits).Select(s => s[random.Next(s.Length)]).ToArray());
-            return output;
+            return new String(Enumerable.Repeat("0123456789", intDigits).Select(s => s[random.Next(s.Length)]).ToArray());
         }
 
         /// <summary>
@@ -700,14 +699,14 @@ namespace ReconciliationService
                 {
                     string sqlforTranIDGeneration = "UPDATE SystemIDs SET LastTransactionID = LastTransactionID + 1 OUTPUT INSERTED.LastTransactionID";
                     SqlCommand cmd = new SqlCommand(sqlforTranIDGeneration, con);
-                    SqlDataReader _SQLReader = cmd.ExecuteReader();
-                    if (_SQLReader != null)
+                    SqlDataReader reader = cmd.ExecuteReader();
+                    if (reader != null)
                     {
-                        if (_SQLReader.HasRows)
+                        if (reader.HasRows)
                         {
-                            while (_SQLReader.Read())
+                            while (reader.Read())
                             {
-                                int lastID = Convert.ToInt32(_SQLReader["LastTransactionID"]);
+                                int lastID = Convert.ToInt32(reader["LastTransactionID"]);
                                 // The connection is closed before returning because this method
                                 // has no finally block; the catch closes it on failure.
                                 con.Close();

@@ -124,7 +124,7 @@ namespace ReconciliationService
         public String ChargesDescription;
         public String ChargesAccountNo;
 
-        //Dictionary<String, String> with bank description as key and bank swift as value
+        //Dictionary<String, String> with bank id as key and bank description as value
         public Dictionary<String, String> BankNamesDB;
         public Dictionary<String, String> BankAccountsDB;
 
@@ -164,12 +164,12 @@ namespace ReconciliationService
 
             defaultTimerDelay = Convert.ToDouble(ConfigurationManager.AppSettings["defaultTimerDelay"]);
             AccountTransactionsAPI_DaysBack = Convert.ToInt32(ConfigurationManager.AppSettings["AccountTransactionsAPI_DaysBack"]);
-            srvName = Convert.ToString(ConfigurationManager.AppSettings["srvName"]);
+            srvName = ConfigurationManager.AppSettings["srvName"];
             // Convert.ToBoolean of a missing key gives false, so tracing stays off unless isTrace
             // is set.
             isTrace = Convert.ToBoolean(ConfigurationManager.AppSettings["isTrace"]);
-            JSONContent = Convert.ToString(ConfigurationManager.AppSettings["JSONContent"]);
-            URLEncodedContent = Convert.ToString(ConfigurationManager.AppSettings["URLEncodedContent"]);
+            JSONContent = ConfigurationManager.AppSettings["JSONContent"];
+            URLEncodedContent = ConfigurationManager.AppSettings["URLEncodedContent"];
             JSONserializer = new JavaScriptSerializer();
         }
 
@@ -500,14 +500,14 @@ namespace ReconciliationService
         {
             try
             {
-                String parentA = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+                String exeFolder = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
                 // The folder path is built from the current clock, not from the date argument, so
                 // an event stamped one day but written just after midnight lands in the next day's
                 // folder, e.g. ReconciliationLogs/2024/01/02/02.txt.
-                String child = parentA + "/ReconciliationLogs/" + DateTime.Now.ToString("yyyy") + "/" + DateTime.Now.ToString("MM") + "/" + DateTime.Now.ToString("dd");
-                System.IO.Directory.CreateDirectory(child);
+                String logFolder = exeFolder + "/ReconciliationLogs/" + DateTime.Now.ToString("yyyy") + "/" + DateTime.Now.ToString("MM") + "/" + DateTime.Now.ToString("dd");
+                System.IO.Directory.CreateDirectory(logFolder);
 
-                String fileName = child + "/" + DateTime.Now.ToString("dd") + ".txt";
+                String fileName = logFolder + "/" + DateTime.Now.ToString("dd") + ".txt";
                 // FileMode.Append creates the file when it is absent and adds to its end
                 // otherwise, so one file per day collects every fallback entry.
                 System.IO.FileStream file = new System.IO.FileStream(fileName, System.IO.FileMode.Append, System.IO.FileAccess.Write);
@@ -797,8 +797,7 @@ namespace ReconciliationService
         public T deserializeJSON<T>(String str)
         {
 
-            T converted = JSONserializer.Deserialize<T>(str);
-            return converted;
+            return JSONserializer.Deserialize<T>(str);
 
         }
 
@@ -855,9 +854,9 @@ namespace ReconciliationService
                     byte[] buffer = Encoding.UTF8.GetBytes(api.body);
                     request.ContentLength = buffer.Length;
                     request.ContentType = api.contentType;
-                    Stream psotstream = request.GetRequestStream();
-                    psotstream.Write(buffer, 0, buffer.Length);
-                    psotstream.Close();
+                    Stream postStream = request.GetRequestStream();
+                    postStream.Write(buffer, 0, buffer.Length);
+                    postStream.Close();
                 }
                 // The request row is stored only after the body has been sent but before the
                 // response is read, so the row's id is available to attach the response or the
@@ -907,9 +906,9 @@ namespace ReconciliationService
                 }
                 else
                 {
-                    StreamReader rd1 = new StreamReader(httpResponse.GetResponseStream(), Encoding.GetEncoding("UTF-8"));
-                    strError = rd1.ReadToEnd();
-                    rd1.Close();
+                    StreamReader errorReader = new StreamReader(httpResponse.GetResponseStream(), Encoding.GetEncoding("UTF-8"));
+                    strError = errorReader.ReadToEnd();
+                    errorReader.Close();
                 }
 
 
