@@ -359,7 +359,7 @@ namespace ReconciliationService
                     }
                 }
                 Log("approveCardToWalletTransaction", "END", "Update Status : " + status, DateTime.Now);
-                return status; ;
+                return status;
             }
             catch (Exception e)
             {

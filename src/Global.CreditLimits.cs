@@ -32,18 +32,17 @@ namespace ReconciliationService
         {
             Transaction transaction = null;
             List<Transaction> transactions = null;
-            SqlCommand comand = null;
+            SqlCommand command = null;
             SqlConnection connection = null;
             SqlDataReader dr = null;
             try
             {
-                String status = "";
                 Log("getCreditTransactionsByUserID", "START", "No Parameters are available", DateTime.Now);
 
                 connection = new SqlConnection(conString);
-                comand = new SqlCommand();
+                command = new SqlCommand();
                 transactions = new List<Transaction>();
-                comand.Connection = connection;
+                command.Connection = connection;
 
                 // The connection was just created, so it is never open here. The check has no
                 // effect.
@@ -67,18 +66,18 @@ namespace ReconciliationService
                 }
 
 
-                comand.CommandText = "GetCreditLimit";
-                comand.CommandType = CommandType.StoredProcedure;
-                comand.Parameters.Clear();
-                comand.Parameters.AddWithValue("@StatusApproved", transactionStatus.APPROVED.ToString());
-                comand.Parameters.AddWithValue("@UserID", userID);
+                command.CommandText = "GetCreditLimit";
+                command.CommandType = CommandType.StoredProcedure;
+                command.Parameters.Clear();
+                command.Parameters.AddWithValue("@StatusApproved", transactionStatus.APPROVED.ToString());
+                command.Parameters.AddWithValue("@UserID", userID);
                 // The cutoff is sent as text in the column's own format. For example, 2024-03-05
                 // 14:07:09.123 minus one year becomes "230305140709123". Both this string and the
                 // stored stamps start with the year, so they sort by time when compared as text.
                 string timeStampTreated = DateTime.Now.AddYears(-1).ToString("yyMMddHHmmssfff");
-                comand.Parameters.AddWithValue("@timestampTreated", timeStampTreated);
+                command.Parameters.AddWithValue("@timestampTreated", timeStampTreated);
 
-                dr = comand.ExecuteReader();
+                dr = command.ExecuteReader();
                 if (dr.HasRows)
                 {
                     while (dr.Read())
@@ -133,7 +132,7 @@ namespace ReconciliationService
         public string getUserBalance(int userID, bool withHeld)
         {
 
-            SqlCommand comand = null;
+            SqlCommand command = null;
             SqlConnection connection = null;
             SqlDataReader dr = null;
             try
@@ -142,8 +141,8 @@ namespace ReconciliationService
                 Log("getUserBalance", "START", "userID : " + userID + ", withHeld : " + withHeld, DateTime.Now);
 
                 connection = new SqlConnection(conString);
-                comand = new SqlCommand();
-                comand.Connection = connection;
+                command = new SqlCommand();
+                command.Connection = connection;
 
                 if (connection != null)
                 {
@@ -166,14 +165,14 @@ namespace ReconciliationService
 
 
 
-                comand.CommandText = "GetUserBalance";
-                comand.CommandType = CommandType.StoredProcedure;
-                comand.Parameters.Clear();
-                comand.Parameters.AddWithValue("@StatusApproved", transactionStatus.APPROVED.ToString());
-                comand.Parameters.AddWithValue("@UserID", userID);
+                command.CommandText = "GetUserBalance";
+                command.CommandType = CommandType.StoredProcedure;
+                command.Parameters.Clear();
+                command.Parameters.AddWithValue("@StatusApproved", transactionStatus.APPROVED.ToString());
+                command.Parameters.AddWithValue("@UserID", userID);
                 decimal userBalance = 0;
                 decimal heldBalance = 0;
-                dr = comand.ExecuteReader();
+                dr = command.ExecuteReader();
                 if (dr.HasRows)
                 {
                     int count = 0;
@@ -242,7 +241,7 @@ namespace ReconciliationService
             {
 
 
-                decimal userCummulativeAmount = amount;
+                decimal userCumulativeAmount = amount;
                 string result = "";
                 // Sort relies on Transaction's IComparable, so the order in which amounts
                 // accumulate depends on that comparison.
@@ -258,7 +257,7 @@ namespace ReconciliationService
 
                 for (int i = 0; result.Equals("") && i < transactions.Count; i++)
                 {
-                    userCummulativeAmount = userCummulativeAmount + transactions[i].CrAmount;
+                    userCumulativeAmount = userCumulativeAmount + transactions[i].CrAmount;
                     // The windows are checked in monthly, weekly, daily order, and a zero limit
                     // means no limit. As the credits come newest first, the running total at an
                     // item of a window holds only credits of that window, and the item is tested
@@ -267,7 +266,7 @@ namespace ReconciliationService
                     // 550 on the second credit and the result is "monthly limit exceeded".
                     if (wallet.MaxMonthlyAmountReceived != 0 && transactions[i].TimeStampTreated > DateTime.Now.AddMonths(-1))
                     {
-                        if (userCummulativeAmount > wallet.MaxMonthlyAmountReceived)
+                        if (userCumulativeAmount > wallet.MaxMonthlyAmountReceived)
                         {
 
 
@@ -277,7 +276,7 @@ namespace ReconciliationService
                     }
                     if (wallet.MaxWeeklyAmountReceived != 0 && transactions[i].TimeStampTreated > DateTime.Now.AddDays(-7))
                     {
-                        if (userCummulativeAmount > wallet.MaxWeeklyAmountReceived)
+                        if (userCumulativeAmount > wallet.MaxWeeklyAmountReceived)
                         {
 
                             result = "weekly limit exceeded";
@@ -286,7 +285,7 @@ namespace ReconciliationService
                     }
                     if (wallet.MaxDailyAmountReceived != 0 && transactions[i].TimeStampTreated > DateTime.Now.AddDays(-1))
                     {
-                        if (userCummulativeAmount > wallet.MaxDailyAmountReceived)
+                        if (userCumulativeAmount > wallet.MaxDailyAmountReceived)
                         {
 
                             result = "daily limit exceeded";
@@ -313,15 +312,15 @@ namespace ReconciliationService
         /// changes, then a GL_TranHistory row is written, then the source items are marked
         /// reconciled, then a mirror Transactions row is inserted unless type is cashback, then the
         /// GL row is reversed and the counterpart system account is adjusted. Any step that touches
-        /// the wrong number of rows sets toReturn, which skips the remaining steps and rolls
+        /// the wrong number of rows sets hasFailed, which skips the remaining steps and rolls
         /// everything back. Returns "success" or "error".
         /// </summary>
-        public string approveInternalTransaction(Transaction InternalTransaction, string type = "")
+        public string approveInternalTransaction(Transaction internalTransaction, string type = "")
         {
-            SqlCommand comand = null;
+            SqlCommand command = null;
             SqlConnection connection = null;
             SqlTransaction transaction = null;
-            bool toReturn = false;
+            bool hasFailed = false;
 
             try
             {
@@ -330,7 +329,7 @@ namespace ReconciliationService
 
 
 
-                Log("approveInternalTransaction", "START", "Parameters : InternalTransaction:" + serializeToJSON(InternalTransaction), DateTime.Now);
+                Log("approveInternalTransaction", "START", "Parameters : internalTransaction:" + serializeToJSON(internalTransaction), DateTime.Now);
 
 
                 // The connection is opened fresh on every call. The command is bound to both the
@@ -359,10 +358,10 @@ namespace ReconciliationService
                 }
 
 
-                comand = connection.CreateCommand();
+                command = connection.CreateCommand();
                 transaction = connection.BeginTransaction("approveInternalTransaction");
-                comand.Connection = connection;
-                comand.Transaction = transaction;
+                command.Connection = connection;
+                command.Transaction = transaction;
                 try
                 {
 
@@ -371,120 +370,120 @@ namespace ReconciliationService
                     // debit GL, reversed cashback and WalletToVeltavel credit it. If the type or
                     // status matches none of these branches, CommandText stays empty and
                     // ExecuteReader throws, which sends control to the rollback catch below.
-                    if (InternalTransaction.Type.ToUpper().Trim().Equals("INVITATIONTOWALLET"))
+                    if (internalTransaction.Type.ToUpper().Trim().Equals("INVITATIONTOWALLET"))
                     {
 
-                        comand.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance - @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
+                        command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance - @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
 
                     }
-                    else if (InternalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.CashBack.ToString().ToUpper()))
+                    else if (internalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.CashBack.ToString().ToUpper()))
                     {
-                        if (InternalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.APPROVED.ToString().ToUpper()))
+                        if (internalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.APPROVED.ToString().ToUpper()))
                         {
-                            comand.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance - @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
+                            command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance - @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
                         }
-                        else if (InternalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.REVERSED.ToString().ToUpper()))
+                        else if (internalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.REVERSED.ToString().ToUpper()))
                         {
-                            comand.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance + @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
+                            command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance + @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
                         }
 
                     }
-                    else if (InternalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.WalletToVeltavel.ToString().ToUpper()))
+                    else if (internalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.WalletToVeltavel.ToString().ToUpper()))
                     {
-                        comand.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance + @Balance output inserted.balance  where Description =@Description and AccountNo=@AccountNo";
+                        command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance + @Balance output inserted.balance  where Description =@Description and AccountNo=@AccountNo";
 
                     }
 
-                    comand.Parameters.Clear();
-                    comand.Parameters.AddWithValue("@Balance", InternalTransaction.Amount);
-                    comand.Parameters.AddWithValue("@Description", GLDescription);
-                    comand.Parameters.AddWithValue("@AccountNo", GLAccountNo);
-                    comand.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
+                    command.Parameters.Clear();
+                    command.Parameters.AddWithValue("@Balance", internalTransaction.Amount);
+                    command.Parameters.AddWithValue("@Description", GLDescription);
+                    command.Parameters.AddWithValue("@AccountNo", GLAccountNo);
+                    command.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
 
                     // Because of OUTPUT inserted.balance, the update returns one row per account
                     // it changed. No row means no SysAccounts entry matched this description and
                     // account number, so the transfer is aborted.
-                    SqlDataReader dr1 = comand.ExecuteReader();
+                    SqlDataReader dr1 = command.ExecuteReader();
                     if (!dr1.HasRows)
                     {
-                        toReturn = true;
+                        hasFailed = true;
                         dr1.Close();
                     }
                     else
                     {
                         dr1.Read();
-                        logBalance += "/GL Account, " + (InternalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.WalletToVeltavel.ToString().ToUpper()) ? "Credit" : InternalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.CashBack.ToString().ToUpper()) && InternalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.REVERSED.ToString().ToUpper()) ? "Credit" : "Debit") + ":" + InternalTransaction.Amount + ", Balance:" + dr1[0]; ;
+                        logBalance += "/GL Account, " + (internalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.WalletToVeltavel.ToString().ToUpper()) ? "Credit" : internalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.CashBack.ToString().ToUpper()) && internalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.REVERSED.ToString().ToUpper()) ? "Credit" : "Debit") + ":" + internalTransaction.Amount + ", Balance:" + dr1[0];
                         // The reader has to be closed before the command runs again on this
                         // connection, because without MARS a second ExecuteReader or
                         // ExecuteNonQuery would throw while a reader is still open.
                         dr1.Close();
                     }
 
-                    if (!toReturn)
+                    if (!hasFailed)
                     {
 
                         //insert into gl_tran
-                        comand.CommandText = "Insert Into GL_TranHistory (TranSimID,TranType,TranStatus,Amount,TransferType,DateCreated) values (@TranSimID,@TranType,@TranStatus,@Amount,@TransferType,@DateCreated)";
-                        comand.Parameters.Clear();
-                        comand.Parameters.AddWithValue("@TranSimID", InternalTransaction.TranSimID);
-                        comand.Parameters.AddWithValue("@TranType", InternalTransaction.Type.ToString());
-                        comand.Parameters.AddWithValue("@TranStatus", InternalTransaction.Status);
-                        comand.Parameters.AddWithValue("@Amount", InternalTransaction.Amount);
+                        command.CommandText = "Insert Into GL_TranHistory (TranSimID,TranType,TranStatus,Amount,TransferType,DateCreated) values (@TranSimID,@TranType,@TranStatus,@Amount,@TransferType,@DateCreated)";
+                        command.Parameters.Clear();
+                        command.Parameters.AddWithValue("@TranSimID", internalTransaction.TranSimID);
+                        command.Parameters.AddWithValue("@TranType", internalTransaction.Type);
+                        command.Parameters.AddWithValue("@TranStatus", internalTransaction.Status);
+                        command.Parameters.AddWithValue("@Amount", internalTransaction.Amount);
                         // TransferType is set only for these three uppercased types. Any other
                         // type leaves @TransferType undeclared and the insert fails, which rolls
                         // the transaction back.
-                        switch (InternalTransaction.Type.ToUpper())
+                        switch (internalTransaction.Type.ToUpper())
                         {
                             case "WALLETTOVELTAVEL":
-                                comand.Parameters.AddWithValue("@TransferType", "credit");
+                                command.Parameters.AddWithValue("@TransferType", "credit");
                                 break;
                             case "INVITATIONTOWALLET":
                             case "CASHBACK":
-                                comand.Parameters.AddWithValue("@TransferType", "debit");
+                                command.Parameters.AddWithValue("@TransferType", "debit");
                                 break;
                         }
                         // This column uses a four-digit year ("yyyyMMddHHmmssfff"), while every
                         // SysAccounts and Transactions timestamp in this class uses
                         // "yyMMddHHmmssfff". Keep each column's format when editing.
-                        comand.Parameters.AddWithValue("@DateCreated", DateTime.Now.ToString("yyyyMMddHHmmssfff"));
-                        int affectedRow = comand.ExecuteNonQuery();
+                        command.Parameters.AddWithValue("@DateCreated", DateTime.Now.ToString("yyyyMMddHHmmssfff"));
+                        int affectedRow = command.ExecuteNonQuery();
                         if (affectedRow != 1)
                         {
-                            toReturn = true;
+                            hasFailed = true;
                         }
 
 
                         //update transaction
-                        if (!toReturn)
+                        if (!hasFailed)
                         {
 
 
-                            // The type parameter, not InternalTransaction.Type, decides the key.
+                            // The type parameter, not internalTransaction.Type, decides the key.
                             // Cashback matches one row by TranID, every other type matches by
                             // TranSimID, so one simulation can reconcile several rows. Only "fewer
                             // than 1" counts as failure.
                             if (type.ToLower().Equals(transactionTypes.CashBack.ToString().ToLower()))
                             {
-                                comand.CommandText = "Update transactions set isReconciled=@isReconciled where TranID=@TranID";
-                                comand.Parameters.Clear();
-                                comand.Parameters.AddWithValue("@isReconciled", 1);
-                                comand.Parameters.AddWithValue("@TranID", InternalTransaction.TranID);
+                                command.CommandText = "Update transactions set isReconciled=@isReconciled where TranID=@TranID";
+                                command.Parameters.Clear();
+                                command.Parameters.AddWithValue("@isReconciled", 1);
+                                command.Parameters.AddWithValue("@TranID", internalTransaction.TranID);
                             }
                             else
                             {
-                                comand.CommandText = "Update transactions set isReconciled=@isReconciled where transimID=@tranSimID";
-                                comand.Parameters.Clear();
-                                comand.Parameters.AddWithValue("@isReconciled", 1);
-                                comand.Parameters.AddWithValue("@tranSimID", InternalTransaction.TranSimID);
+                                command.CommandText = "Update transactions set isReconciled=@isReconciled where transimID=@tranSimID";
+                                command.Parameters.Clear();
+                                command.Parameters.AddWithValue("@isReconciled", 1);
+                                command.Parameters.AddWithValue("@tranSimID", internalTransaction.TranSimID);
                             }
-                            int numRowsEffected = comand.ExecuteNonQuery();
+                            int numRowsAffected = command.ExecuteNonQuery();
 
-                            if (numRowsEffected < 1)
+                            if (numRowsAffected < 1)
                             {
-                                toReturn = true;
+                                hasFailed = true;
                             }
                             int numRowsInserted = 0;
-                            if (!toReturn)
+                            if (!hasFailed)
                             {
 
 
@@ -497,7 +496,7 @@ namespace ReconciliationService
                                 else
                                 {
 
-                                    comand.CommandText = "INSERT INTO [dbo].[Transactions]\r\n" +
+                                    command.CommandText = "INSERT INTO [dbo].[Transactions]\r\n" +
                                     "                               ([TranID]\r\n" +
                                     "                               ,[TranSimID]\r\n" +
                                     "                               ,[Type]\r\n" +
@@ -582,83 +581,83 @@ namespace ReconciliationService
                                     "                           \r\n" +
                                     "                               @isReconciled) ";
 
-                                    comand.Parameters.Clear();
+                                    command.Parameters.Clear();
                                     // Only invitation and WalletToVeltavel fill @Type, the names
                                     // and the accounts. A cashback type never gets here, and any
                                     // other type leaves those parameters undeclared and fails the
                                     // insert.
-                                    comand.Parameters.AddWithValue("@TranID", GetTranIDonSimulation());
-                                    comand.Parameters.AddWithValue("@TranSimID", InternalTransaction.TranSimID);
-                                    switch (InternalTransaction.Type.ToUpper())
+                                    command.Parameters.AddWithValue("@TranID", GetTranIDonSimulation());
+                                    command.Parameters.AddWithValue("@TranSimID", internalTransaction.TranSimID);
+                                    switch (internalTransaction.Type.ToUpper())
                                     {
                                         case "INVITATIONTOWALLET":
-                                            comand.Parameters.AddWithValue("@Type", transactionTypes.InvitationToGL.ToString());
-                                            comand.Parameters.AddWithValue("@SenderName", "Invitation Account");
-                                            comand.Parameters.AddWithValue("@ReceiverName", "GL Account");
-                                            comand.Parameters.AddWithValue("@SenderAccount", InvitationAccountNo);
-                                            comand.Parameters.AddWithValue("@ReceiverAccount", GLAccountNo);
+                                            command.Parameters.AddWithValue("@Type", transactionTypes.InvitationToGL.ToString());
+                                            command.Parameters.AddWithValue("@SenderName", "Invitation Account");
+                                            command.Parameters.AddWithValue("@ReceiverName", "GL Account");
+                                            command.Parameters.AddWithValue("@SenderAccount", InvitationAccountNo);
+                                            command.Parameters.AddWithValue("@ReceiverAccount", GLAccountNo);
                                             break;
                                         case "WALLETTOVELTAVEL":
-                                            comand.Parameters.AddWithValue("@Type", transactionTypes.GLToVeltavel.ToString());
-                                            comand.Parameters.AddWithValue("@SenderName", "GL Account");
-                                            comand.Parameters.AddWithValue("@ReceiverName", "Veltavel Account");
-                                            comand.Parameters.AddWithValue("@SenderAccount", GLAccountNo);
-                                            comand.Parameters.AddWithValue("@ReceiverAccount", VeltavelAccountNo);
+                                            command.Parameters.AddWithValue("@Type", transactionTypes.GLToVeltavel.ToString());
+                                            command.Parameters.AddWithValue("@SenderName", "GL Account");
+                                            command.Parameters.AddWithValue("@ReceiverName", "Veltavel Account");
+                                            command.Parameters.AddWithValue("@SenderAccount", GLAccountNo);
+                                            command.Parameters.AddWithValue("@ReceiverAccount", VeltavelAccountNo);
                                             break;
 
                                     }
-                                    comand.Parameters.AddWithValue("@Status", transactionStatus.APPROVED.ToString());
-                                    comand.Parameters.AddWithValue("@SenderID", 0);
-                                    comand.Parameters.AddWithValue("@ReceiverID", 0);
-                                    comand.Parameters.AddWithValue("@MerchantUserID", 0);
-                                    comand.Parameters.AddWithValue("@SenderPhone", DBNull.Value);
-                                    comand.Parameters.AddWithValue("@ReceiverPhone", DBNull.Value);
-                                    comand.Parameters.AddWithValue("@SenderLocation", DBNull.Value);
-                                    comand.Parameters.AddWithValue("@ReceiverLocation", DBNull.Value);
-                                    comand.Parameters.AddWithValue("@SenderBankID", DBNull.Value);
-                                    comand.Parameters.AddWithValue("@ReceiverBankID", DBNull.Value);
-                                    comand.Parameters.AddWithValue("@Amount", InternalTransaction.Amount);
-                                    comand.Parameters.AddWithValue("@Tips", 0);
+                                    command.Parameters.AddWithValue("@Status", transactionStatus.APPROVED.ToString());
+                                    command.Parameters.AddWithValue("@SenderID", 0);
+                                    command.Parameters.AddWithValue("@ReceiverID", 0);
+                                    command.Parameters.AddWithValue("@MerchantUserID", 0);
+                                    command.Parameters.AddWithValue("@SenderPhone", DBNull.Value);
+                                    command.Parameters.AddWithValue("@ReceiverPhone", DBNull.Value);
+                                    command.Parameters.AddWithValue("@SenderLocation", DBNull.Value);
+                                    command.Parameters.AddWithValue("@ReceiverLocation", DBNull.Value);
+                                    command.Parameters.AddWithValue("@SenderBankID", DBNull.Value);
+                                    command.Parameters.AddWithValue("@ReceiverBankID", DBNull.Value);
+                                    command.Parameters.AddWithValue("@Amount", internalTransaction.Amount);
+                                    command.Parameters.AddWithValue("@Tips", 0);
                                     // Currency, the zero rates, the zero charges and ChannelID 6
                                     // are fixed for every mirror row. The amounts come from
-                                    // InternalTransaction.
-                                    comand.Parameters.AddWithValue("@Currency", "EUR");
-                                    comand.Parameters.AddWithValue("@DrAmount", InternalTransaction.DrAmount);
-                                    comand.Parameters.AddWithValue("@CrAmount", InternalTransaction.CrAmount);
-                                    comand.Parameters.AddWithValue("@DrCurrency", "EUR");
-                                    comand.Parameters.AddWithValue("@CrCurrency", "EUR");
-                                    comand.Parameters.AddWithValue("@Rate", 0);
-                                    comand.Parameters.AddWithValue("@CrossRate", 0);
-                                    comand.Parameters.AddWithValue("@DrCharge", 0);
-                                    comand.Parameters.AddWithValue("@CrCharge", 0);
-                                    comand.Parameters.AddWithValue("@AuthenticationCode", DBNull.Value);
-                                    comand.Parameters.AddWithValue("@ChannelID", 6);
-                                    comand.Parameters.AddWithValue("@TimeStampCreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                                    comand.Parameters.AddWithValue("@TimeStampTreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                                    comand.Parameters.AddWithValue("@ReferenceNo", InternalTransaction.ReferenceNo);
-                                    comand.Parameters.AddWithValue("@ErrCode", DBNull.Value);
-                                    comand.Parameters.AddWithValue("@ErrDesc", DBNull.Value);
+                                    // internalTransaction.
+                                    command.Parameters.AddWithValue("@Currency", "EUR");
+                                    command.Parameters.AddWithValue("@DrAmount", internalTransaction.DrAmount);
+                                    command.Parameters.AddWithValue("@CrAmount", internalTransaction.CrAmount);
+                                    command.Parameters.AddWithValue("@DrCurrency", "EUR");
+                                    command.Parameters.AddWithValue("@CrCurrency", "EUR");
+                                    command.Parameters.AddWithValue("@Rate", 0);
+                                    command.Parameters.AddWithValue("@CrossRate", 0);
+                                    command.Parameters.AddWithValue("@DrCharge", 0);
+                                    command.Parameters.AddWithValue("@CrCharge", 0);
+                                    command.Parameters.AddWithValue("@AuthenticationCode", DBNull.Value);
+                                    command.Parameters.AddWithValue("@ChannelID", 6);
+                                    command.Parameters.AddWithValue("@TimeStampCreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
+                                    command.Parameters.AddWithValue("@TimeStampTreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
+                                    command.Parameters.AddWithValue("@ReferenceNo", internalTransaction.ReferenceNo);
+                                    command.Parameters.AddWithValue("@ErrCode", DBNull.Value);
+                                    command.Parameters.AddWithValue("@ErrDesc", DBNull.Value);
                                     // An empty comment is stored as NULL, never as an empty
                                     // string.
-                                    if (string.IsNullOrEmpty(InternalTransaction.Comments))
+                                    if (string.IsNullOrEmpty(internalTransaction.Comments))
                                     {
 
-                                        comand.Parameters.AddWithValue("@Comments", DBNull.Value);
+                                        command.Parameters.AddWithValue("@Comments", DBNull.Value);
                                     }
                                     else
                                     {
 
-                                        comand.Parameters.AddWithValue("@Comments", InternalTransaction.Comments);
+                                        command.Parameters.AddWithValue("@Comments", internalTransaction.Comments);
                                     }
-                                    comand.Parameters.AddWithValue("@isReconciled", 1);
-                                    numRowsInserted = comand.ExecuteNonQuery();
+                                    command.Parameters.AddWithValue("@isReconciled", 1);
+                                    numRowsInserted = command.ExecuteNonQuery();
                                 }
                                 if (numRowsInserted != 1)
                                 {
-                                    toReturn = true;
+                                    hasFailed = true;
                                 }
 
-                                if (!toReturn)
+                                if (!hasFailed)
                                 {
 
                                     // The second GL update uses the opposite sign to the first.
@@ -666,105 +665,105 @@ namespace ReconciliationService
                                     // then adds it back, so the net change on GL is zero and the
                                     // real movement lands on the counterpart account below. Both
                                     // GL balances are written to logBalance.
-                                    if (InternalTransaction.Type.ToUpper().Trim().Equals("INVITATIONTOWALLET"))
+                                    if (internalTransaction.Type.ToUpper().Trim().Equals("INVITATIONTOWALLET"))
                                     {
 
-                                        comand.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance + @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
+                                        command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance + @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
 
                                     }
-                                    else if (InternalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.CashBack.ToString().ToUpper()))
+                                    else if (internalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.CashBack.ToString().ToUpper()))
                                     {
-                                        if (InternalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.APPROVED.ToString().ToUpper()))
+                                        if (internalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.APPROVED.ToString().ToUpper()))
                                         {
-                                            comand.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance + @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
+                                            command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance + @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
                                         }
-                                        else if (InternalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.REVERSED.ToString().ToUpper()))
+                                        else if (internalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.REVERSED.ToString().ToUpper()))
                                         {
-                                            comand.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance - @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
+                                            command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance - @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
                                         }
 
                                     }
-                                    else if (InternalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.WalletToVeltavel.ToString().ToUpper()))
+                                    else if (internalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.WalletToVeltavel.ToString().ToUpper()))
                                     {
-                                        comand.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance - @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
+                                        command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance - @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
 
                                     }
 
-                                    comand.Parameters.Clear();
-                                    comand.Parameters.AddWithValue("@Balance", InternalTransaction.Amount);
-                                    comand.Parameters.AddWithValue("@Description", GLDescription);
-                                    comand.Parameters.AddWithValue("@AccountNo", GLAccountNo);
-                                    comand.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
+                                    command.Parameters.Clear();
+                                    command.Parameters.AddWithValue("@Balance", internalTransaction.Amount);
+                                    command.Parameters.AddWithValue("@Description", GLDescription);
+                                    command.Parameters.AddWithValue("@AccountNo", GLAccountNo);
+                                    command.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
 
-                                    SqlDataReader dr2 = comand.ExecuteReader();
+                                    SqlDataReader dr2 = command.ExecuteReader();
                                     if (!dr2.HasRows)
                                     {
-                                        toReturn = true;
+                                        hasFailed = true;
                                         dr2.Close();
                                     }
                                     else
                                     {
                                         dr2.Read();
-                                        logBalance += "/GL Account, " + (InternalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.WalletToVeltavel.ToString().ToUpper()) ? "Debit" : InternalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.CashBack.ToString().ToUpper()) && InternalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.REVERSED.ToString().ToUpper()) ? "Debit" : "Credit") + ":" + InternalTransaction.Amount + ", Balance:" + dr2[0];  ;
+                                        logBalance += "/GL Account, " + (internalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.WalletToVeltavel.ToString().ToUpper()) ? "Debit" : internalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.CashBack.ToString().ToUpper()) && internalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.REVERSED.ToString().ToUpper()) ? "Debit" : "Credit") + ":" + internalTransaction.Amount + ", Balance:" + dr2[0];
                                         dr2.Close();
                                     }
 
-                                    if (!toReturn)
+                                    if (!hasFailed)
                                     {
                                         // The counterpart account takes the same sign as the first
                                         // GL update. Invitation and approved cashback are debited,
                                         // reversed cashback and WalletToVeltavel are credited.
                                         // Each branch rebinds all four parameters because the
                                         // account description and number differ.
-                                        if (InternalTransaction.Type.ToUpper().Trim().Equals("INVITATIONTOWALLET"))
+                                        if (internalTransaction.Type.ToUpper().Trim().Equals("INVITATIONTOWALLET"))
                                         {
 
-                                            comand.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance - @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
-                                            comand.Parameters.Clear();
-                                            comand.Parameters.AddWithValue("@Balance", InternalTransaction.Amount);
-                                            comand.Parameters.AddWithValue("@Description", InvitationDescription);
-                                            comand.Parameters.AddWithValue("@AccountNo", InvitationAccountNo);
-                                            comand.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
+                                            command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance - @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
+                                            command.Parameters.Clear();
+                                            command.Parameters.AddWithValue("@Balance", internalTransaction.Amount);
+                                            command.Parameters.AddWithValue("@Description", InvitationDescription);
+                                            command.Parameters.AddWithValue("@AccountNo", InvitationAccountNo);
+                                            command.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
 
                                         }
-                                        else if (InternalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.CashBack.ToString().ToUpper()))
+                                        else if (internalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.CashBack.ToString().ToUpper()))
                                         {
-                                            if (InternalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.APPROVED.ToString().ToUpper()))
+                                            if (internalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.APPROVED.ToString().ToUpper()))
                                             {
-                                                comand.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance - @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
+                                                command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance - @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
                                             }
-                                            else if (InternalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.REVERSED.ToString().ToUpper()))
+                                            else if (internalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.REVERSED.ToString().ToUpper()))
                                             {
-                                                comand.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance + @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
+                                                command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance + @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
                                             }
-                                            comand.Parameters.Clear();
-                                            comand.Parameters.AddWithValue("@Balance", InternalTransaction.Amount);
-                                            comand.Parameters.AddWithValue("@Description", CashBackDescription);
-                                            comand.Parameters.AddWithValue("@AccountNo", CashBackAccountNo);
-                                            comand.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
+                                            command.Parameters.Clear();
+                                            command.Parameters.AddWithValue("@Balance", internalTransaction.Amount);
+                                            command.Parameters.AddWithValue("@Description", CashBackDescription);
+                                            command.Parameters.AddWithValue("@AccountNo", CashBackAccountNo);
+                                            command.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
 
                                         }
-                                        else if (InternalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.WalletToVeltavel.ToString().ToUpper()))
+                                        else if (internalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.WalletToVeltavel.ToString().ToUpper()))
                                         {
-                                            comand.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance + @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
-                                            comand.Parameters.Clear();
-                                            comand.Parameters.AddWithValue("@Balance", InternalTransaction.Amount);
-                                            comand.Parameters.AddWithValue("@Description", VeltavelDescription);
-                                            comand.Parameters.AddWithValue("@AccountNo", VeltavelAccountNo);
-                                            comand.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
+                                            command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance =Balance + @Balance output inserted.balance where Description =@Description and AccountNo=@AccountNo";
+                                            command.Parameters.Clear();
+                                            command.Parameters.AddWithValue("@Balance", internalTransaction.Amount);
+                                            command.Parameters.AddWithValue("@Description", VeltavelDescription);
+                                            command.Parameters.AddWithValue("@AccountNo", VeltavelAccountNo);
+                                            command.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
 
                                         }
 
-                                        SqlDataReader dr3 = comand.ExecuteReader();
+                                        SqlDataReader dr3 = command.ExecuteReader();
                                         if (!dr3.HasRows)
                                         {
-                                            toReturn = true;
+                                            hasFailed = true;
                                             dr3.Close();
                                         }
                                         else
                                         {
                                             dr3.Read();
-                                            logBalance = logBalance + "/" +  (InternalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.WalletToVeltavel.ToString().ToUpper()) ? "Veltavel" : (InternalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.CashBack.ToString().ToUpper()) ? "Cashback" : "Invitation")) + " Account, " + (InternalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.WalletToVeltavel.ToString().ToUpper()) ? "Credit" : InternalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.CashBack.ToString().ToUpper()) && InternalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.REVERSED.ToString().ToUpper()) ? "Credit" : "Debit") + ":" + InternalTransaction.Amount + ", Balance:" + dr3[0];
+                                            logBalance = logBalance + "/" +  (internalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.WalletToVeltavel.ToString().ToUpper()) ? "Veltavel" : (internalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.CashBack.ToString().ToUpper()) ? "Cashback" : "Invitation")) + " Account, " + (internalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.WalletToVeltavel.ToString().ToUpper()) ? "Credit" : internalTransaction.Type.ToUpper().Trim().Equals(transactionTypes.CashBack.ToString().ToUpper()) && internalTransaction.Status.Trim().ToUpper().Equals(transactionStatus.REVERSED.ToString().ToUpper()) ? "Credit" : "Debit") + ":" + internalTransaction.Amount + ", Balance:" + dr3[0];
                                             dr3.Close();
                                         }
 
@@ -782,7 +781,7 @@ namespace ReconciliationService
                     // Commit happens only when every step flagged success. Every other path,
                     // including an unmatched type, rolls back and raises a priority-1 back-office
                     // notification.
-                    if (!toReturn)
+                    if (!hasFailed)
                     {
 
                         transaction.Commit();
@@ -802,11 +801,10 @@ namespace ReconciliationService
                     else
                     {
                         transaction.Rollback();
-                        Log("approveInternalTransaction", "ERROR-Transaction RollBack. Reference Number : " + InternalTransaction.ReferenceNo, "Wrong Number Of RowsAffected", DateTime.Now);
+                        Log("approveInternalTransaction", "ERROR-Transaction RollBack. Reference Number : " + internalTransaction.ReferenceNo, "Wrong Number Of RowsAffected", DateTime.Now);
                         ModuleNotification moduleNotification = new ModuleNotification();
-                        // The + concatenation never yields null, so ?? "" never applies here.
-                        moduleNotification.subject = "Transaction Roll Back-" + InternalTransaction.Type +"" ?? "";
-                        moduleNotification.body = "Wrong Number Of RowsAffected during " + InternalTransaction.Type + " Transaction approval sql transaction. Reference Number : " + InternalTransaction.ReferenceNo ;
+                        moduleNotification.subject = "Transaction Roll Back-" + internalTransaction.Type;
+                        moduleNotification.body = "Wrong Number Of RowsAffected during " + internalTransaction.Type + " Transaction approval sql transaction. Reference Number : " + internalTransaction.ReferenceNo ;
                         moduleNotification.date = DateTime.Now;
                         moduleNotification.module_name = "RECONCILIATION";
                         moduleNotification.priority = 1;
@@ -815,12 +813,12 @@ namespace ReconciliationService
                         // string counts as delivered.
                         if (res.ToLower().Trim().Equals("false") || res.ToLower().Equals("error"))
                         {
-                            Log("approveInternalTransaction", "ERROR", "NOT NOTIFIED => Wrong Number Of RowsAffected during " + InternalTransaction.Type + " Transaction approval sql transaction. Reference Number : " + InternalTransaction.ReferenceNo ,
+                            Log("approveInternalTransaction", "ERROR", "NOT NOTIFIED => Wrong Number Of RowsAffected during " + internalTransaction.Type + " Transaction approval sql transaction. Reference Number : " + internalTransaction.ReferenceNo ,
                         DateTime.Now);
                         }
                         else
                         {
-                            Log("approveInternalTransaction", "ERROR", "NOTIFIED => Wrong Number Of RowsAffected during " + InternalTransaction.Type + " Transaction approval sql transaction. Reference Number : " + InternalTransaction.ReferenceNo,
+                            Log("approveInternalTransaction", "ERROR", "NOTIFIED => Wrong Number Of RowsAffected during " + internalTransaction.Type + " Transaction approval sql transaction. Reference Number : " + internalTransaction.ReferenceNo,
                         DateTime.Now);
                         }
                         status = "error";
@@ -835,22 +833,22 @@ namespace ReconciliationService
                     {
                         transaction.Rollback();
                         connection.Close();
-                        Log("approveInternalTransaction", "ERROR-Transaction RollBack. Reference Number : " + InternalTransaction.ReferenceNo, "Exception Message : " + ex.Message, DateTime.Now);
+                        Log("approveInternalTransaction", "ERROR-Transaction RollBack. Reference Number : " + internalTransaction.ReferenceNo, "Exception Message : " + ex.Message, DateTime.Now);
                         ModuleNotification moduleNotification = new ModuleNotification();
-                        moduleNotification.subject = "Transaction Roll Back-"+InternalTransaction.Type+"" ?? "";
-                        moduleNotification.body = "Exception occurred during " + InternalTransaction.Type + " Transaction approval sql transaction : " + ex.Message + ". Reference Number : " + InternalTransaction.ReferenceNo;
+                        moduleNotification.subject = "Transaction Roll Back-" + internalTransaction.Type;
+                        moduleNotification.body = "Exception occurred during " + internalTransaction.Type + " Transaction approval sql transaction : " + ex.Message + ". Reference Number : " + internalTransaction.ReferenceNo;
                         moduleNotification.date = DateTime.Now;
                         moduleNotification.module_name = "RECONCILIATION";
                         moduleNotification.priority = 1;
                         string res = pushBOModuleNotification(moduleNotification);
                         if (res.ToLower().Trim().Equals("false") || res.ToLower().Equals("error"))
                         {
-                            Log("approveInternalTransaction", "ERROR", "NOT NOTIFIED => Exception occurred during " + InternalTransaction.Type + " Transaction approval sql transaction : " + ex.Message + ". Reference Number : " + InternalTransaction.ReferenceNo,
+                            Log("approveInternalTransaction", "ERROR", "NOT NOTIFIED => Exception occurred during " + internalTransaction.Type + " Transaction approval sql transaction : " + ex.Message + ". Reference Number : " + internalTransaction.ReferenceNo,
                         DateTime.Now);
                         }
                         else
                         {
-                            Log("approveInternalTransaction", "ERROR", "NOTIFIED => Exception occurred during " + InternalTransaction.Type + " Transaction approval sql transaction : " + ex.Message + ". Reference Number : " + InternalTransaction.ReferenceNo,
+                            Log("approveInternalTransaction", "ERROR", "NOTIFIED => Exception occurred during " + internalTransaction.Type + " Transaction approval sql transaction : " + ex.Message + ". Reference Number : " + internalTransaction.ReferenceNo,
                          DateTime.Now);
                         }
                         status = "error";
@@ -858,22 +856,22 @@ namespace ReconciliationService
                     catch (Exception ex2)
                     {
                         connection.Close();
-                        Log("approveInternalTransaction", "ERROR-Could Not Roll Back Transaction, Reference Number : " + InternalTransaction.ReferenceNo, "Exception Message : " + ex2.Message, DateTime.Now);
+                        Log("approveInternalTransaction", "ERROR-Could Not Roll Back Transaction, Reference Number : " + internalTransaction.ReferenceNo, "Exception Message : " + ex2.Message, DateTime.Now);
                         ModuleNotification moduleNotification = new ModuleNotification();
                         moduleNotification.subject = "Transaction Roll Back";
-                        moduleNotification.body = "Exception occurred during " + InternalTransaction.Type + " Transaction approval sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + InternalTransaction.ReferenceNo;
+                        moduleNotification.body = "Exception occurred during " + internalTransaction.Type + " Transaction approval sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + internalTransaction.ReferenceNo;
                         moduleNotification.date = DateTime.Now;
                         moduleNotification.module_name = "RECONCILIATION";
                         moduleNotification.priority = 1;
                         string res = pushBOModuleNotification(moduleNotification);
                         if (res.ToLower().Trim().Equals("false") || res.ToLower().Equals("error"))
                         {
-                            Log("approveInternalTransaction", "ERROR", "NOT NOTIFIED => Exception occurred during " + InternalTransaction.Type + " Transaction approval sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + InternalTransaction.ReferenceNo,
+                            Log("approveInternalTransaction", "ERROR", "NOT NOTIFIED => Exception occurred during " + internalTransaction.Type + " Transaction approval sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + internalTransaction.ReferenceNo,
                          DateTime.Now);
                         }
                         else
                         {
-                            Log("approveInternalTransaction", "ERROR", "NOTIFIED => Exception occurred during " + InternalTransaction.Type + " Transaction approval sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + InternalTransaction.ReferenceNo,
+                            Log("approveInternalTransaction", "ERROR", "NOTIFIED => Exception occurred during " + internalTransaction.Type + " Transaction approval sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + internalTransaction.ReferenceNo,
                         DateTime.Now);
                         }
                         status = "error";

@@ -26,9 +26,9 @@ namespace ReconciliationService
             SqlCommand myCommand = null;
             SqlConnection myConnection = null;
             SqlTransaction myTransaction = null;
-            // Despite its name, this flag turns true as soon as any step fails. Every later step
+            // This flag turns true as soon as any step fails. Every later step
             // is skipped while it is true, and it decides commit versus rollback at the end.
-            Boolean transactionSuccessfull = false;
+            Boolean hasFailed = false;
             try
             {
                 string transLog = "";
@@ -220,14 +220,12 @@ namespace ReconciliationService
                     int ret = myCommand.ExecuteNonQuery();
                     if (ret != 1)
                     {
-                        transactionSuccessfull = true;
+                        hasFailed = true;
                     }
 
-                    if (!transactionSuccessfull)
+                    if (!hasFailed)
                     {
                         // credit GUL in sysaccounts
-                        string balance = "";
-                        string dateChanged = "";
                         // OUTPUT inserted.balance returns the balance after the update. If no row
                         // matches the description and account number, the reader has no rows and
                         // the step counts as failed, which leads to rollback.
@@ -244,7 +242,7 @@ namespace ReconciliationService
                         SqlDataReader myReader = myCommand.ExecuteReader();
                         if (!myReader.HasRows)
                         {
-                            transactionSuccessfull = true;
+                            hasFailed = true;
                             myReader.Close();
                         }
                         else
@@ -257,7 +255,7 @@ namespace ReconciliationService
                         }
                     }
 
-                    if (!transactionSuccessfull)
+                    if (!hasFailed)
                     {
                         // debit IXRIRIO in sysaccounts
                         myCommand.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance=Balance - @Balance output inserted.balance where description=@Description and AccountNo=@AccountNo";
@@ -270,7 +268,7 @@ namespace ReconciliationService
                         SqlDataReader myReader = myCommand.ExecuteReader();
                         if (!myReader.HasRows)
                         {
-                            transactionSuccessfull = true;
+                            hasFailed = true;
                             myReader.Close();
                         }
                         else
@@ -281,7 +279,7 @@ namespace ReconciliationService
                         }
                     }
 
-                    if (!transactionSuccessfull)
+                    if (!hasFailed)
                     {
                         // The second leg is inserted only if every step of the first leg
                         // succeeded.
@@ -417,10 +415,10 @@ namespace ReconciliationService
                         int ret2 = myCommand.ExecuteNonQuery();
                         if (ret2 != 1)
                         {
-                            transactionSuccessfull = true;
+                            hasFailed = true;
                         }
 
-                        if (!transactionSuccessfull)
+                        if (!hasFailed)
                         {
                             // debit GUL in sysaccounts
                             myCommand.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance=balance - @balance output inserted.balance where description=@Description and AccountNo=@AccountNo";
@@ -433,7 +431,7 @@ namespace ReconciliationService
                             SqlDataReader myReader1 = myCommand.ExecuteReader();
                             if (!myReader1.HasRows)
                             {
-                                transactionSuccessfull = true;
+                                hasFailed = true;
                                 myReader1.Close();
                             }
                             else
@@ -444,7 +442,7 @@ namespace ReconciliationService
                             }
                         }
 
-                        if (!transactionSuccessfull)
+                        if (!hasFailed)
                         {
                             // credit to wallet in user_balance, and REC_BALANCE
                             myCommand.CommandText = "update User_Balance set Rec_CrBalance =Rec_CrBalance + @Rec_CrBalance, DateChanged=@DateChanged output inserted.Rec_CrBalance where UserID=@UserID";
@@ -458,7 +456,7 @@ namespace ReconciliationService
                             SqlDataReader myReader2 = myCommand.ExecuteReader();
                             if (!myReader2.HasRows)
                             {
-                                transactionSuccessfull = true;
+                                hasFailed = true;
                                 myReader2.Close();
                             }
                             else
@@ -471,7 +469,7 @@ namespace ReconciliationService
                     }
                     // Commit happens only when no step set the failure flag. Otherwise every
                     // insert and balance change above is undone.
-                    if (!transactionSuccessfull)
+                    if (!hasFailed)
                     {
                         // commit transaction
                         myTransaction.Commit();
@@ -594,10 +592,9 @@ namespace ReconciliationService
             SqlCommand myCommand = null;
             SqlConnection myConnection = null;
             SqlDataReader myReader = null;
-            AESEncDecryption obj = new AESEncDecryption();
+            AESEncDecryption aes = new AESEncDecryption();
             try
             {
-                string transLog = "";
                 Log("getUserDetailsByUserID", "START", "Parameters : userID : " + userID, DateTime.Now);
                 myConnection = new SqlConnection(this.conString);
                 myCommand = new SqlCommand();
@@ -649,7 +646,7 @@ namespace ReconciliationService
                         data.Model = myReader["Model"] == DBNull.Value ? "" : myReader["Model"].ToString();
                         // The mobile number is stored encrypted and is decrypted with the mobile
                         // key. A NULL value is decrypted as an empty string.
-                        data.MobileNo = obj.AesDecryptString(myReader["MobileNo"] == DBNull.Value ? "" : myReader["MobileNo"].ToString(), "<MOBILE_ENCRYPTION_KEY>");
+                        data.MobileNo = aes.AesDecryptString(myReader["MobileNo"] == DBNull.Value ? "" : myReader["MobileNo"].ToString(), "<MOBILE_ENCRYPTION_KEY>");
                         data.Gender = myReader["Gender"] == DBNull.Value ? "" : myReader["Gender"].ToString();
                         data.isMBUser = myReader["isMBUser"] == DBNull.Value ? 0 : int.Parse(myReader["isMBUser"].ToString());
                     }
@@ -691,10 +688,9 @@ namespace ReconciliationService
             SqlCommand myCommand = null;
             SqlConnection myConnection = null;
             SqlDataReader myReader = null;
-            AESEncDecryption obj = new AESEncDecryption();
+            AESEncDecryption aes = new AESEncDecryption();
             try
             {
-                string transLog = "";
                 Log("getUserDetailsByIdentifier", "START", "Parameters : identifier : " + identifier, DateTime.Now);
                 myConnection = new SqlConnection(this.conString);
                 myCommand = new SqlCommand();
@@ -722,17 +718,17 @@ namespace ReconciliationService
 
                 // The identifier is upper-cased and trimmed before encryption. A match requires
                 // the stored user number to have been encrypted from the same normalized form.
-                string encryptedUserNumber = obj.AesEncryptString(identifier.ToUpper().Trim(), "<USER_NUMBER_ENCRYPTION_KEY>");
+                string encryptedUserNumber = aes.AesEncryptString(identifier.ToUpper().Trim(), "<USER_NUMBER_ENCRYPTION_KEY>");
                 //Format mobile number in right format
-                string formMb = FormatMobile(identifier.ToUpper().Trim());
+                string formattedMobile = FormatMobile(identifier.ToUpper().Trim());
                 // A null or empty formatted mobile is encrypted as an empty string rather than
                 // skipped.
-                string encryptmobileNo = obj.AesEncryptString(string.IsNullOrEmpty(formMb) ? "" : formMb, "<MOBILE_ENCRYPTION_KEY>");
+                string encryptedMobileNo = aes.AesEncryptString(string.IsNullOrEmpty(formattedMobile) ? "" : formattedMobile, "<MOBILE_ENCRYPTION_KEY>");
 
                 if (this.isTrace)
                 {
                     // Only the encrypted values are logged here, not the raw identifier.
-                    Log("getUserDetailsByIdentifier", "Query Parameters", "UserNumber : " + encryptedUserNumber + ", MobileNo : " + encryptmobileNo, DateTime.Now);
+                    Log("getUserDetailsByIdentifier", "Query Parameters", "UserNumber : " + encryptedUserNumber + ", MobileNo : " + encryptedMobileNo, DateTime.Now);
                 }
 
                 // The join on user_balance means a user without a balance row is not found. The OR
@@ -742,7 +738,7 @@ namespace ReconciliationService
                 myCommand.CommandText = query;
                 myCommand.Parameters.Clear();
                 myCommand.Parameters.AddWithValue("@UserNumber", encryptedUserNumber);
-                myCommand.Parameters.AddWithValue("@mobileNo", encryptmobileNo);
+                myCommand.Parameters.AddWithValue("@mobileNo", encryptedMobileNo);
                 myReader = myCommand.ExecuteReader();
                 if (myReader.HasRows)
                 {
@@ -758,7 +754,7 @@ namespace ReconciliationService
                         data.Lname = myReader["Lname"] == DBNull.Value ? "" : myReader["Lname"].ToString();
                         data.Token = myReader["Token"] == DBNull.Value ? "" : myReader["Token"].ToString();
                         data.Model = myReader["Model"] == DBNull.Value ? "" : myReader["Model"].ToString();
-                        data.MobileNo = obj.AesDecryptString(myReader["MobileNo"] == DBNull.Value ? "" : myReader["MobileNo"].ToString(), "<MOBILE_ENCRYPTION_KEY>");
+                        data.MobileNo = aes.AesDecryptString(myReader["MobileNo"] == DBNull.Value ? "" : myReader["MobileNo"].ToString(), "<MOBILE_ENCRYPTION_KEY>");
                         data.Gender = myReader["Gender"] == DBNull.Value ? "" : myReader["Gender"].ToString();
                     }
                 }

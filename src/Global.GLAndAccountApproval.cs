@@ -29,8 +29,6 @@ namespace ReconciliationService
             {
                 Log("approveGLToIXRIRIO", "START", "Parameters : " + serializeToJSON(transactionToApprove), DateTime.Now);
 
-                string bankName = "";
-                string bankAcctNo = "";
 
                 conn = new SqlConnection(conString);
                 if (conn != null)
@@ -90,7 +88,7 @@ namespace ReconciliationService
                         // DateChanged is stored as a 15-character string with a two-digit year and
                         // millisecond precision, not as a datetime value.
                         comm.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                        SqlDataReader dr = comm.ExecuteReader(); ;
+                        SqlDataReader dr = comm.ExecuteReader();
 
                         if (!dr.HasRows)
                         {
@@ -119,7 +117,7 @@ namespace ReconciliationService
                             comm.Parameters.AddWithValue("@Description", IXRIRIODescription);
                             comm.Parameters.AddWithValue("@AccountNo", IXRIRIOAccountNo);
                             comm.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                            dr = comm.ExecuteReader(); ;
+                            dr = comm.ExecuteReader();
 
                             if (!dr.HasRows)
                             {
@@ -349,7 +347,7 @@ namespace ReconciliationService
                         comm.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
                         // The returned value is the bank balance after the debit. For example,
                         // 5000 minus 120 returns 4880.
-                        SqlDataReader dr = comm.ExecuteReader(); ;
+                        SqlDataReader dr = comm.ExecuteReader();
 
                         if (!dr.HasRows)
                         {
@@ -377,7 +375,7 @@ namespace ReconciliationService
                             comm.Parameters.AddWithValue("@userID", transactionToApprove.ReceiverID);
                             comm.Parameters.AddWithValue("@Rec_CrBalance", transactionToApprove.Amount);
                             comm.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                            dr = comm.ExecuteReader(); ;
+                            dr = comm.ExecuteReader();
 
                             if (!dr.HasRows)
                             {

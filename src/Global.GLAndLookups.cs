@@ -230,7 +230,7 @@ namespace ReconciliationService
                         Log("updateGLBalance", "ERROR-Could Not Roll Back Transaction, TranSimID : " + tranSimID, "Exception Message : " + ex2.Message, DateTime.Now);
                         ModuleNotification notification = new ModuleNotification();
                         notification.subject = "Transaction Roll Back";
-                        notification.body = "Exception occurred during update GL balance sql transaction-could not roll back transaction : " + ex2.Message + ". TranSimID : " + tranSimID; ;
+                        notification.body = "Exception occurred during update GL balance sql transaction-could not roll back transaction : " + ex2.Message + ". TranSimID : " + tranSimID;
                         notification.date = DateTime.Now;
                         notification.module_name = "RECONCILIATION";
                         notification.priority = 1;
@@ -511,7 +511,7 @@ namespace ReconciliationService
                         resultTrans.SenderBankID = reader["SenderBankID"] == DBNull.Value ? "" : reader["SenderBankID"].ToString();
                         resultTrans.ReceiverBankID = reader["ReceiverBankID"] == DBNull.Value ? "" : reader["ReceiverBankID"].ToString();
                         resultTrans.Amount = decimal.Parse(reader["Amount"].ToString());
-                        resultTrans.Tips = decimal.Parse(reader["Tips"].ToString()); ;
+                        resultTrans.Tips = decimal.Parse(reader["Tips"].ToString());
                         resultTrans.Currency = reader["Currency"] == DBNull.Value ? "" : reader["Currency"].ToString();
                         resultTrans.DrCurrency = reader["DrCurrency"] == DBNull.Value ? "" : reader["DrCurrency"].ToString();
                         resultTrans.CrCurrency = reader["CrCurrency"] == DBNull.Value ? "" : reader["CrCurrency"].ToString();
@@ -607,7 +607,7 @@ namespace ReconciliationService
             SqlDataReader reader = null;
             try
             {
-                string returned = "false"; ;
+                string returned = "false";
                 string tranID = "";
                 Log("isStandingOrderAlreadyExecuted", "START", "Parameters : uniqueNumber : " + uniqueNumber, DateTime.Now);
                 con = new SqlConnection(conString);

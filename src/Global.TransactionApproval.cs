@@ -84,10 +84,10 @@ namespace ReconciliationService
                         sqlCommand.Parameters.AddWithValue("@Status", "APPROVED");
                         sqlCommand.Parameters.AddWithValue("@TranID", transactionToApprove.TranID);
                         sqlCommand.Parameters.AddWithValue("@isReconciled", 1);
-                        int affectedWallet2BillRows = sqlCommand.ExecuteNonQuery();
+                        int updatedRows = sqlCommand.ExecuteNonQuery();
                         // Exactly one row must match the TranID. Zero rows or duplicate rows set
                         // the error flag, and the flag leads to a rollback.
-                        if (affectedWallet2BillRows != 1)
+                        if (updatedRows != 1)
                             error = true;
                         if (!error)
                         {
@@ -101,23 +101,23 @@ namespace ReconciliationService
                             // DateChanged is stored as a 15-character local-time string
                             // (yyMMddHHmmssfff). For example, 3:04:05.678 pm ends in "150405678".
                             sqlCommand.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                            SqlDataReader returnCode = sqlCommand.ExecuteReader();
-                            if (!returnCode.HasRows)
+                            SqlDataReader reader = sqlCommand.ExecuteReader();
+                            if (!reader.HasRows)
                             {
                                 error = true;
-                                returnCode.Close();
+                                reader.Close();
                             }
                             else
                             {
                                 // Only the first returned row is read into the audit text. The
                                 // reader is closed before the next command runs on the same
                                 // connection.
-                                returnCode.Read();
+                                reader.Read();
                                 // balance collects a "/account, Debit|Credit: amount, Balance:new
                                 // value" trail for every account that changed. It is logged only
                                 // after a successful commit, and only when isTrace is on.
-                                balance += "/" + bankName + ", Debit: " + transactionToApprove.Amount + ", Balance:" + returnCode[0];
-                                returnCode.Close();
+                                balance += "/" + bankName + ", Debit: " + transactionToApprove.Amount + ", Balance:" + reader[0];
+                                reader.Close();
                             }
 
                         }
@@ -131,17 +131,17 @@ namespace ReconciliationService
                             sqlCommand.Parameters.AddWithValue("@userID", transactionToApprove.ReceiverID);
                             sqlCommand.Parameters.AddWithValue("@Rec_CrBalance", transactionToApprove.Amount);
                             sqlCommand.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                            SqlDataReader returnCode = sqlCommand.ExecuteReader();
-                            if (!returnCode.HasRows)
+                            SqlDataReader reader = sqlCommand.ExecuteReader();
+                            if (!reader.HasRows)
                             {
                                 error = true;
-                                returnCode.Close();
+                                reader.Close();
                             }
                             else
                             {
-                                returnCode.Read();
-                                balance += "/User " + transactionToApprove.ReceiverID + ", Credit: " + transactionToApprove.Amount + ", Rec_CrBalance:" + returnCode[0];
-                                returnCode.Close();
+                                reader.Read();
+                                balance += "/User " + transactionToApprove.ReceiverID + ", Credit: " + transactionToApprove.Amount + ", Rec_CrBalance:" + reader[0];
+                                reader.Close();
                             }
 
                         }
@@ -374,17 +374,17 @@ namespace ReconciliationService
                                     sqlCommand.Parameters.AddWithValue("@Description", this.GLDescription);
                                     sqlCommand.Parameters.AddWithValue("@AccountNo", this.GLAccountNo);
                                     sqlCommand.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                                    SqlDataReader returnCode = sqlCommand.ExecuteReader();
-                                    if (!returnCode.HasRows)
+                                    SqlDataReader reader = sqlCommand.ExecuteReader();
+                                    if (!reader.HasRows)
                                     {
                                         error = true;
-                                        returnCode.Close();
+                                        reader.Close();
                                     }
                                     else
                                     {
-                                        returnCode.Read();
-                                        balance += "/GL Account, Debit:" + transactionToApprove.Amount + ", Balance:" + returnCode[0];
-                                        returnCode.Close();
+                                        reader.Read();
+                                        balance += "/GL Account, Debit:" + transactionToApprove.Amount + ", Balance:" + reader[0];
+                                        reader.Close();
                                     }
 
                                     if (!error)
@@ -396,17 +396,17 @@ namespace ReconciliationService
                                         sqlCommand.Parameters.AddWithValue("@Description", this.IXRIRIODescription);
                                         sqlCommand.Parameters.AddWithValue("@AccountNo", this.IXRIRIOAccountNo);
                                         sqlCommand.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                                        returnCode = sqlCommand.ExecuteReader();
-                                        if (!returnCode.HasRows)
+                                        reader = sqlCommand.ExecuteReader();
+                                        if (!reader.HasRows)
                                         {
                                             error = true;
-                                            returnCode.Close();
+                                            reader.Close();
                                         }
                                         else
                                         {
-                                            returnCode.Read();
-                                            balance += "/IXRIRIO Account, Credit: " + transactionToApprove.Amount + ", Balance:" + returnCode[0];
-                                            returnCode.Close();
+                                            reader.Read();
+                                            balance += "/IXRIRIO Account, Credit: " + transactionToApprove.Amount + ", Balance:" + reader[0];
+                                            reader.Close();
                                         }
                                     }
                                     break;
@@ -417,17 +417,17 @@ namespace ReconciliationService
                                     sqlCommand.Parameters.AddWithValue("@Balance", transactionToApprove.Amount);
                                     sqlCommand.Parameters.AddWithValue("@BankId", transactionToApprove.SenderBankID);
                                     sqlCommand.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                                    returnCode = sqlCommand.ExecuteReader();
-                                    if (!returnCode.HasRows)
+                                    reader = sqlCommand.ExecuteReader();
+                                    if (!reader.HasRows)
                                     {
                                         error = true;
-                                        returnCode.Close();
+                                        reader.Close();
                                     }
                                     else
                                     {
-                                        returnCode.Read();
-                                        balance += "/" + bankName + ", Credit: " + transactionToApprove.Amount + ", Balance:" + returnCode[0];
-                                        returnCode.Close();
+                                        reader.Read();
+                                        balance += "/" + bankName + ", Credit: " + transactionToApprove.Amount + ", Balance:" + reader[0];
+                                        reader.Close();
                                     }
 
                                     if (!error)
@@ -439,17 +439,17 @@ namespace ReconciliationService
                                         sqlCommand.Parameters.AddWithValue("@Description", this.IXRIRIODescription);
                                         sqlCommand.Parameters.AddWithValue("@AccountNo", this.IXRIRIOAccountNo);
                                         sqlCommand.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                                        returnCode = sqlCommand.ExecuteReader();
-                                        if (!returnCode.HasRows)
+                                        reader = sqlCommand.ExecuteReader();
+                                        if (!reader.HasRows)
                                         {
                                             error = true;
-                                            returnCode.Close();
+                                            reader.Close();
                                         }
                                         else
                                         {
-                                            returnCode.Read();
-                                            balance += "/IXRIRIO Account, Debit: " + transactionToApprove.Amount + ", Balance:" + returnCode[0];
-                                            returnCode.Close();
+                                            reader.Read();
+                                            balance += "/IXRIRIO Account, Debit: " + transactionToApprove.Amount + ", Balance:" + reader[0];
+                                            reader.Close();
                                         }
                                     }
                                     break;
@@ -462,17 +462,17 @@ namespace ReconciliationService
                                     sqlCommand.Parameters.AddWithValue("@userID", transactionToApprove.ReceiverID);
                                     sqlCommand.Parameters.AddWithValue("@Rec_CrBalance", transactionToApprove.Amount);
                                     sqlCommand.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                                    returnCode = sqlCommand.ExecuteReader();
-                                    if (!returnCode.HasRows)
+                                    reader = sqlCommand.ExecuteReader();
+                                    if (!reader.HasRows)
                                     {
                                         error = true;
-                                        returnCode.Close();
+                                        reader.Close();
                                     }
                                     else
                                     {
-                                        returnCode.Read();
-                                        balance += "/User " + transactionToApprove.ReceiverID + ", Credit: " + transactionToApprove.Amount + ", Rec_CrBalance:" + returnCode[0];
-                                        returnCode.Close();
+                                        reader.Read();
+                                        balance += "/User " + transactionToApprove.ReceiverID + ", Credit: " + transactionToApprove.Amount + ", Rec_CrBalance:" + reader[0];
+                                        reader.Close();
                                     }
                                     break;
                             }

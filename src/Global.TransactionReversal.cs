@@ -11,11 +11,11 @@ namespace ReconciliationService
         /// </summary>
         public string reverseTransaction(Transaction transactionToReverse)
         {
-            SqlCommand con_Command = null;
+            SqlCommand command = null;
             SqlConnection con = null;
-            SqlTransaction T_action_D = null;
+            SqlTransaction sqlTrans = null;
 
-            bool newTransErr = false;
+            bool hasFailed = false;
             string responseStatus = "";
             string logBalanceMsg = "";
 
@@ -47,67 +47,67 @@ namespace ReconciliationService
                     con.Open();
                 }
 
-                con_Command = con.CreateCommand();
+                command = con.CreateCommand();
 
                 /* Start a local transaction. */
-                T_action_D = con.BeginTransaction("ReverseTransaction");
+                sqlTrans = con.BeginTransaction("ReverseTransaction");
 
                 /* Must assign both transaction object and connection  to Command object for a pending 
                 local transaction.*/
-                con_Command.Connection = con;
+                command.Connection = con;
                 // Every command run on a connection with a pending local transaction must carry
                 // that transaction, or ADO.NET throws.
-                con_Command.Transaction = T_action_D;
+                command.Transaction = sqlTrans;
 
                 try
                 {
                     //Insert new transaction
-                    con_Command.CommandText = "INSERT INTO [dbo].[Transactions]\r\n           ([TranID]\r\n           ,[TranSimID]\r\n           ,[Type]\r\n           ,[Status]\r\n           ,[SenderID]\r\n           ,[ReceiverID]\r\n           ,[MerchantUserID]\r\n           ,[SenderName]\r\n           ,[ReceiverName]\r\n           ,[SenderAccount]\r\n           ,[ReceiverAccount]\r\n           ,[SenderPhone]\r\n           ,[ReceiverPhone]\r\n\r\n           ,[SenderLocation]\r\n           ,[ReceiverLocation]\r\n           ,[SenderBankID]\r\n           ,[ReceiverBankID]\r\n           ,[Amount]\r\n           ,[Tips]\r\n           ,[Currency]\r\n           ,[DrAmount]\r\n           ,[CrAmount]\r\n           ,[DrCurrency]\r\n           ,[CrCurrency]\r\n           ,[Rate]\r\n           ,[CrossRate]\r\n           ,[DrCharge]\r\n           ,[CrCharge]\r\n         \r\n           ,[AuthenticationCode]\r\n           ,[ChannelID]\r\n           ,[TimeStampCreated]\r\n           ,[TimeStampTreated]\r\n           ,[ReferenceNo]\r\n           ,[ErrCode]\r\n           ,[ErrDesc]\r\n           ,[Comments]\r\n\r\n           ,[isReconciled]) \r\n\r\n     VALUES\r\n           (@TranID, \r\n           @TranSimID, \r\n           @Type, \r\n           @Status, \r\n           @SenderID, \r\n           @ReceiverID, \r\n           @MerchantUserID,\r\n           @SenderName, \r\n           @ReceiverName, \r\n           @SenderAccount, \r\n           @ReceiverAccount, \r\n           @SenderPhone, \r\n           @ReceiverPhone, \r\n\r\n           @SenderLocation, \r\n           @ReceiverLocation, \r\n           @SenderBankID, \r\n           @ReceiverBankID,\r\n           @Amount, \r\n           @Tips, \r\n           @Currency, \r\n           @DrAmount, \r\n           @CrAmount, \r\n           @DrCurrency,\r\n           @CrCurrency, \r\n           @Rate, \r\n           @CrossRate, \r\n           @DrCharge, \r\n           @CrCharge, \r\n      \r\n           @AuthenticationCode, \r\n           @ChannelID, \r\n           @TimeStampCreated, \r\n           @TimeStampTreated,\r\n           @ReferenceNo, \r\n           @ErrCode, \r\n           @ErrDesc, \r\n           @Comments, \r\n     \r\n           @isReconciled) ";
+                    command.CommandText = "INSERT INTO [dbo].[Transactions]\r\n           ([TranID]\r\n           ,[TranSimID]\r\n           ,[Type]\r\n           ,[Status]\r\n           ,[SenderID]\r\n           ,[ReceiverID]\r\n           ,[MerchantUserID]\r\n           ,[SenderName]\r\n           ,[ReceiverName]\r\n           ,[SenderAccount]\r\n           ,[ReceiverAccount]\r\n           ,[SenderPhone]\r\n           ,[ReceiverPhone]\r\n\r\n           ,[SenderLocation]\r\n           ,[ReceiverLocation]\r\n           ,[SenderBankID]\r\n           ,[ReceiverBankID]\r\n           ,[Amount]\r\n           ,[Tips]\r\n           ,[Currency]\r\n           ,[DrAmount]\r\n           ,[CrAmount]\r\n           ,[DrCurrency]\r\n           ,[CrCurrency]\r\n           ,[Rate]\r\n           ,[CrossRate]\r\n           ,[DrCharge]\r\n           ,[CrCharge]\r\n         \r\n           ,[AuthenticationCode]\r\n           ,[ChannelID]\r\n           ,[TimeStampCreated]\r\n           ,[TimeStampTreated]\r\n           ,[ReferenceNo]\r\n           ,[ErrCode]\r\n           ,[ErrDesc]\r\n           ,[Comments]\r\n\r\n           ,[isReconciled]) \r\n\r\n     VALUES\r\n           (@TranID, \r\n           @TranSimID, \r\n           @Type, \r\n           @Status, \r\n           @SenderID, \r\n           @ReceiverID, \r\n           @MerchantUserID,\r\n           @SenderName, \r\n           @ReceiverName, \r\n           @SenderAccount, \r\n           @ReceiverAccount, \r\n           @SenderPhone, \r\n           @ReceiverPhone, \r\n\r\n           @SenderLocation, \r\n           @ReceiverLocation, \r\n           @SenderBankID, \r\n           @ReceiverBankID,\r\n           @Amount, \r\n           @Tips, \r\n           @Currency, \r\n           @DrAmount, \r\n           @CrAmount, \r\n           @DrCurrency,\r\n           @CrCurrency, \r\n           @Rate, \r\n           @CrossRate, \r\n           @DrCharge, \r\n           @CrCharge, \r\n      \r\n           @AuthenticationCode, \r\n           @ChannelID, \r\n           @TimeStampCreated, \r\n           @TimeStampTreated,\r\n           @ReferenceNo, \r\n           @ErrCode, \r\n           @ErrDesc, \r\n           @Comments, \r\n     \r\n           @isReconciled) ";
 
                     //Clear collection of parameters
-                    con_Command.Parameters.Clear();
+                    command.Parameters.Clear();
 
                     // The reversal gets a fresh TranID but keeps the original TranSimID, which is
                     // how the reversed copy is tied to the source transaction in logs and
                     // notifications.
-                    con_Command.Parameters.AddWithValue("@TranID", GetTranIDonSimulation());
-                    con_Command.Parameters.AddWithValue("@TranSimID", transactionToReverse.TranSimID);
-                    con_Command.Parameters.AddWithValue("@Type", transactionToReverse.Type);
+                    command.Parameters.AddWithValue("@TranID", GetTranIDonSimulation());
+                    command.Parameters.AddWithValue("@TranSimID", transactionToReverse.TranSimID);
+                    command.Parameters.AddWithValue("@Type", transactionToReverse.Type);
                     // The type is copied unchanged and only the status marks the row as a
                     // reversal, so the switch below must still pick the ledger direction from the
                     // original type.
-                    con_Command.Parameters.AddWithValue("@Status", Global.transactionStatus.REVERSED.ToString());
-                    con_Command.Parameters.AddWithValue("@SenderID", transactionToReverse.SenderID);
-                    con_Command.Parameters.AddWithValue("@ReceiverID", transactionToReverse.ReceiverID);
-                    con_Command.Parameters.AddWithValue("@MerchantUserID", transactionToReverse.MerchantUserID);
+                    command.Parameters.AddWithValue("@Status", Global.transactionStatus.REVERSED.ToString());
+                    command.Parameters.AddWithValue("@SenderID", transactionToReverse.SenderID);
+                    command.Parameters.AddWithValue("@ReceiverID", transactionToReverse.ReceiverID);
+                    command.Parameters.AddWithValue("@MerchantUserID", transactionToReverse.MerchantUserID);
 
-                    con_Command.Parameters.AddWithValue("@SenderName", transactionToReverse.SenderName);
-                    con_Command.Parameters.AddWithValue("@ReceiverName", transactionToReverse.ReceiverName);
-                    con_Command.Parameters.AddWithValue("@SenderAccount", transactionToReverse.SenderAccount);
-                    con_Command.Parameters.AddWithValue("@ReceiverAccount", transactionToReverse.ReceiverAccount);
-                    con_Command.Parameters.AddWithValue("@SenderPhone", transactionToReverse.SenderPhone);
-                    con_Command.Parameters.AddWithValue("@ReceiverPhone", transactionToReverse.ReceiverPhone);
+                    command.Parameters.AddWithValue("@SenderName", transactionToReverse.SenderName);
+                    command.Parameters.AddWithValue("@ReceiverName", transactionToReverse.ReceiverName);
+                    command.Parameters.AddWithValue("@SenderAccount", transactionToReverse.SenderAccount);
+                    command.Parameters.AddWithValue("@ReceiverAccount", transactionToReverse.ReceiverAccount);
+                    command.Parameters.AddWithValue("@SenderPhone", transactionToReverse.SenderPhone);
+                    command.Parameters.AddWithValue("@ReceiverPhone", transactionToReverse.ReceiverPhone);
 
-                    con_Command.Parameters.AddWithValue("@SenderLocation", transactionToReverse.SenderLocation);
-                    con_Command.Parameters.AddWithValue("@ReceiverLocation", transactionToReverse.ReceiverLocation);
-                    con_Command.Parameters.AddWithValue("@SenderBankID", transactionToReverse.SenderBankID);
-                    con_Command.Parameters.AddWithValue("@ReceiverBankID", transactionToReverse.ReceiverBankID);
-                    con_Command.Parameters.AddWithValue("@Amount", transactionToReverse.Amount);
-                    con_Command.Parameters.AddWithValue("@Tips", transactionToReverse.Tips);
-                    con_Command.Parameters.AddWithValue("@Currency", transactionToReverse.Currency);
-                    con_Command.Parameters.AddWithValue("@DrAmount", transactionToReverse.DrAmount);
-                    con_Command.Parameters.AddWithValue("@CrAmount", transactionToReverse.CrAmount);
-                    con_Command.Parameters.AddWithValue("@DrCurrency", transactionToReverse.DrCurrency);
-                    con_Command.Parameters.AddWithValue("@CrCurrency", transactionToReverse.CrCurrency);
-                    con_Command.Parameters.AddWithValue("@Rate", transactionToReverse.Rate);
-                    con_Command.Parameters.AddWithValue("@CrossRate", transactionToReverse.CrossRate);
-                    con_Command.Parameters.AddWithValue("@DrCharge", transactionToReverse.DrCharge);
-                    con_Command.Parameters.AddWithValue("@CrCharge", transactionToReverse.CrCharge);
+                    command.Parameters.AddWithValue("@SenderLocation", transactionToReverse.SenderLocation);
+                    command.Parameters.AddWithValue("@ReceiverLocation", transactionToReverse.ReceiverLocation);
+                    command.Parameters.AddWithValue("@SenderBankID", transactionToReverse.SenderBankID);
+                    command.Parameters.AddWithValue("@ReceiverBankID", transactionToReverse.ReceiverBankID);
+                    command.Parameters.AddWithValue("@Amount", transactionToReverse.Amount);
+                    command.Parameters.AddWithValue("@Tips", transactionToReverse.Tips);
+                    command.Parameters.AddWithValue("@Currency", transactionToReverse.Currency);
+                    command.Parameters.AddWithValue("@DrAmount", transactionToReverse.DrAmount);
+                    command.Parameters.AddWithValue("@CrAmount", transactionToReverse.CrAmount);
+                    command.Parameters.AddWithValue("@DrCurrency", transactionToReverse.DrCurrency);
+                    command.Parameters.AddWithValue("@CrCurrency", transactionToReverse.CrCurrency);
+                    command.Parameters.AddWithValue("@Rate", transactionToReverse.Rate);
+                    command.Parameters.AddWithValue("@CrossRate", transactionToReverse.CrossRate);
+                    command.Parameters.AddWithValue("@DrCharge", transactionToReverse.DrCharge);
+                    command.Parameters.AddWithValue("@CrCharge", transactionToReverse.CrCharge);
 
-                    con_Command.Parameters.AddWithValue("@AuthenticationCode", transactionToReverse.AuthenticationCode);
+                    command.Parameters.AddWithValue("@AuthenticationCode", transactionToReverse.AuthenticationCode);
                     // The channel is fixed for every reversal, whatever channel the source
                     // transaction came from.
-                    con_Command.Parameters.AddWithValue("@ChannelID", 6);
+                    command.Parameters.AddWithValue("@ChannelID", 6);
 
                     // The format yyMMddHHmmssfff gives 15 digits: two each for year, month, day,
                     // hour, minute and second, then three for milliseconds. Both stamps are read
@@ -115,43 +115,43 @@ namespace ReconciliationService
                     string dtCreated = DateTime.Now.ToString("yyMMddHHmmssfff");
                     string dtTreated = DateTime.Now.ToString("yyMMddHHmmssfff");
 
-                    con_Command.Parameters.AddWithValue("@TimeStampCreated", dtCreated);
-                    con_Command.Parameters.AddWithValue("@TimeStampTreated", dtTreated);
+                    command.Parameters.AddWithValue("@TimeStampCreated", dtCreated);
+                    command.Parameters.AddWithValue("@TimeStampTreated", dtTreated);
                     // The reference is the 15-digit treated stamp followed by the value from
                     // GenRandomSerialNum(3), so two reversals in the same millisecond are told
                     // apart only by that suffix.
-                    con_Command.Parameters.AddWithValue("@ReferenceNo", dtTreated + GenRandomSerialNum(3));
-                    con_Command.Parameters.AddWithValue("@ErrCode", transactionToReverse.ErrCode);
-                    con_Command.Parameters.AddWithValue("@ErrDesc", transactionToReverse.ErrDesc);
+                    command.Parameters.AddWithValue("@ReferenceNo", dtTreated + GenRandomSerialNum(3));
+                    command.Parameters.AddWithValue("@ErrCode", transactionToReverse.ErrCode);
+                    command.Parameters.AddWithValue("@ErrDesc", transactionToReverse.ErrDesc);
 
                     // An empty comment is stored as NULL rather than as an empty string.
                     if (string.IsNullOrEmpty(transactionToReverse.Comments))
                     {
-                        con_Command.Parameters.AddWithValue("@Comments", DBNull.Value);
+                        command.Parameters.AddWithValue("@Comments", DBNull.Value);
                     }
                     else
                     {
-                        con_Command.Parameters.AddWithValue("@Comments", transactionToReverse.Comments);
+                        command.Parameters.AddWithValue("@Comments", transactionToReverse.Comments);
                     }
 
                     // The copy is written already reconciled, so reconciliation does not pick it
                     // up again.
-                    con_Command.Parameters.AddWithValue("@isReconciled", 1);
+                    command.Parameters.AddWithValue("@isReconciled", 1);
 
-                    int rowsAffected = con_Command.ExecuteNonQuery();
+                    int rowsAffected = command.ExecuteNonQuery();
 
                     // Exactly one inserted row is the only accepted result. Anything else skips
                     // the ledger updates and goes to rollback.
                     if (rowsAffected != 1)
                     {
-                        newTransErr = true;
+                        hasFailed = true;
                     }
 
-                    if (!newTransErr)
+                    if (!hasFailed)
                     {
 
                         // Only these four type names get ledger postings, compared after trimming
-                        // and upper-casing. Any other type falls through with newTransErr still
+                        // and upper-casing. Any other type falls through with hasFailed still
                         // false, so the reversed copy alone is committed and reported as success.
                         switch (transactionToReverse.Type.Trim().ToUpper())
                         {
@@ -160,21 +160,21 @@ namespace ReconciliationService
                             case "WALLETTOPHONE":
 
                                 //Debit gl account
-                                con_Command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance=Balance - @Balance output inserted.balance where description=@Description and AccountNo=@AccountNo";
-                                con_Command.Parameters.Clear();
-                                con_Command.Parameters.AddWithValue("@Balance", transactionToReverse.Amount);
-                                con_Command.Parameters.AddWithValue("@Description", GLDescription);
-                                con_Command.Parameters.AddWithValue("@AccountNo", GLAccountNo);
-                                con_Command.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
+                                command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance=Balance - @Balance output inserted.balance where description=@Description and AccountNo=@AccountNo";
+                                command.Parameters.Clear();
+                                command.Parameters.AddWithValue("@Balance", transactionToReverse.Amount);
+                                command.Parameters.AddWithValue("@Description", GLDescription);
+                                command.Parameters.AddWithValue("@AccountNo", GLAccountNo);
+                                command.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
                                 // The OUTPUT clause returns the updated balance, so a missing row
                                 // shows up as an empty reader rather than as a rows-affected
                                 // count. No rows means the description and account number matched
                                 // nothing, and the whole reversal is rolled back.
-                                SqlDataReader rdr = con_Command.ExecuteReader();
+                                SqlDataReader rdr = command.ExecuteReader();
 
                                 if (!rdr.HasRows)
                                 {
-                                    newTransErr = true;
+                                    hasFailed = true;
                                     rdr.Close();
                                 }
                                 else
@@ -187,22 +187,22 @@ namespace ReconciliationService
                                     rdr.Close();
                                 }
 
-                                if (!newTransErr)
+                                if (!hasFailed)
                                 {
                                     //Credit user account
-                                    con_Command.CommandText = "update User_Balance set Rec_CrBalance =Rec_CrBalance + @Rec_CrBalance, DateChanged=@DateChanged output inserted.Rec_CrBalance where UserID=@UserID";
-                                    con_Command.Parameters.Clear();
-                                    con_Command.Parameters.AddWithValue("@userID", transactionToReverse.SenderID);
-                                    con_Command.Parameters.AddWithValue("@Rec_CrBalance", transactionToReverse.Amount);
-                                    con_Command.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
+                                    command.CommandText = "update User_Balance set Rec_CrBalance =Rec_CrBalance + @Rec_CrBalance, DateChanged=@DateChanged output inserted.Rec_CrBalance where UserID=@UserID";
+                                    command.Parameters.Clear();
+                                    command.Parameters.AddWithValue("@userID", transactionToReverse.SenderID);
+                                    command.Parameters.AddWithValue("@Rec_CrBalance", transactionToReverse.Amount);
+                                    command.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
                                     // If no User_Balance row exists for the sender, the GL update
                                     // above is undone by the rollback, because both statements
                                     // share the transaction.
-                                    SqlDataReader rdr2 = con_Command.ExecuteReader();
+                                    SqlDataReader rdr2 = command.ExecuteReader();
 
                                     if (!rdr2.HasRows)
                                     {
-                                        newTransErr = true;
+                                        hasFailed = true;
                                         rdr2.Close();
                                     }
                                     else
@@ -218,17 +218,17 @@ namespace ReconciliationService
                             case "ACCOUNTTOWALLET":
 
                                 //Credit gl account
-                                con_Command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance=Balance + @Balance output inserted.balance where description=@Description and AccountNo=@AccountNo";
-                                con_Command.Parameters.Clear();
-                                con_Command.Parameters.AddWithValue("@Balance", transactionToReverse.Amount);
-                                con_Command.Parameters.AddWithValue("@Description", GLDescription);
-                                con_Command.Parameters.AddWithValue("@AccountNo", GLAccountNo);
-                                con_Command.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                                SqlDataReader rdr3 = con_Command.ExecuteReader();
+                                command.CommandText = "update SysAccounts set DateChanged=@DateChanged, Balance=Balance + @Balance output inserted.balance where description=@Description and AccountNo=@AccountNo";
+                                command.Parameters.Clear();
+                                command.Parameters.AddWithValue("@Balance", transactionToReverse.Amount);
+                                command.Parameters.AddWithValue("@Description", GLDescription);
+                                command.Parameters.AddWithValue("@AccountNo", GLAccountNo);
+                                command.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
+                                SqlDataReader rdr3 = command.ExecuteReader();
 
                                 if (!rdr3.HasRows)
                                 {
-                                    newTransErr = true;
+                                    hasFailed = true;
                                     rdr3.Close();
                                 }
                                 else
@@ -237,20 +237,20 @@ namespace ReconciliationService
                                     logBalanceMsg += "/GL Account, Credit: " + transactionToReverse.Amount + ", Balance:" + rdr3[0];
                                     rdr3.Close();
                                 }
-                                if (!newTransErr)
+                                if (!hasFailed)
                                 {
 
                                     //Debit user account
-                                    con_Command.CommandText = "update User_Balance set Rec_DrBalance =Rec_DrBalance + @Rec_DrBalance, DateChanged=@DateChanged output inserted.Rec_DrBalance where UserID=@UserID";
-                                    con_Command.Parameters.Clear();
-                                    con_Command.Parameters.AddWithValue("@userID", transactionToReverse.ReceiverID);
-                                    con_Command.Parameters.AddWithValue("@Rec_DrBalance", transactionToReverse.Amount);
-                                    con_Command.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
-                                    SqlDataReader rdr4 = con_Command.ExecuteReader();
+                                    command.CommandText = "update User_Balance set Rec_DrBalance =Rec_DrBalance + @Rec_DrBalance, DateChanged=@DateChanged output inserted.Rec_DrBalance where UserID=@UserID";
+                                    command.Parameters.Clear();
+                                    command.Parameters.AddWithValue("@userID", transactionToReverse.ReceiverID);
+                                    command.Parameters.AddWithValue("@Rec_DrBalance", transactionToReverse.Amount);
+                                    command.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
+                                    SqlDataReader rdr4 = command.ExecuteReader();
 
                                     if (!rdr4.HasRows)
                                     {
-                                        newTransErr = true;
+                                        hasFailed = true;
                                         rdr4.Close();
                                     }
                                     else
@@ -265,9 +265,9 @@ namespace ReconciliationService
                     }
 
                     //If all is well, commit new transaction
-                    if (!newTransErr)
+                    if (!hasFailed)
                     {
-                        T_action_D.Commit();
+                        sqlTrans.Commit();
                         con.Close();
                         if (isTrace)
                         {
@@ -279,7 +279,7 @@ namespace ReconciliationService
                     else
                     {
                         //Handle errors by rollback new transaction
-                        T_action_D.Rollback();
+                        sqlTrans.Rollback();
                         Log("reverseTransaction", "ERROR-Transaction RollBack. TranSimID Number : " + transactionToReverse.TranSimID, "Wrong Number Of RowsAffected", DateTime.Now);
 
                         //Send notification to Back Office Service
@@ -290,10 +290,10 @@ namespace ReconciliationService
                         notification.module_name = "RECONCILIATION";
                         notification.priority = 1;
 
-                        string respString_ = pushBOModuleNotification(notification);
+                        string notifyResult = pushBOModuleNotification(notification);
                         // The trimmed form is compared with "false", but "error" is compared
                         // untrimmed. Any other reply counts as notified.
-                        if (respString_.ToLower().Trim().Equals("false") || respString_.ToLower().Equals("error"))
+                        if (notifyResult.ToLower().Trim().Equals("false") || notifyResult.ToLower().Equals("error"))
                         {
                             Log("reverseTransaction", "ERROR", "NOT NOTIFIED => Wrong Number Of RowsAffected during transaction reversal . TransimId Number : " + transactionToReverse.TranSimID + ", Transaction Type : " + transactionToReverse.Type, DateTime.Now);
                         }
@@ -313,7 +313,7 @@ namespace ReconciliationService
                     try
                     {
                         /* Rollback Transaction process on any type of error */
-                        T_action_D.Rollback();
+                        sqlTrans.Rollback();
                         con.Close();
                         Log("reverseTransaction", "ERROR-Transaction RollBack. TranSimID Number : " + transactionToReverse.TranSimID, "Exception Message : " + ex1.Message, DateTime.Now);
 
@@ -325,8 +325,8 @@ namespace ReconciliationService
                         notification.module_name = "RECONCILIATION";
                         notification.priority = 1;
 
-                        string respString_ = pushBOModuleNotification(notification);
-                        if (respString_.ToLower().Trim().Equals("false") || respString_.ToLower().Equals("error"))
+                        string notifyResult = pushBOModuleNotification(notification);
+                        if (notifyResult.ToLower().Trim().Equals("false") || notifyResult.ToLower().Equals("error"))
                         {
                             Log("reverseTransaction", "ERROR", "NOT NOTIFIED => Exception occurred during transaction reversal: " + ex1.Message + ". TranSimID Number : " + transactionToReverse.TranSimID + ", Transaction Type : " + transactionToReverse.Type, DateTime.Now);
                         }
@@ -351,8 +351,8 @@ namespace ReconciliationService
                         notification.module_name = "RECONCILIATION";
                         notification.priority = 1;
 
-                        string respString_ = pushBOModuleNotification(notification);
-                        if (respString_.ToLower().Trim().Equals("false") || respString_.ToLower().Equals("error"))
+                        string notifyResult = pushBOModuleNotification(notification);
+                        if (notifyResult.ToLower().Trim().Equals("false") || notifyResult.ToLower().Equals("error"))
                         {
                             Log("reverseTransaction", "ERROR", "NOT NOTIFIED => Exception occurred during transaction reversal rollback : " + ex2.Message + ". TranSimID Number : " + transactionToReverse.TranSimID + ", Transation Type : " + transactionToReverse.Type, DateTime.Now);
                         }
