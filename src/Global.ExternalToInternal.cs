@@ -218,8 +218,8 @@ namespace ReconciliationService
 
                     // The insert must affect exactly one row. Any other count sets isRollBack, so
                     // none of the later statements run.
-                    int _rowsEffected = objCmd.ExecuteNonQuery();
-                    if (_rowsEffected != 1)
+                    int rowsAffected = objCmd.ExecuteNonQuery();
+                    if (rowsAffected != 1)
                     {
                         isRollBack = true;
                     }
@@ -424,8 +424,8 @@ namespace ReconciliationService
 
                                 // Same rule as the first insert: anything other than one affected
                                 // row aborts the rest of the steps.
-                                int _rowsEffected2 = objCmd.ExecuteNonQuery();
-                                if (_rowsEffected2 != 1)
+                                int rowsAffected2 = objCmd.ExecuteNonQuery();
+                                if (rowsAffected2 != 1)
                                 {
                                     isRollBack = true;
                                 }

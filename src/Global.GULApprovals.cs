@@ -233,9 +233,9 @@ namespace ReconciliationService
 
                     // Exactly one inserted row is required; any other count sets failFlag and
                     // leads to rollback.
-                    var iResult = cmd.ExecuteNonQuery();
+                    var rowsAffected = cmd.ExecuteNonQuery();
 
-                    if (!(iResult == 1))
+                    if (!(rowsAffected == 1))
                         failFlag = true;
 
 
@@ -622,9 +622,9 @@ namespace ReconciliationService
                     cmd.Parameters.AddWithValue("@Comments", DBNull.Value);
                     cmd.Parameters.AddWithValue("@isReconciled", 1);
 
-                    var iResult = cmd.ExecuteNonQuery();
+                    var rowsAffected = cmd.ExecuteNonQuery();
 
-                    if (!(iResult == 1))
+                    if (!(rowsAffected == 1))
                         failFlag = true;
 
 

@@ -322,10 +322,10 @@ namespace ReconciliationService
                         mn.date = DateTime.Now;
                         mn.module_name = "RECONCILIATION";
                         mn.priority = 1;
-                        string cdnPush = pushBOModuleNotification(mn);
+                        string notificationResult = pushBOModuleNotification(mn);
                         // The push counts as failed only on "false" or "error". Any other reply is
                         // logged as notified. Only the "false" check trims whitespace.
-                        if (cdnPush.ToLower().Trim().Equals("false") || cdnPush.ToLower().Equals("error"))
+                        if (notificationResult.ToLower().Trim().Equals("false") || notificationResult.ToLower().Equals("error"))
                         {
                             Log("approveIxririoToGLSingleLeg", "ERROR", "NOT NOTIFIED => Wrong Number Of RowsAffected during transaction approval . TransimId Number : " + transactionToApprove.TranSimID + ", Transaction Type : " + transactionToApprove.Type, DateTime.Now);
                         }
@@ -352,8 +352,8 @@ namespace ReconciliationService
                         mn.date = DateTime.Now;
                         mn.module_name = "RECONCILIATION";
                         mn.priority = 1;
-                        string cdnPush = pushBOModuleNotification(mn);
-                        if (cdnPush.ToLower().Trim().Equals("false") || cdnPush.ToLower().Equals("error"))
+                        string notificationResult = pushBOModuleNotification(mn);
+                        if (notificationResult.ToLower().Trim().Equals("false") || notificationResult.ToLower().Equals("error"))
                         {
                             Log("approveIxririoToGLSingleLeg", "ERROR", "NOT NOTIFIED => Exception occurred during transaction approval: " + ex2.Message + ". TranSimID Number : " + transactionToApprove.TranSimID + ", Transaction Type : " + transactionToApprove.Type, DateTime.Now);
                         }
@@ -376,8 +376,8 @@ namespace ReconciliationService
                         mn.date = DateTime.Now;
                         mn.module_name = "RECONCILIATION";
                         mn.priority = 1;
-                        string cdnPush = pushBOModuleNotification(mn);
-                        if (cdnPush.ToLower().Trim().Equals("false") || cdnPush.ToLower().Equals("error"))
+                        string notificationResult = pushBOModuleNotification(mn);
+                        if (notificationResult.ToLower().Trim().Equals("false") || notificationResult.ToLower().Equals("error"))
                         {
                             Log("approveIxririoToGLSingleLeg", "ERROR", "NOT NOTIFIED => Exception occurred during transaction approval rollback : " + ex3.Message + ". TranSimID Number : " + transactionToApprove.TranSimID + ", Transation Type : " + transactionToApprove.Type, DateTime.Now);
                         }

@@ -19,18 +19,16 @@ namespace ReconciliationService
         public Wallet getUserWalletByUserIDOrIBAN(int userID, String iban = "")
         {
             Wallet wallet = null;
-            SqlCommand con_Command = null;
+            SqlCommand command = null;
             SqlConnection con = null;
             SqlDataReader reader = null;
-            AESEncDecryption aesenc = new AESEncDecryption();
             try
             {
-                String query = "";
                 Log("getUserWalletByUserID", "START", "Parameters : userID : " + userID, DateTime.Now);
                 con = new SqlConnection(conString);
-                con_Command = new SqlCommand();
+                command = new SqlCommand();
                 String strQuery = "";
-                con_Command.Connection = con;
+                command.Connection = con;
                 if (con != null)
                 {
                     if (con.State == ConnectionState.Open)
@@ -52,18 +50,18 @@ namespace ReconciliationService
                 if (iban.Equals(""))
                 {
                     strQuery = "select * from  WALLETS where userid=@userid and status='ACTIVE'";
-                    con_Command.CommandText = strQuery;
-                    con_Command.Parameters.Clear();
-                    con_Command.Parameters.AddWithValue("@userid", userID);
+                    command.CommandText = strQuery;
+                    command.Parameters.Clear();
+                    command.Parameters.AddWithValue("@userid", userID);
                 }
                 else
                 {
                     strQuery = "select * from  WALLETS where number=@number and status='ACTIVE'";
-                    con_Command.CommandText = strQuery;
-                    con_Command.Parameters.Clear();
-                    con_Command.Parameters.AddWithValue("@number", iban);
+                    command.CommandText = strQuery;
+                    command.Parameters.Clear();
+                    command.Parameters.AddWithValue("@number", iban);
                 }
-                reader = con_Command.ExecuteReader();
+                reader = command.ExecuteReader();
                 // Returns null when no active wallet matches. With several active rows, the fields
                 // of the last row read are kept.
                 if (reader.HasRows)
@@ -118,18 +116,17 @@ namespace ReconciliationService
         /// </summary>
         public string getWalletIBANByUserID(int UserID)
         {
-            SqlCommand con_Command = null;
+            SqlCommand command = null;
             SqlConnection con = null;
             SqlDataReader reader = null;
-            AESEncDecryption aesenc = new AESEncDecryption();
             try
             {
                 string iban = "";
                 Log("getWalletIBANByUserID", "START", "Parameters : userID : " + UserID, DateTime.Now);
                 con = new SqlConnection(conString);
-                con_Command = new SqlCommand();
+                command = new SqlCommand();
                 String strQuery = "";
-                con_Command.Connection = con;
+                command.Connection = con;
                 if (con != null)
                 {
                     if (con.State == ConnectionState.Open)
@@ -148,11 +145,11 @@ namespace ReconciliationService
                 }
 
                 strQuery = "select Number from  WALLETS where UserID=@UserID and status='ACTIVE'";
-                con_Command.CommandText = strQuery;
-                con_Command.Parameters.Clear();
-                con_Command.Parameters.AddWithValue("@UserID", UserID);
+                command.CommandText = strQuery;
+                command.Parameters.Clear();
+                command.Parameters.AddWithValue("@UserID", UserID);
 
-                reader = con_Command.ExecuteReader();
+                reader = command.ExecuteReader();
                 if (reader.HasRows)
                 {
                     while (reader.Read())
@@ -188,10 +185,9 @@ namespace ReconciliationService
         }
         public string generateDynamicText(string functionName, string eventType,ReconciliationService.Model.User_Master user,ReconciliationService.Model.Transaction transaction,decimal MaxBalance = 0)
         {
-            SqlCommand con_Command = null;
+            SqlCommand command = null;
             SqlConnection con = null;
             SqlDataReader reader = null;
-            AESEncDecryption aesenc = new AESEncDecryption();
             try
             {
                 string dynamicText = "";
@@ -201,9 +197,9 @@ namespace ReconciliationService
                     ", user : " + serializeToJSON(user) +
                     ", transaction : " + serializeToJSON(transaction), DateTime.Now);
                 con = new SqlConnection(conString);
-                con_Command = new SqlCommand();
+                command = new SqlCommand();
                 String strQuery = "";
-                con_Command.Connection = con;
+                command.Connection = con;
                 if (con != null)
                 {
                     if (con.State == ConnectionState.Open)
@@ -226,10 +222,10 @@ namespace ReconciliationService
                 if (functionName.ToLower().Equals("reverse wallettophone-notifyreceiver"))
                 {
                     strQuery = "select * from DynamicText where functions=@functions and event=@event and IsLatin = 1";
-                    con_Command.CommandText = strQuery;
-                    con_Command.Parameters.Clear();
-                    con_Command.Parameters.AddWithValue("@functions", functionName);
-                    con_Command.Parameters.AddWithValue("@event", eventType);
+                    command.CommandText = strQuery;
+                    command.Parameters.Clear();
+                    command.Parameters.AddWithValue("@functions", functionName);
+                    command.Parameters.AddWithValue("@event", eventType);
                 }
                 else
                 {
@@ -238,16 +234,16 @@ namespace ReconciliationService
                     // value is bound twice because the EXISTS subquery and the outer filter each
                     // need their own parameters.
                     strQuery = "select * from DynamicText where functions=@functions and event=@event and IsLatin = case when exists (select * from dynamicText where functions= @functionsIf and event=@eventIf and IsLatin=@isLatinIf) then @isLatin else 1 end";
-                    con_Command.CommandText = strQuery;
-                    con_Command.Parameters.Clear();
-                    con_Command.Parameters.AddWithValue("@functions", functionName);
-                    con_Command.Parameters.AddWithValue("@event", eventType);
-                    con_Command.Parameters.AddWithValue("@isLatin", user.isLatinText);
-                    con_Command.Parameters.AddWithValue("@functionsIf", functionName);
-                    con_Command.Parameters.AddWithValue("@eventIf", eventType);
-                    con_Command.Parameters.AddWithValue("@isLatinIf", user.isLatinText);
+                    command.CommandText = strQuery;
+                    command.Parameters.Clear();
+                    command.Parameters.AddWithValue("@functions", functionName);
+                    command.Parameters.AddWithValue("@event", eventType);
+                    command.Parameters.AddWithValue("@isLatin", user.isLatinText);
+                    command.Parameters.AddWithValue("@functionsIf", functionName);
+                    command.Parameters.AddWithValue("@eventIf", eventType);
+                    command.Parameters.AddWithValue("@isLatinIf", user.isLatinText);
                 }
-                reader = con_Command.ExecuteReader();
+                reader = command.ExecuteReader();
                 if (reader.HasRows)
                 {
                     // If several template rows match, the last one read wins. If none match,
@@ -446,7 +442,7 @@ namespace ReconciliationService
         /// </summary>
         public string sendMPInbox(ReconciliationService.Model.UserInbox inbox)
         {
-            SqlCommand con_Command = null;
+            SqlCommand command = null;
             SqlConnection con = null;
             try
             {
@@ -454,10 +450,10 @@ namespace ReconciliationService
                 Log("sendMPInbox", "START",
                     "notification : " + serializeToJSON(inbox), DateTime.Now);
                 con = new SqlConnection(conString);
-                con_Command = new SqlCommand();
+                command = new SqlCommand();
                 String strQuery = "insert into User_Inbox(UserID,Subject,Body,isDeleted,isRead,isViewed,isArchived,Generator,DateGenerated) values \r\n"
                                 + "                                (@UserID,@Subject,@Body,@isDeleted,@isRead,@isViewed,@isArchived,@Generator,@DateGenerated)";
-                con_Command.Connection = con;
+                command.Connection = con;
                 if (con != null)
                 {
                     if (con.State == ConnectionState.Open)
@@ -474,31 +470,31 @@ namespace ReconciliationService
                 {
                     con.Open();
                 }
-                con_Command.CommandText = strQuery;
-                con_Command.Parameters.Clear();
-                con_Command.Parameters.AddWithValue("@UserID", inbox.UserID);
-                con_Command.Parameters.AddWithValue("@Subject", inbox.Subject);
-                con_Command.Parameters.AddWithValue("@Body", inbox.Body);
-                con_Command.Parameters.AddWithValue("@isDeleted", false);
-                con_Command.Parameters.AddWithValue("@isRead", false);
-                con_Command.Parameters.AddWithValue("@isViewed", false);
-                con_Command.Parameters.AddWithValue("@isArchived", false);
-                con_Command.Parameters.AddWithValue("@Generator", "Reconciliation");
+                command.CommandText = strQuery;
+                command.Parameters.Clear();
+                command.Parameters.AddWithValue("@UserID", inbox.UserID);
+                command.Parameters.AddWithValue("@Subject", inbox.Subject);
+                command.Parameters.AddWithValue("@Body", inbox.Body);
+                command.Parameters.AddWithValue("@isDeleted", false);
+                command.Parameters.AddWithValue("@isRead", false);
+                command.Parameters.AddWithValue("@isViewed", false);
+                command.Parameters.AddWithValue("@isArchived", false);
+                command.Parameters.AddWithValue("@Generator", "Reconciliation");
                 // The date is stored as a 12-digit local-time string with minute precision, in
                 // yyyyMMddHHmm order.
-                con_Command.Parameters.AddWithValue("@DateGenerated", DateTime.Now.ToString("yyyyMMddHHmm"));
+                command.Parameters.AddWithValue("@DateGenerated", DateTime.Now.ToString("yyyyMMddHHmm"));
 
-                int rowsaffeted = con_Command.ExecuteNonQuery();
+                int rowsAffected = command.ExecuteNonQuery();
                 con.Close();
                 // The result is the bool's string form, so callers must compare against "True",
                 // not "true".
-                string result = (rowsaffeted == 1).ToString();
+                string result = (rowsAffected == 1).ToString();
                 if (isTrace)
                 {
                     Log("sendMPInbox", "DBConnection", "Closed", DateTime.Now);
                 }
                 Log("sendMPInbox", "END",
-                    "Inbox Sent :  " + result + ", Rows Affected : " + rowsaffeted, DateTime.Now);
+                    "Inbox Sent :  " + result + ", Rows Affected : " + rowsAffected, DateTime.Now);
                 return result;
             }
             catch (Exception ex)
@@ -537,7 +533,7 @@ namespace ReconciliationService
                 if (pushNotifService.Url.ToUpper().Contains("HTTPS"))
                 {
                     ServicePointManager.ServerCertificateValidationCallback =
-        (sender2, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
+        (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
                 }
                 // Any model containing "IPHONE", in any case, goes to the iPhone endpoint. Every
                 // other model, including an empty one, goes to Android. A null model throws and
@@ -584,13 +580,13 @@ namespace ReconciliationService
                 String[] arrAmount = Microsoft.VisualBasic.Strings.Split(strAmount, ".", -1,
                 CompareMethod.Binary);
                 String strBase = arrAmount[0];
-                String strSeperated = "";
+                String strSeparated = "";
                 // Walks the integer digits from the right and puts a comma before every third one,
                 // counting from the end. For "1234567" commas go in at positions 3 and 6 from the
                 // right, giving "1,234,567".
                 for (int i = strBase.Length - 1; i >= 0; i -= 1)
                 {
-                    strSeperated = strBase[i] + strSeperated;
+                    strSeparated = strBase[i] + strSeparated;
                     if ((strBase.Length - i) % 3 == 0 & (i > 0))
                     {
                         // int.Parse throws on a non-digit. A leading minus sign in front of a
@@ -598,13 +594,13 @@ namespace ReconciliationService
                         // and the raw string is returned.
                         if (int.Parse(strBase[i - 1].ToString()) <= 9 && int.Parse(strBase[i - 1].ToString()) >= 0)
                         {
-                            strSeperated = "," + strSeperated;
+                            strSeparated = "," + strSeparated;
                         }
                     }
                 }
                 // Currency codes are compared case-sensitively. Only exact "LBP" or "JPY" skip the
                 // decimal part.
-                if (strCurrency == "LBP" | strCurrency=="JPY") strAmount = strSeperated; else
+                if (strCurrency == "LBP" | strCurrency=="JPY") strAmount = strSeparated; else
                 {
                     // Pads the fraction to two digits or cuts it to two: "5" becomes "50", and
                     // "129" becomes "12" with no rounding.
@@ -614,7 +610,7 @@ namespace ReconciliationService
                     else
                             if (Microsoft.VisualBasic.Strings.Len(arrAmount[1]) > 2) arrAmount[1] =
                         arrAmount[1].Substring(0, 2);
-                    strAmount = strSeperated + "." + arrAmount[1];
+                    strAmount = strSeparated + "." + arrAmount[1];
                 }
                 return strAmount;
             }
