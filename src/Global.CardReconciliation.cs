@@ -64,10 +64,10 @@ namespace ReconciliationService
                     cmd.Parameters.AddWithValue("@DateModified", (DateTime.Now.ToString("yyyyMMddHHmmssfff")));
                     cmd.Parameters.AddWithValue("@id", jccTempTransaction.ID);
 
-                    int retagain = cmd.ExecuteNonQuery();
+                    int updatedRows = cmd.ExecuteNonQuery();
                     // Exactly one row must change. Zero or several rows both count as an error and
                     // lead to a rollback.
-                    if (retagain != 1)
+                    if (updatedRows != 1)
                     {
                         isError = true;
                     }
@@ -143,8 +143,8 @@ namespace ReconciliationService
                         {
                             cmd.Parameters.AddWithValue("@Comments", jccFirstLegTransaction.Comments);
                         }
-                        int retInsertBP = cmd.ExecuteNonQuery();
-                        if (retInsertBP != 1)
+                        int insertedRows = cmd.ExecuteNonQuery();
+                        if (insertedRows != 1)
                         {
                             isError = true;
                         }
@@ -160,19 +160,19 @@ namespace ReconciliationService
                             cmd.Parameters.AddWithValue("@Description", this.JCCGLDescription);
                             cmd.Parameters.AddWithValue("@AccountNo", this.JCCGLAccountNo);
                             cmd.Parameters.AddWithValue("@DateChanged", (DateTime.Now.ToString("yyMMddHHmmssfff")));
-                            SqlDataReader sysJCC1 = cmd.ExecuteReader();
-                            if (!sysJCC1.HasRows)
+                            SqlDataReader jccGLReader = cmd.ExecuteReader();
+                            if (!jccGLReader.HasRows)
                             {
                                 isError = true;
-                                sysJCC1.Close();
+                                jccGLReader.Close();
                             }
                             else
                             {
-                                sysJCC1.Read();
-                                balanceLog += "/JCC GL Account, Credit: " + jccFirstLegTransaction.Amount + ", Balance:" + sysJCC1[0];
+                                jccGLReader.Read();
+                                balanceLog += "/JCC GL Account, Credit: " + jccFirstLegTransaction.Amount + ", Balance:" + jccGLReader[0];
                                 // The reader is closed before the command object is reused for the
                                 // next statement on this connection.
-                                sysJCC1.Close();
+                                jccGLReader.Close();
                             }
                             if (isError == false)
                             {
@@ -185,17 +185,17 @@ namespace ReconciliationService
                                 cmd.Parameters.AddWithValue("@Description", this.IXRIRIODescription);
                                 cmd.Parameters.AddWithValue("@AccountNo", this.IXRIRIOAccountNo);
                                 cmd.Parameters.AddWithValue("@DateChanged", (DateTime.Now.ToString("yyMMddHHmmssfff")));
-                                SqlDataReader sysBP2 = cmd.ExecuteReader();
-                                if (!sysBP2.HasRows)
+                                SqlDataReader ixririoReader = cmd.ExecuteReader();
+                                if (!ixririoReader.HasRows)
                                 {
                                     isError = true;
-                                    sysBP2.Close();
+                                    ixririoReader.Close();
                                 }
                                 else
                                 {
-                                    sysBP2.Read();
-                                    balanceLog += "/IXRIRIO Account, Debit: " + (jccFirstLegTransaction.Amount - jccTempTransaction.MSC) + ", Balance:" + sysBP2[0];
-                                    sysBP2.Close();
+                                    ixririoReader.Read();
+                                    balanceLog += "/IXRIRIO Account, Debit: " + (jccFirstLegTransaction.Amount - jccTempTransaction.MSC) + ", Balance:" + ixririoReader[0];
+                                    ixririoReader.Close();
                                 }
                                 if (isError == false)
                                 {
@@ -493,13 +493,13 @@ namespace ReconciliationService
         /// Advances the reconciliation window for one acquirer, starting from the last window's end
         /// date. Returns "True" only if exactly one config row is updated.
         /// </summary>
-        public string UpdateJCCConfig(JCCConfig jCCConfig)
+        public string UpdateJCCConfig(JCCConfig jccConfig)
         {
             SqlCommand cmd = null;
             SqlConnection conn = null;
             try
             {
-                this.Log("UpdateJCCConfig", "START", "Parameters : " + this.serializeToJSON(jCCConfig), DateTime.Now);
+                this.Log("UpdateJCCConfig", "START", "Parameters : " + this.serializeToJSON(jccConfig), DateTime.Now);
                 conn = new SqlConnection(this.conString);
                 cmd = new SqlCommand();
                 string sql_command = "update JCCPay_Config set LastRecDateFrom =@LastRecDateFrom, LastRecDateTo=@LastRecDateTo where AcquiererId=@AcquiererId";
@@ -524,12 +524,12 @@ namespace ReconciliationService
                 cmd.Parameters.Clear();
                 // The new window starts the day after the previous end. LastRecDateTo must be
                 // exactly yyyyMMdd, or ParseExact throws and "error" is returned.
-                cmd.Parameters.AddWithValue("@LastRecDateFrom", DateTime.ParseExact(jCCConfig.LastRecDateTo, "yyyyMMdd", null).AddDays(1.0).ToString("yyyyMMdd"));
+                cmd.Parameters.AddWithValue("@LastRecDateFrom", DateTime.ParseExact(jccConfig.LastRecDateTo, "yyyyMMdd", null).AddDays(1.0).ToString("yyyyMMdd"));
                 // The new end is PaymentInterval days after the new start. For example, if the old
                 // end is the 10th and PaymentInterval is 6, the new window runs from the 11th to
                 // the 17th.
-                cmd.Parameters.AddWithValue("@LastRecDateTo", DateTime.ParseExact(jCCConfig.LastRecDateTo, "yyyyMMdd", null).AddDays((double)(1 + jCCConfig.PaymentInterval)).ToString("yyyyMMdd"));
-                cmd.Parameters.AddWithValue("@AcquiererId", jCCConfig.AcquiererId);
+                cmd.Parameters.AddWithValue("@LastRecDateTo", DateTime.ParseExact(jccConfig.LastRecDateTo, "yyyyMMdd", null).AddDays(1 + jccConfig.PaymentInterval).ToString("yyyyMMdd"));
+                cmd.Parameters.AddWithValue("@AcquiererId", jccConfig.AcquiererId);
                 int ret = cmd.ExecuteNonQuery();
                 conn.Close();
                 // No matching acquirer, or more than one match, gives "False" and leaves the

@@ -213,17 +213,17 @@ namespace ReconciliationService
 
                         // Without MARS, a connection allows only one open reader. This reader must
                         // be closed before the next command runs on the same connection.
-                        var Sqlresult = command.ExecuteReader();
-                        if (Sqlresult.HasRows == false)
+                        var debitReader = command.ExecuteReader();
+                        if (debitReader.HasRows == false)
                         {
                             isAnyFailure = true;
-                            Sqlresult.Close();
+                            debitReader.Close();
                         }
                         else
                         {
-                            Sqlresult.Read();
-                            balance += "/JCCGL Account, jccDebit:" + cardToWalletTransaction.Amount + ", Balance:" + Sqlresult[0];
-                            Sqlresult.Close();
+                            debitReader.Read();
+                            balance += "/JCCGL Account, jccDebit:" + cardToWalletTransaction.Amount + ", Balance:" + debitReader[0];
+                            debitReader.Close();
                         }
                         if (!isAnyFailure)
                         {
@@ -233,12 +233,12 @@ namespace ReconciliationService
                             // timestamps in the other tables.
                             command.CommandText = "Insert Into GL_TranHistory (TranSimID,TranType,TranStatus,Amount,TransferType,DateCreated) values (@TranSimID,@TranType,@TranStatus,@Amount,@TransferType,@DateCreated)";
                             command.Parameters.Clear();
-                            command.Parameters.AddWithValue("@TranSimID", (object)cardToWalletTransaction.TranSimID);
-                            command.Parameters.AddWithValue("@TranType", (object)cardToWalletTransaction.Type);
-                            command.Parameters.AddWithValue("@TranStatus", (object)"APPROVED");
-                            command.Parameters.AddWithValue("@Amount", (object)cardToWalletTransaction.Amount);
-                            command.Parameters.AddWithValue("@TransferType", (object)"jccDebit");
-                            command.Parameters.AddWithValue("@DateCreated", (object)System.DateTime.Now.ToString("yyyyMMddHHmmssfff"));
+                            command.Parameters.AddWithValue("@TranSimID", cardToWalletTransaction.TranSimID);
+                            command.Parameters.AddWithValue("@TranType", cardToWalletTransaction.Type);
+                            command.Parameters.AddWithValue("@TranStatus", "APPROVED");
+                            command.Parameters.AddWithValue("@Amount", cardToWalletTransaction.Amount);
+                            command.Parameters.AddWithValue("@TransferType", "jccDebit");
+                            command.Parameters.AddWithValue("@DateCreated", System.DateTime.Now.ToString("yyyyMMddHHmmssfff"));
                             int rowCount = command.ExecuteNonQuery();
                             // Exactly one history row must be inserted for the approval to
                             // continue.
@@ -255,14 +255,14 @@ namespace ReconciliationService
                                 command.Parameters.AddWithValue("@Rec_CrBalance", cardToWalletTransaction.Amount);
                                 command.Parameters.AddWithValue("@DateChanged", DateTime.Now.ToString("yyMMddHHmmssfff"));
 
-                                var SQLresult1 = command.ExecuteReader();
-                                if (SQLresult1.HasRows == false)
-                                { isAnyFailure = true; SQLresult1.Close(); }
+                                var creditReader = command.ExecuteReader();
+                                if (creditReader.HasRows == false)
+                                { isAnyFailure = true; creditReader.Close(); }
                                 else
                                 {
-                                    SQLresult1.Read();
-                                    balance += "/User " + cardToWalletTransaction.ReceiverID + ", Credit: " + cardToWalletTransaction.Amount + ", Rec_CrBalance:" + SQLresult1[0];
-                                    SQLresult1.Close();
+                                    creditReader.Read();
+                                    balance += "/User " + cardToWalletTransaction.ReceiverID + ", Credit: " + cardToWalletTransaction.Amount + ", Rec_CrBalance:" + creditReader[0];
+                                    creditReader.Close();
                                 }
                             }
                         }
@@ -286,7 +286,7 @@ namespace ReconciliationService
 
                         Log("approveCardToWalletTransaction", "ERROR-Transaction RollBack. Reference Number : " + cardToWalletTransaction.ReferenceNo, "Wrong Number Of RowsAffected", DateTime.Now);
                         ModuleNotification mn = new ModuleNotification();
-                        mn.subject = "Transaction Roll Back-"+ cardToWalletTransaction.Type ?? "";
+                        mn.subject = "Transaction Roll Back-"+ cardToWalletTransaction.Type;
                         mn.body = "Wrong Number Of RowsAffected during " + cardToWalletTransaction.Type + " Transaction approval sql transaction. Reference Number : " + cardToWalletTransaction.ReferenceNo;
                         mn.date = DateTime.Now;
                         mn.module_name = "RECONCILIATION";
@@ -317,7 +317,7 @@ namespace ReconciliationService
 
                         Log("approveCardToWalletTransaction", "ERROR-Transaction RollBack. Reference Number : " + cardToWalletTransaction.ReferenceNo, "Exception Message : " + e.Message, DateTime.Now);
                         ModuleNotification mn = new ModuleNotification();
-                        mn.subject = "Transaction Roll Back-"+ cardToWalletTransaction.Type ?? "";
+                        mn.subject = "Transaction Roll Back-"+ cardToWalletTransaction.Type;
                         mn.body = "Exception occurred during " + cardToWalletTransaction.Type + " Transaction approval sql transaction : " + e.Message + ". Reference Number : " + cardToWalletTransaction.ReferenceNo;
                         mn.date = DateTime.Now;
                         mn.module_name = "RECONCILIATION";

@@ -95,13 +95,13 @@ namespace ReconciliationService
             // so that only wallet legs are counted for the 1, 2 and 3-or-more leg rules; for the
             // other types a GLTOIXRIRIO leg is the counter-entry and counts as a leg.
             Predicate<Transaction> transactionPredicate = delegate(Transaction t) { return t.TranSimID == tranSimID && !(type.ToUpper().Equals("WALLETTOPHONE") && t.Type.ToUpper().Equals("GLTOIXRIRIO")); };
-            List<Transaction> Transactions = transactions.FindAll(transactionPredicate);
+            List<Transaction> matchingLegs = transactions.FindAll(transactionPredicate);
 
-            if (Transactions != null && Transactions.Count != 0)
+            if (matchingLegs != null && matchingLegs.Count != 0)
             {
-              Boolean legs2 = Transactions.Count == 2;
-              Boolean legs3 = Transactions.Count > 2;
-              Boolean legs1 = Transactions.Count == 1;
+              Boolean legs2 = matchingLegs.Count == 2;
+              Boolean legs3 = matchingLegs.Count > 2;
+              Boolean legs1 = matchingLegs.Count == 1;
 
               if (!legs3)
               {
@@ -113,28 +113,28 @@ namespace ReconciliationService
                 }
                 else
                 {
-                  Boolean reconcilie = reconciliationStatus == 1;
+                  Boolean reconciled = reconciliationStatus == 1;
 
-                  if (!reconcilie && legs1)
+                  if (!reconciled && legs1)
                   {
                     action = "Full Reconciliation Needed";
                   }
-                  if (!reconcilie && legs2)
+                  if (!reconciled && legs2)
                   {
                     action = "UpdateReconciliationStatusForBothLegs"; 
                   }
-                  if (reconcilie && legs1)
+                  if (reconciled && legs1)
                   {
                     action = "Transaction Reconcilation";
                   }
-                  if (reconcilie && legs2)
+                  if (reconciled && legs2)
                   {
                     action = "Fully Reconciled"; 
                     // Two reconciled-status legs are "Fully Reconciled" unless some GLTOWALLET leg
                     // is not yet reconciled. In that case the GL must still be debited.
-                    for (int i = 0; i < Transactions.Count; i++)
+                    for (int i = 0; i < matchingLegs.Count; i++)
                     {
-                        Transaction t = Transactions[i]; 
+                        Transaction t = matchingLegs[i]; 
                         if (t.isReconciled != 1 && t.Type.ToUpper().Trim().Equals("GLTOWALLET"))
                         {
                             action = "DebitGL-UpdateReconciliationStatusForBothLegs"; 
@@ -149,13 +149,13 @@ namespace ReconciliationService
                 Predicate<Transaction> transactionPredicateWalletPhone = delegate(Transaction t) { return t.Type.Trim().ToUpper().Equals("WALLETTOPHONE"); };
                 // Find returns the first matching leg only. Extra legs of the same type and status
                 // are ignored.
-                Transaction WalletPhoneT = Transactions.Find(transactionPredicateWalletPhone);
+                Transaction WalletPhoneT = matchingLegs.Find(transactionPredicateWalletPhone);
 
                 Predicate<Transaction> transactionPredicateWalletGLApproved = delegate(Transaction t) { return t.Type.Trim().ToUpper().Equals("GLTOWALLET") && t.Status.Trim().ToLower().Equals("approved"); };
-                Transaction WalletApprovedT = Transactions.Find(transactionPredicateWalletGLApproved);
+                Transaction WalletApprovedT = matchingLegs.Find(transactionPredicateWalletGLApproved);
 
                 Predicate<Transaction> transactionPredicateWalletGLReversed = delegate(Transaction t) { return t.Type.Trim().ToUpper().Equals("GLTOWALLET") && t.Status.Trim().ToLower().Equals("reversed"); };
-                Transaction WalletReversedT = Transactions.Find(transactionPredicateWalletGLReversed);
+                Transaction WalletReversedT = matchingLegs.Find(transactionPredicateWalletGLReversed);
 
                 // All three legs (wallet-to-phone, approved GL-to-wallet and reversed
                 // GL-to-wallet) must exist, or a descriptive message is returned instead of an
@@ -237,7 +237,7 @@ namespace ReconciliationService
         // connection.
         try
         {
-          string reconcileGL = ""; 
+          string result = ""; 
           Log("updatePointsBalance", "START", "Parameters : TotalAmount = " + TotalAmount + ", drAmount = " + drAmount + ", crAmount = " + crAmount + ", Tips = " + Tips  + "transferType : " + transferType + "transimID : " + tranSimID + ",TRANSTATUS : " + tranStatus + ", tranType : " + tranType, System.DateTime.Now);
           cn = new SqlConnection(this.conString);
           if (cn != null)
@@ -261,7 +261,6 @@ namespace ReconciliationService
           transaction = cn.BeginTransaction("updatePointsBalance");
           cmd.Connection = cn;
           cmd.Transaction = transaction;
-          string insertHistory = "";
 
           try
           {
@@ -334,7 +333,7 @@ namespace ReconciliationService
                 Log("updatePointsBalance", "DBConnection", "Closed", System.DateTime.Now);
                 Log("updatePointsBalance", "LOG BALANCE", log, System.DateTime.Now);
               }
-              reconcileGL = "true";
+              result = "true";
             }
             else
             {
@@ -359,7 +358,7 @@ namespace ReconciliationService
               }
               // "error" tells the caller nothing was applied, because the whole transaction was
               // rolled back.
-              reconcileGL = "error";
+              result = "error";
             }
           }
           catch (Exception ex)
@@ -386,32 +385,32 @@ namespace ReconciliationService
               {
                 Log("updatePointsBalance", "ERROR", "NOTIFIED => Exception occurred during Update LoyaltyPoints Balance sql transaction : " + ex.Message + ". TranSimID : " + tranSimID, System.DateTime.Now);
               }
-              reconcileGL = "error";
+              result = "error";
             }
-            catch (Exception roleBackException)
+            catch (Exception rollbackException)
             {
               cn.Close();
-              Log("updatePointsBalance", "ERROR-Could Not Roll Back Transaction, TranSimID : " + tranSimID, "Exception Message : " + roleBackException.Message, System.DateTime.Now);
+              Log("updatePointsBalance", "ERROR-Could Not Roll Back Transaction, TranSimID : " + tranSimID, "Exception Message : " + rollbackException.Message, System.DateTime.Now);
               ModuleNotification notif = new ModuleNotification();
               notif.subject = "Transaction Roll Back";
-              notif.body = "Exception occurred during update LoyaltyPoints balance sql transaction-could not roll back transaction : " + roleBackException.Message + ". TranSimID : " + tranSimID;
+              notif.body = "Exception occurred during update LoyaltyPoints balance sql transaction-could not roll back transaction : " + rollbackException.Message + ". TranSimID : " + tranSimID;
               notif.date = System.DateTime.Now;
               notif.module_name = "RECONCILIATION";
               notif.priority = 1;
               string notified = pushBOModuleNotification(notif);
               if (notified.ToLower().Trim().Equals("false") || notified.ToLower().Equals("error"))
               {
-                Log("updatePointsBalance", "ERROR", "NOT NOTIFIED => Exception occurred during update LoyaltyPoints balance sql transaction-could not roll back transaction : " + roleBackException.Message + ". TranSimID : " + tranSimID, System.DateTime.Now);
+                Log("updatePointsBalance", "ERROR", "NOT NOTIFIED => Exception occurred during update LoyaltyPoints balance sql transaction-could not roll back transaction : " + rollbackException.Message + ". TranSimID : " + tranSimID, System.DateTime.Now);
               }
               else
               {
-                Log("updatePointsBalance", "ERROR", "NOTIFIED => Exception occurred during update LoyaltyPoints balance sql transaction-could not roll back transaction : " + roleBackException.Message + ". TranSimID : " + tranSimID, System.DateTime.Now);
+                Log("updatePointsBalance", "ERROR", "NOTIFIED => Exception occurred during update LoyaltyPoints balance sql transaction-could not roll back transaction : " + rollbackException.Message + ". TranSimID : " + tranSimID, System.DateTime.Now);
               }
-              reconcileGL = "error";
+              result = "error";
             }
           }
-          Log("updatePointsBalance", "END", "Update Status : " + reconcileGL, System.DateTime.Now);
-          return reconcileGL;
+          Log("updatePointsBalance", "END", "Update Status : " + result, System.DateTime.Now);
+          return result;
         }
         catch (Exception ex)
         {
@@ -446,7 +445,7 @@ namespace ReconciliationService
         string log = "";
         try
         {
-          string reconcileGL =  "";
+          string result =  "";
 
           Log("reconcileGL", "START", "Parameters : balance = " + balance + "transferType : " + transferType + "transimID : " + tranSimID + ",TRANSTATUS : " + tranStatus, System.DateTime.Now);
           cn = new SqlConnection(this.conString);
@@ -472,7 +471,7 @@ namespace ReconciliationService
           cmd.Connection = cn;
           cmd.Transaction = transaction;
           // Restore the GL\JCCGL\Switch Account balance
-          string insertHistory = "";
+          string updateReconciledSql = "";
 
           try
           {
@@ -567,8 +566,8 @@ namespace ReconciliationService
                 // eligible leg sharing the TranSimID is marked.
                 if (isSingleLeg)
                 {
-                  insertHistory = "Update transactions set isReconciled=@isReconciled where tranID=@TranID ";
-                  cmd.CommandText = insertHistory;
+                  updateReconciledSql = "Update transactions set isReconciled=@isReconciled where tranID=@TranID ";
+                  cmd.CommandText = updateReconciledSql;
                   cmd.Parameters.Clear();
                   cmd.Parameters.AddWithValue("@isReconciled", reconciliationStatus);
                   cmd.Parameters.AddWithValue("@TranID", tranID);
@@ -577,32 +576,32 @@ namespace ReconciliationService
                     // Only legs up to the last TranID read are marked. Each leg must either have
                     // left PENDING, or, when not SIMULATING, have a treated time older than the
                     // configured simulation window.
-                    insertHistory = "Update transactions set isReconciled=@isReconciled where transimID=@tranSimID and TranID<= @LastTransactionIDRead and ((status not in ('SIMULATING') and DATEADD(minute, (select top 1 TranSimulationTimeMinutely from SysConfig),";
-                    insertHistory += "\tconvert(datetime,";
+                    updateReconciledSql = "Update transactions set isReconciled=@isReconciled where transimID=@tranSimID and TranID<= @LastTransactionIDRead and ((status not in ('SIMULATING') and DATEADD(minute, (select top 1 TranSimulationTimeMinutely from SysConfig),";
+                    updateReconciledSql += "\tconvert(datetime,";
                     // TimeStampTreated is stored as yyMMddHHmmssfff. The nested STUFF calls insert
                     // separators at positions 3, 6, 9, 12, 15 and 18, and "20" is prefixed. This
                     // turns yyMMddHHmmssfff into 20yy-MM-dd HH:mm:ss.fff, which can be converted
                     // to datetime.
-                    insertHistory += "   '20'+stuff(stuff(";
-                    insertHistory += " stuff(stuff(stuff(stuff(TimeStampTreated, 3, 0, '-'),6,0,'-'),9,0,' '), ";
-                    insertHistory += "12, 0, ':'), ";
-                    insertHistory += "15, 0, ':'),18,0,'.')))<GETDATE()) or (status not in ('PENDING')))";
-                    cmd.CommandText = insertHistory;
+                    updateReconciledSql += "   '20'+stuff(stuff(";
+                    updateReconciledSql += " stuff(stuff(stuff(stuff(TimeStampTreated, 3, 0, '-'),6,0,'-'),9,0,' '), ";
+                    updateReconciledSql += "12, 0, ':'), ";
+                    updateReconciledSql += "15, 0, ':'),18,0,'.')))<GETDATE()) or (status not in ('PENDING')))";
+                    cmd.CommandText = updateReconciledSql;
                     cmd.Parameters.Clear();
                     cmd.Parameters.AddWithValue("@isReconciled", reconciliationStatus);
                     cmd.Parameters.AddWithValue("@tranSimID", tranSimID);
                     cmd.Parameters.AddWithValue("@LastTransactionIDRead", this.lastTransactionIDRead);
                 }
-                int rResolved = cmd.ExecuteNonQuery();
+                int updatedLegs = cmd.ExecuteNonQuery();
                 // If no leg was updated, the balance change and history row are rolled back too.
                 // The flag update and the balance therefore stay consistent.
-                if (rResolved < 1)
+                if (updatedLegs < 1)
                 {
                   withError = true;
                 }
                 else
                 {
-                  log += "/Rows Affected during update is reconciled to " + reconciliationStatus + " : " + rResolved;
+                  log += "/Rows Affected during update is reconciled to " + reconciliationStatus + " : " + updatedLegs;
                 }
               }
             }
@@ -617,7 +616,7 @@ namespace ReconciliationService
                 Log("reconcileGL", "DBConnection", "Closed", System.DateTime.Now);
                 Log("reconcileGL", "LOG BALANCE", log, System.DateTime.Now);
               }
-              reconcileGL = "true";
+              result = "true";
             }
             else
             {
@@ -638,7 +637,7 @@ namespace ReconciliationService
               {
                 Log("reconcileGL", "ERROR", "NOTIFIED => Wrong Number Of RowsAffected during update GL Balance sql transaction. TranSimID : " + tranSimID, System.DateTime.Now);
               }
-              reconcileGL = "error";
+              result = "error";
             }
           }
           catch (Exception ex)
@@ -665,32 +664,32 @@ namespace ReconciliationService
               {
                 Log("reconcileGL", "ERROR", "NOTIFIED => Exception occurred during Update GLBalance sql transaction : " + ex.Message + ". TranSimID : " + tranSimID, System.DateTime.Now);
               }
-              reconcileGL = "error";
+              result = "error";
             }
-            catch (Exception roleBackException)
+            catch (Exception rollbackException)
             {
               cn.Close();
-              Log("reconcileGL", "ERROR-Could Not Roll Back Transaction, TranSimID : " + tranSimID, "Exception Message : " + roleBackException.Message, System.DateTime.Now);
+              Log("reconcileGL", "ERROR-Could Not Roll Back Transaction, TranSimID : " + tranSimID, "Exception Message : " + rollbackException.Message, System.DateTime.Now);
               ModuleNotification notif = new ModuleNotification();
               notif.subject = "Transaction Roll Back";
-              notif.body = "Exception occurred during update GL balance sql transaction-could not roll back transaction : " + roleBackException.Message + ". TranSimID : " + tranSimID;
+              notif.body = "Exception occurred during update GL balance sql transaction-could not roll back transaction : " + rollbackException.Message + ". TranSimID : " + tranSimID;
               notif.date = System.DateTime.Now;
               notif.module_name = "RECONCILIATION";
               notif.priority = 1;
               string notified = pushBOModuleNotification(notif);
               if (notified.ToLower().Trim().Equals("false") || notified.ToLower().Equals("error"))
               {
-                Log("reconcileGL", "ERROR", "NOT NOTIFIED => Exception occurred during update GL balance sql transaction-could not roll back transaction : " + roleBackException.Message + ". TranSimID : " + tranSimID, System.DateTime.Now);
+                Log("reconcileGL", "ERROR", "NOT NOTIFIED => Exception occurred during update GL balance sql transaction-could not roll back transaction : " + rollbackException.Message + ". TranSimID : " + tranSimID, System.DateTime.Now);
               }
               else
               {
-                Log("reconcileGL", "ERROR", "NOTIFIED => Exception occurred during update GL balance sql transaction-could not roll back transaction : " + roleBackException.Message + ". TranSimID : " + tranSimID, System.DateTime.Now);
+                Log("reconcileGL", "ERROR", "NOTIFIED => Exception occurred during update GL balance sql transaction-could not roll back transaction : " + rollbackException.Message + ". TranSimID : " + tranSimID, System.DateTime.Now);
               }
-              reconcileGL = "error";
+              result = "error";
             }
           }
-          Log("reconcileGL", "END", "Update Status : " + reconcileGL, System.DateTime.Now);
-          return reconcileGL;
+          Log("reconcileGL", "END", "Update Status : " + result, System.DateTime.Now);
+          return result;
         }
         catch (Exception ex)
         {

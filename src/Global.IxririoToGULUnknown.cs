@@ -76,7 +76,7 @@ namespace ReconciliationService
                     // Builds a new simulation ID from the current local time as yyMMddHHmmssfff
                     // (15 digits) followed by the output of GenRandomSerialNum(3). Two calls in
                     // the same millisecond differ only by that random suffix.
-                    String SimulatedTransactionSKSKID10 = System.DateTime.Now.ToString("yyMMddHHmmssfff") + GenRandomSerialNum(3);
+                    String tranSimID = System.DateTime.Now.ToString("yyMMddHHmmssfff") + GenRandomSerialNum(3);
 
 
                     sqlCommand.CommandText = @"INSERT INTO [dbo].[Transactions]
@@ -170,7 +170,7 @@ namespace ReconciliationService
                     // the previous statement must be cleared first.
                     sqlCommand.Parameters.Clear();
                     sqlCommand.Parameters.AddWithValue("@TranID", GetTranIDonSimulation());
-                    sqlCommand.Parameters.AddWithValue("@TranSimID", SimulatedTransactionSKSKID10);
+                    sqlCommand.Parameters.AddWithValue("@TranSimID", tranSimID);
                     sqlCommand.Parameters.AddWithValue("@Type", transactionIxririoToGULUnknown.Type.ToString());
                     // The status is fixed by this method and does not depend on the caller's
                     // value. Approval always writes APPROVED.
@@ -213,10 +213,10 @@ namespace ReconciliationService
                     sqlCommand.Parameters.AddWithValue("@TimeStampCreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
                     sqlCommand.Parameters.AddWithValue("@TimeStampTreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
                     sqlCommand.Parameters.AddWithValue("@ReferenceNo", transactionIxririoToGULUnknown.ReferenceNo);
-                    // Evaluates to -1001. Together with the "UNKNOWN CASH IN" description, it tags
+                    // Together with the "UNKNOWN CASH IN" description, -1001 tags
                     // the approved row as an unidentified cash-in. The reversal method writes NULL
                     // to both columns instead.
-                    sqlCommand.Parameters.AddWithValue("@ErrCode", 0 - 1001);
+                    sqlCommand.Parameters.AddWithValue("@ErrCode", -1001);
                     sqlCommand.Parameters.AddWithValue("@ErrDesc", "UNKNOWN CASH IN");
 
                     // A null or empty comment is stored as database NULL, never as an empty
@@ -234,9 +234,9 @@ namespace ReconciliationService
 
                     // The insert must report exactly one affected row. Any other count sets fail,
                     // which skips both balance updates and leads to a rollback.
-                    int inserstatus = sqlCommand.ExecuteNonQuery();
+                    int insertedRows = sqlCommand.ExecuteNonQuery();
 
-                    if (inserstatus != 1)
+                    if (insertedRows != 1)
                     {
                         fail = true; //Creating New Transaction Failed
                     }
@@ -632,9 +632,9 @@ namespace ReconciliationService
 
                     // The insert must affect exactly one row, or both balance updates are skipped
                     // and the transaction is rolled back.
-                    int inserstatus = sqlCommand.ExecuteNonQuery();
+                    int insertedRows = sqlCommand.ExecuteNonQuery();
 
-                    if (inserstatus != 1)
+                    if (insertedRows != 1)
                     {
                         fail = true; //Creating New Transaction Failed
                     }

@@ -369,7 +369,7 @@ namespace ReconciliationService
                 AESEncDecryption aesEnc = new AESEncDecryption();
                 header.password = aesEnc.AesDecryptString(SMSPassword, "");
                 WS.AuthHeaderValue = header;
-                string[] lstResult = { "#!#" };
+                string[] resultSeparator = { "#!#" };
                 Sms lobjSMS = new Sms();
                 if (Message.Length <= 160)
                 {
@@ -393,12 +393,12 @@ namespace ReconciliationService
                 if (strMobile.Contains(","))
                 {
 
-                    result = WS.broadcast(lobjSMS).Split(lstResult, StringSplitOptions.RemoveEmptyEntries);
+                    result = WS.broadcast(lobjSMS).Split(resultSeparator, StringSplitOptions.RemoveEmptyEntries);
                 }
                 else
                 {
 
-                    result = WS.templateSMS(lobjSMS).Split(lstResult, StringSplitOptions.RemoveEmptyEntries);
+                    result = WS.templateSMS(lobjSMS).Split(resultSeparator, StringSplitOptions.RemoveEmptyEntries);
                 }
                 bool sent;
                 if (result[0] == "0")
@@ -426,156 +426,155 @@ namespace ReconciliationService
             //headerUDH = "050003C8", 00=first 1-2 hex digits  03=Total 2 hex digits  C8=second 1-2 hex digits
             string headerUDH = "050003C8";
             int i;
-            string[] strHex;
-            strHex = null;
-            string temp,
-            temp2,
-            temp3,
-            temp4,
-            temp5,
-            temp6,
-            strHexArray,
-            strTemp;
-            temp = "";
-            temp2 = "";
-            temp3 = "";
-            temp4 = "";
-            temp5 = "";
-            temp6 = "";
-            strHexArray = "";
-            strTemp = "";
+            string[] partCount;
+            partCount = null;
+            string part1Hex,
+            currentChar,
+            part2Hex,
+            part3Hex,
+            part4Hex,
+            part5Hex,
+            part6Hex,
+            charHex;
+            part1Hex = "";
+            currentChar = "";
+            part2Hex = "";
+            part3Hex = "";
+            part4Hex = "";
+            part5Hex = "";
+            part6Hex = "";
+            charHex = "";
             try
             {
                 int x = Strings.Len(strMessage);
-                strHex = Math.Ceiling(x / 153d).ToString().Split('.');
+                partCount = Math.Ceiling(x / 153d).ToString().Split('.');
                 if (strMessage.Length >= 153)
                 {
                     for (i = 1; i <= 153; i++)
                     {
-                        temp2 = strMessage.Substring(i - 1, 1);
-                        var asc = Strings.Asc(temp2);
-                        strTemp = Conversion.Hex(asc);
-                        if (strTemp.Length < 2)
+                        currentChar = strMessage.Substring(i - 1, 1);
+                        var asc = Strings.Asc(currentChar);
+                        charHex = Conversion.Hex(asc);
+                        if (charHex.Length < 2)
                         {
-                            strTemp = "0" + strTemp;
+                            charHex = "0" + charHex;
                         }
-                        temp = temp + strTemp;
+                        part1Hex = part1Hex + charHex;
                     }
-                    temp = "000040" + headerUDH + "0" + strHex[0] + "01" + temp;
+                    part1Hex = "000040" + headerUDH + "0" + partCount[0] + "01" + part1Hex;
                 }
                 if (strMessage.Length > 153)
                 {
-                    int strMessageLength;
+                    int partEnd;
                     if (strMessage.Length < 306)
                     {
-                        strMessageLength = strMessage.Length;
+                        partEnd = strMessage.Length;
                     }
                     else
                     {
-                        strMessageLength = 306;
+                        partEnd = 306;
                     }
-                    for (i = 154; i <= strMessageLength; i++)
+                    for (i = 154; i <= partEnd; i++)
                     {
-                        temp2 = strMessage.Substring(i - 1, 1);
-                        var asc = Strings.Asc(temp2);
-                        strTemp = Conversion.Hex(asc);
-                        if (strTemp.Length < 2)
+                        currentChar = strMessage.Substring(i - 1, 1);
+                        var asc = Strings.Asc(currentChar);
+                        charHex = Conversion.Hex(asc);
+                        if (charHex.Length < 2)
                         {
-                            strTemp = "0" + strTemp;
+                            charHex = "0" + charHex;
                         }
-                        temp3 = temp3 + strTemp;
+                        part2Hex = part2Hex + charHex;
                     }
-                    temp3 = headerUDH + "0" + strHex[0] + "02" + temp3;
+                    part2Hex = headerUDH + "0" + partCount[0] + "02" + part2Hex;
                 }
                 if (strMessage.Length > 306)
                 {
-                    int strMessageLength;
+                    int partEnd;
                     if (strMessage.Length < 459)
                     {
-                        strMessageLength = strMessage.Length;
+                        partEnd = strMessage.Length;
                     }
                     else
                     {
-                        strMessageLength = 459;
+                        partEnd = 459;
                     }
-                    for (i = 307; i <= strMessageLength; i++)
+                    for (i = 307; i <= partEnd; i++)
                     {
-                        temp2 = strMessage.Substring(i - 1, 1);
-                        var asc = Strings.Asc(temp2);
-                        strTemp = Conversion.Hex(asc);
-                        if (strTemp.Length < 2)
+                        currentChar = strMessage.Substring(i - 1, 1);
+                        var asc = Strings.Asc(currentChar);
+                        charHex = Conversion.Hex(asc);
+                        if (charHex.Length < 2)
                         {
-                            strTemp = "0" + strTemp;
+                            charHex = "0" + charHex;
                         }
-                        temp4 = temp4 + strTemp;
+                        part3Hex = part3Hex + charHex;
                     }
-                    temp4 = headerUDH + "0" + strHex[0] + "03" + temp4;
+                    part3Hex = headerUDH + "0" + partCount[0] + "03" + part3Hex;
                 }
                 if (strMessage.Length > 459)
                 {
-                    int strMessageLength;
+                    int partEnd;
                     if (strMessage.Length < 612)
                     {
-                        strMessageLength = strMessage.Length;
+                        partEnd = strMessage.Length;
                     }
                     else
                     {
-                        strMessageLength = 612;
+                        partEnd = 612;
                     }
-                    for (i = 460; i <= strMessageLength; i++)
+                    for (i = 460; i <= partEnd; i++)
                     {
-                        temp2 = strMessage.Substring(i - 1, 1);
-                        var asc = Strings.Asc(temp2);
-                        strTemp = Conversion.Hex(asc);
-                        if (strTemp.Length < 2)
+                        currentChar = strMessage.Substring(i - 1, 1);
+                        var asc = Strings.Asc(currentChar);
+                        charHex = Conversion.Hex(asc);
+                        if (charHex.Length < 2)
                         {
-                            strTemp = "0" + strTemp;
+                            charHex = "0" + charHex;
                         }
-                        temp5 = temp5 + strTemp;
+                        part4Hex = part4Hex + charHex;
                     }
-                    temp5 = headerUDH + "0" + strHex[0] + "04" + temp5;
+                    part4Hex = headerUDH + "0" + partCount[0] + "04" + part4Hex;
                 }
                 if (strMessage.Length > 612)
                 {
-                    int strMessageLength;
+                    int partEnd;
                     if (strMessage.Length < 765)
                     {
-                        strMessageLength = strMessage.Length;
+                        partEnd = strMessage.Length;
                     }
                     else
                     {
-                        strMessageLength = 765;
+                        partEnd = 765;
                     }
-                    for (i = 613; i <= strMessageLength; i++)
+                    for (i = 613; i <= partEnd; i++)
                     {
-                        temp2 = strMessage.Substring(i - 1, 1);
-                        var asc = Strings.Asc(temp2);
-                        strTemp = Conversion.Hex(asc);
-                        if (strTemp.Length < 2)
+                        currentChar = strMessage.Substring(i - 1, 1);
+                        var asc = Strings.Asc(currentChar);
+                        charHex = Conversion.Hex(asc);
+                        if (charHex.Length < 2)
                         {
-                            strTemp = "0" + strTemp;
+                            charHex = "0" + charHex;
                         }
-                        temp6 = temp6 + strTemp;
+                        part5Hex = part5Hex + charHex;
                     }
-                    temp6 = headerUDH + "0" + strHex[0] + "05" + temp6;
+                    part5Hex = headerUDH + "0" + partCount[0] + "05" + part5Hex;
                 }
                 if (strMessage.Length > 765)
                 {
                     for (i = 766; i <= strMessage.Length; i++)
                     {
-                        temp2 = strMessage.Substring(i - 1, 1);
-                        var asc = Strings.Asc(temp2);
-                        strTemp = Conversion.Hex(asc);
-                        if (strTemp.Length < 2)
+                        currentChar = strMessage.Substring(i - 1, 1);
+                        var asc = Strings.Asc(currentChar);
+                        charHex = Conversion.Hex(asc);
+                        if (charHex.Length < 2)
                         {
-                            strTemp = "0" + strTemp;
+                            charHex = "0" + charHex;
                         }
-                        strHexArray += strTemp;
+                        part6Hex += charHex;
                     }
-                    strHexArray = headerUDH + "0" + strHex[0] + "06" + strHexArray;
+                    part6Hex = headerUDH + "0" + partCount[0] + "06" + part6Hex;
                 }
-                var messageHexed = temp + temp3 + temp4 + temp5 + temp6 + strHexArray;
-                return messageHexed.TrimEnd();
+                return (part1Hex + part2Hex + part3Hex + part4Hex + part5Hex + part6Hex).TrimEnd();
             }
             catch (Exception ex)
             {
@@ -685,7 +684,7 @@ namespace ReconciliationService
                 Conn = new SqlConnection(conString);
                 sqlCommSearch = new SqlCommand();
 
-                string sqlTestReason = "select * from MobilesConfig";
+                string sqlQuery = "select * from MobilesConfig";
 
                 sqlCommSearch.Connection = Conn;
 
@@ -693,7 +692,7 @@ namespace ReconciliationService
 
                 if (isTrace) { Log("getMobilesConfigs", "DBConnection", "Opened", DateTime.Now); Conn.Open(); } else { Conn.Open(); }
 
-                sqlCommSearch.CommandText = sqlTestReason;
+                sqlCommSearch.CommandText = sqlQuery;
 
                 sqlCommSearch.Parameters.Clear();
 
@@ -748,7 +747,7 @@ namespace ReconciliationService
                 Conn = new SqlConnection(conString);
                 cmd = new SqlCommand();
 
-                string sqlTestReason = "update  Transactions set ErrCode=@ErrCode, ErrDesc=@ErrDesc where TranID=@TranID";
+                string sqlQuery = "update  Transactions set ErrCode=@ErrCode, ErrDesc=@ErrDesc where TranID=@TranID";
 
                 cmd.Connection = Conn;
 
@@ -756,7 +755,7 @@ namespace ReconciliationService
 
                 if (isTrace) { Log("updateTransactionErrCodeDesc", "DBConnection", "Opened", DateTime.Now); Conn.Open(); } else { Conn.Open(); }
 
-                cmd.CommandText = sqlTestReason;
+                cmd.CommandText = sqlQuery;
                 cmd.Parameters.Clear();
                 cmd.Parameters.AddWithValue("@ErrCode", ErrCode);           
                 cmd.Parameters.AddWithValue("@ErrDesc", ErrDesc);
@@ -795,7 +794,7 @@ namespace ReconciliationService
                 Conn = new SqlConnection(conString);
                 cmd = new SqlCommand();
 
-                string sqlTestReason = "update  Transactions set timestamptreated=@TimeStamp where TranID=@TranID";
+                string sqlQuery = "update  Transactions set timestamptreated=@TimeStamp where TranID=@TranID";
 
                 cmd.Connection = Conn;
 
@@ -803,7 +802,7 @@ namespace ReconciliationService
 
                 if (isTrace) { Log("updateTransactionTimestamp", "DBConnection", "Opened", DateTime.Now); Conn.Open(); } else { Conn.Open(); }
 
-                cmd.CommandText = sqlTestReason;
+                cmd.CommandText = sqlQuery;
                 cmd.Parameters.Clear();
                 cmd.Parameters.AddWithValue("@TimeStamp", DateTime.Now.ToString("yyMMddHHmmssfff"));
                 cmd.Parameters.AddWithValue("@TranID", TranID);
