@@ -95,7 +95,7 @@ namespace ReconciliationService
 
                         cmd.Parameters.AddWithValue("@SenderPhone", DBNull.Value);
                         cmd.Parameters.AddWithValue("@ReceiverPhone", DBNull.Value);
-                        cmd.Parameters.AddWithValue("@isReconciled", 1);
+                        cmd.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
 
 
                         cmd.Parameters.AddWithValue("@SenderLocation", DBNull.Value);
@@ -119,7 +119,7 @@ namespace ReconciliationService
                         cmd.Parameters.AddWithValue("@CrCharge", jccFirstLegTransaction.CrCharge);
                         cmd.Parameters.AddWithValue("@AuthenticationCode", jccFirstLegTransaction.AuthenticationCode);
                         // The channel id is fixed for every entry posted by this reconciliation.
-                        cmd.Parameters.AddWithValue("@ChannelID", 6);
+                        cmd.Parameters.AddWithValue("@ChannelID", (int)Channel.SYSTEM);
                         string timestamp = DateTime.Now.ToString("yyMMddHHmmssfff");
                         string timestampTreated = DateTime.Now.ToString("yyMMddHHmmssfff");
                         cmd.Parameters.AddWithValue("@TimeStampCreated", timestamp);

@@ -466,14 +466,14 @@ namespace ReconciliationService
                             {
                                 command.CommandText = "Update transactions set isReconciled=@isReconciled where TranID=@TranID";
                                 command.Parameters.Clear();
-                                command.Parameters.AddWithValue("@isReconciled", 1);
+                                command.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
                                 command.Parameters.AddWithValue("@TranID", internalTransaction.TranID);
                             }
                             else
                             {
                                 command.CommandText = "Update transactions set isReconciled=@isReconciled where transimID=@tranSimID";
                                 command.Parameters.Clear();
-                                command.Parameters.AddWithValue("@isReconciled", 1);
+                                command.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
                                 command.Parameters.AddWithValue("@tranSimID", internalTransaction.TranSimID);
                             }
                             int numRowsAffected = command.ExecuteNonQuery();
@@ -618,7 +618,7 @@ namespace ReconciliationService
                                     command.Parameters.AddWithValue("@ReceiverBankID", DBNull.Value);
                                     command.Parameters.AddWithValue("@Amount", internalTransaction.Amount);
                                     command.Parameters.AddWithValue("@Tips", 0);
-                                    // Currency, the zero rates, the zero charges and ChannelID 6
+                                    // Currency, the zero rates, the zero charges and Channel.SYSTEM
                                     // are fixed for every mirror row. The amounts come from
                                     // internalTransaction.
                                     command.Parameters.AddWithValue("@Currency", "EUR");
@@ -631,7 +631,7 @@ namespace ReconciliationService
                                     command.Parameters.AddWithValue("@DrCharge", 0);
                                     command.Parameters.AddWithValue("@CrCharge", 0);
                                     command.Parameters.AddWithValue("@AuthenticationCode", DBNull.Value);
-                                    command.Parameters.AddWithValue("@ChannelID", 6);
+                                    command.Parameters.AddWithValue("@ChannelID", (int)Channel.SYSTEM);
                                     command.Parameters.AddWithValue("@TimeStampCreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
                                     command.Parameters.AddWithValue("@TimeStampTreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
                                     command.Parameters.AddWithValue("@ReferenceNo", internalTransaction.ReferenceNo);
@@ -649,7 +649,7 @@ namespace ReconciliationService
 
                                         command.Parameters.AddWithValue("@Comments", internalTransaction.Comments);
                                     }
-                                    command.Parameters.AddWithValue("@isReconciled", 1);
+                                    command.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
                                     numRowsInserted = command.ExecuteNonQuery();
                                 }
                                 if (numRowsInserted != 1)

@@ -194,7 +194,7 @@ namespace ReconciliationService
                     objCmd.Parameters.AddWithValue("@DrCharge", 0);
                     objCmd.Parameters.AddWithValue("@CrCharge", 0);
                     objCmd.Parameters.AddWithValue("@AuthenticationCode", DBNull.Value);
-                    objCmd.Parameters.AddWithValue("@ChannelID", 6);
+                    objCmd.Parameters.AddWithValue("@ChannelID", (int)Channel.SYSTEM);
                     // Both timestamps are stored as 15-character yyMMddHHmmssfff strings in local
                     // time, taken from separate DateTime.Now calls, so they can differ by a few
                     // milliseconds.
@@ -214,7 +214,7 @@ namespace ReconciliationService
                     {
                         objCmd.Parameters.AddWithValue("@Comments", transactionIxririoToGUL.Comments);
                     }
-                    objCmd.Parameters.AddWithValue("@isReconciled", 1);
+                    objCmd.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
 
                     // The insert must affect exactly one row. Any other count sets isRollBack, so
                     // none of the later statements run.
@@ -410,7 +410,7 @@ namespace ReconciliationService
                                 objCmd.Parameters.AddWithValue("@DrCharge", 0);
                                 objCmd.Parameters.AddWithValue("@CrCharge", 0);
                                 objCmd.Parameters.AddWithValue("@AuthenticationCode", DBNull.Value);
-                                objCmd.Parameters.AddWithValue("@ChannelID", 6);
+                                objCmd.Parameters.AddWithValue("@ChannelID", (int)Channel.SYSTEM);
                                 objCmd.Parameters.AddWithValue("@TimeStampCreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
                                 objCmd.Parameters.AddWithValue("@TimeStampTreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
                                 objCmd.Parameters.AddWithValue("@ReferenceNo", transactionGULToAccount.ReferenceNo);
@@ -419,7 +419,7 @@ namespace ReconciliationService
                                 // The second leg always stores NULL for Comments, whatever the
                                 // input holds.
                                 objCmd.Parameters.AddWithValue("@Comments", DBNull.Value);
-                                objCmd.Parameters.AddWithValue("@isReconciled", 1);
+                                objCmd.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
 
 
                                 // Same rule as the first insert: anything other than one affected

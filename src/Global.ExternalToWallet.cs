@@ -193,8 +193,8 @@ namespace ReconciliationService
                     myCommand.Parameters.AddWithValue("@DrCharge", 0);
                     myCommand.Parameters.AddWithValue("@CrCharge", 0);
                     myCommand.Parameters.AddWithValue("@AuthenticationCode", DBNull.Value);
-                    // Channel 6 is written on both legs of this approval path.
-                    myCommand.Parameters.AddWithValue("@ChannelID", 6);
+                    // Channel.SYSTEM is written on both legs of this approval path.
+                    myCommand.Parameters.AddWithValue("@ChannelID", (int)Channel.SYSTEM);
                     // Timestamps are stored as yyMMddHHmmssfff strings, the same format used for
                     // DateChanged below.
                     myCommand.Parameters.AddWithValue("@TimeStampCreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
@@ -213,7 +213,7 @@ namespace ReconciliationService
                     }
 
                     // Both rows are inserted already marked as reconciled.
-                    myCommand.Parameters.AddWithValue("@isReconciled", 1);
+                    myCommand.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
 
                     // A single-row insert must report exactly one affected row. Any other count is
                     // treated as a failure.
@@ -401,7 +401,7 @@ namespace ReconciliationService
                         myCommand.Parameters.AddWithValue("@DrCharge", 0);
                         myCommand.Parameters.AddWithValue("@CrCharge", 0);
                         myCommand.Parameters.AddWithValue("@AuthenticationCode", DBNull.Value);
-                        myCommand.Parameters.AddWithValue("@ChannelID", 6);
+                        myCommand.Parameters.AddWithValue("@ChannelID", (int)Channel.SYSTEM);
                         myCommand.Parameters.AddWithValue("@TimeStampCreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
                         myCommand.Parameters.AddWithValue("@TimeStampTreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
                         myCommand.Parameters.AddWithValue("@ReferenceNo", transactionGULToWallet.ReferenceNo);
@@ -410,7 +410,7 @@ namespace ReconciliationService
                         // Comments on the wallet leg are always NULL, whatever the input carries.
                         myCommand.Parameters.AddWithValue("@Comments", DBNull.Value);
 
-                        myCommand.Parameters.AddWithValue("@isReconciled", 1);
+                        myCommand.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
 
                         int ret2 = myCommand.ExecuteNonQuery();
                         if (ret2 != 1)

@@ -325,7 +325,7 @@ namespace ReconciliationService
                     comm.Parameters.Clear();
                     comm.Parameters.AddWithValue("@Status", "APPROVED");
                     comm.Parameters.AddWithValue("@TranID", transactionToApprove.TranID);
-                    comm.Parameters.AddWithValue("@isReconciled", 1);
+                    comm.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
                     int rowsAffected = comm.ExecuteNonQuery();
                     // Exactly one row must match TranID. Zero or several matches stop the balance
                     // updates and lead to a rollback.

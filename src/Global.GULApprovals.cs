@@ -206,9 +206,9 @@ namespace ReconciliationService
 
                     cmd.Parameters.AddWithValue("@AuthenticationCode", DBNull.Value);
 
-                    // Every transfer recorded here carries channel 6, the same value used by the
+                    // Every transfer recorded here carries Channel.SYSTEM, the same value used by the
                     // GUL to wallet method.
-                    cmd.Parameters.AddWithValue("@ChannelID", 6);
+                    cmd.Parameters.AddWithValue("@ChannelID", (int)Channel.SYSTEM);
                     // Both timestamps are strings in yyMMddHHmmssfff form, so they sort correctly
                     // as text only within one century.
                     cmd.Parameters.AddWithValue("@TimeStampCreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
@@ -229,7 +229,7 @@ namespace ReconciliationService
                     }
 
                     
-                    cmd.Parameters.AddWithValue("@isReconciled", 1);
+                    cmd.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
 
                     // Exactly one inserted row is required; any other count sets failFlag and
                     // leads to rollback.
@@ -611,7 +611,7 @@ namespace ReconciliationService
 
                     cmd.Parameters.AddWithValue("@AuthenticationCode", DBNull.Value);
 
-                    cmd.Parameters.AddWithValue("@ChannelID", 6);
+                    cmd.Parameters.AddWithValue("@ChannelID", (int)Channel.SYSTEM);
                     cmd.Parameters.AddWithValue("@TimeStampCreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
                     cmd.Parameters.AddWithValue("@TimeStampTreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
                     cmd.Parameters.AddWithValue("@ReferenceNo", transactionGULToWallet.ReferenceNo);
@@ -620,7 +620,7 @@ namespace ReconciliationService
                     // Comments are always stored as NULL for this transfer type, whatever the
                     // input holds.
                     cmd.Parameters.AddWithValue("@Comments", DBNull.Value);
-                    cmd.Parameters.AddWithValue("@isReconciled", 1);
+                    cmd.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
 
                     var rowsAffected = cmd.ExecuteNonQuery();
 

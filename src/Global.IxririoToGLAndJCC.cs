@@ -177,7 +177,7 @@ namespace ReconciliationService
                     command.Parameters.AddWithValue("@SenderPhone", DBNull.Value);
                     command.Parameters.AddWithValue("@ReceiverPhone", DBNull.Value);
                     // The row is written as already reconciled.
-                    command.Parameters.AddWithValue("@isReconciled", 1);
+                    command.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
                     command.Parameters.AddWithValue("@SenderLocation", DBNull.Value);
                     command.Parameters.AddWithValue("@ReceiverLocation", DBNull.Value);
                     command.Parameters.AddWithValue("@SenderBankID", DBNull.Value);
@@ -194,7 +194,7 @@ namespace ReconciliationService
                     command.Parameters.AddWithValue("@DrCharge", transactionToApprove.DrCharge);
                     command.Parameters.AddWithValue("@CrCharge", transactionToApprove.CrCharge);
                     command.Parameters.AddWithValue("@AuthenticationCode", transactionToApprove.AuthenticationCode);
-                    command.Parameters.AddWithValue("@ChannelID", 6);
+                    command.Parameters.AddWithValue("@ChannelID", (int)Channel.SYSTEM);
                     // Timestamps use the 15-character "yyMMddHHmmssfff" text form that
                     // getJCCTransactionsFL parses back with ParseExact. The two values come from
                     // separate clock reads, so they can differ by a few milliseconds.

@@ -207,7 +207,7 @@ namespace ReconciliationService
                     sqlCommand.Parameters.AddWithValue("@DrCharge", 0);
                     sqlCommand.Parameters.AddWithValue("@CrCharge", 0);
                     sqlCommand.Parameters.AddWithValue("@AuthenticationCode", DBNull.Value);
-                    sqlCommand.Parameters.AddWithValue("@ChannelID", 6);
+                    sqlCommand.Parameters.AddWithValue("@ChannelID", (int)Channel.SYSTEM);
                     // Both timestamps are stored as yyMMddHHmmssfff strings from separate
                     // DateTime.Now calls, so they can differ by a millisecond or more.
                     sqlCommand.Parameters.AddWithValue("@TimeStampCreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
@@ -230,7 +230,7 @@ namespace ReconciliationService
                         sqlCommand.Parameters.AddWithValue("@Comments", transactionIxririoToGULUnknown.Comments);
                     }
                     // The row is written as already reconciled.
-                    sqlCommand.Parameters.AddWithValue("@isReconciled", 1);
+                    sqlCommand.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
 
                     // The insert must report exactly one affected row. Any other count sets fail,
                     // which skips both balance updates and leads to a rollback.
@@ -611,7 +611,7 @@ namespace ReconciliationService
                     sqlCommand.Parameters.AddWithValue("@DrCharge", 0);
                     sqlCommand.Parameters.AddWithValue("@CrCharge", 0);
                     sqlCommand.Parameters.AddWithValue("@AuthenticationCode", DBNull.Value);
-                    sqlCommand.Parameters.AddWithValue("@ChannelID", 6);
+                    sqlCommand.Parameters.AddWithValue("@ChannelID", (int)Channel.SYSTEM);
                     sqlCommand.Parameters.AddWithValue("@TimeStampCreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
                     sqlCommand.Parameters.AddWithValue("@TimeStampTreated", DateTime.Now.ToString("yyMMddHHmmssfff"));
                     sqlCommand.Parameters.AddWithValue("@ReferenceNo", transactionIxririoToGULUnknown.ReferenceNo);
@@ -628,7 +628,7 @@ namespace ReconciliationService
                     {
                         sqlCommand.Parameters.AddWithValue("@Comments", transactionIxririoToGULUnknown.Comments);
                     }
-                    sqlCommand.Parameters.AddWithValue("@isReconciled", 1);
+                    sqlCommand.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
 
                     // The insert must affect exactly one row, or both balance updates are skipped
                     // and the transaction is rolled back.

@@ -83,7 +83,7 @@ namespace ReconciliationService
                         sqlCommand.Parameters.Clear();
                         sqlCommand.Parameters.AddWithValue("@Status", "APPROVED");
                         sqlCommand.Parameters.AddWithValue("@TranID", transactionToApprove.TranID);
-                        sqlCommand.Parameters.AddWithValue("@isReconciled", 1);
+                        sqlCommand.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
                         int updatedRows = sqlCommand.ExecuteNonQuery();
                         // Exactly one row must match the TranID. Zero rows or duplicate rows set
                         // the error flag, and the flag leads to a rollback.
@@ -263,7 +263,7 @@ namespace ReconciliationService
                                 sqlCommand.Parameters.AddWithValue("@ReceiverPhone", transactionToApprove.ReceiverPhone);
                                 // A WALLETTOPHONE counter-entry is written as not reconciled. The
                                 // other three types are written as reconciled.
-                                sqlCommand.Parameters.AddWithValue("@isReconciled", 0);
+                                sqlCommand.Parameters.AddWithValue("@isReconciled", (int)isReconciled.NO);
                                 break;
                             case "WALLETTOCASH":
                                 sqlCommand.Parameters.AddWithValue("@Type", Global.transactionTypes.GLToIXRIRIO.ToString());
@@ -277,7 +277,7 @@ namespace ReconciliationService
                                 // store a NULL rather than an empty value.
                                 sqlCommand.Parameters.AddWithValue("@SenderPhone", DBNull.Value);
                                 sqlCommand.Parameters.AddWithValue("@ReceiverPhone", DBNull.Value);
-                                sqlCommand.Parameters.AddWithValue("@isReconciled", 1);
+                                sqlCommand.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
                                 break;
                             case "WALLETTOEXTERNAL":
                                 sqlCommand.Parameters.AddWithValue("@Type", Global.transactionTypes.GLToIXRIRIO.ToString());
@@ -289,7 +289,7 @@ namespace ReconciliationService
                                 sqlCommand.Parameters.AddWithValue("@SenderID", 0);
                                 sqlCommand.Parameters.AddWithValue("@SenderPhone", DBNull.Value);
                                 sqlCommand.Parameters.AddWithValue("@ReceiverPhone", DBNull.Value);
-                                sqlCommand.Parameters.AddWithValue("@isReconciled", 1);
+                                sqlCommand.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
                                 break;
                             case "ACCOUNTTOWALLET":
                                 sqlCommand.Parameters.AddWithValue("@Type", Global.transactionTypes.IXRIRIOToGL.ToString());
@@ -303,7 +303,7 @@ namespace ReconciliationService
                                 sqlCommand.Parameters.AddWithValue("@SenderID", 0);
                                 sqlCommand.Parameters.AddWithValue("@SenderPhone", DBNull.Value);
                                 sqlCommand.Parameters.AddWithValue("@ReceiverPhone", DBNull.Value);
-                                sqlCommand.Parameters.AddWithValue("@isReconciled", 1);
+                                sqlCommand.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
                                 break;
                         }
 
@@ -328,7 +328,7 @@ namespace ReconciliationService
                         sqlCommand.Parameters.AddWithValue("@CrCharge", transactionToApprove.CrCharge);
                         sqlCommand.Parameters.AddWithValue("@AuthenticationCode", transactionToApprove.AuthenticationCode);
                         // The channel is fixed for every counter-entry this service writes.
-                        sqlCommand.Parameters.AddWithValue("@ChannelID", 6);
+                        sqlCommand.Parameters.AddWithValue("@ChannelID", (int)Channel.SYSTEM);
 
                         // The two timestamps come from separate DateTime.Now calls, so they can
                         // differ by a millisecond.

@@ -107,7 +107,7 @@ namespace ReconciliationService
                     command.Parameters.AddWithValue("@AuthenticationCode", transactionToReverse.AuthenticationCode);
                     // The channel is fixed for every reversal, whatever channel the source
                     // transaction came from.
-                    command.Parameters.AddWithValue("@ChannelID", 6);
+                    command.Parameters.AddWithValue("@ChannelID", (int)Channel.SYSTEM);
 
                     // The format yyMMddHHmmssfff gives 15 digits: two each for year, month, day,
                     // hour, minute and second, then three for milliseconds. Both stamps are read
@@ -136,7 +136,7 @@ namespace ReconciliationService
 
                     // The copy is written already reconciled, so reconciliation does not pick it
                     // up again.
-                    command.Parameters.AddWithValue("@isReconciled", 1);
+                    command.Parameters.AddWithValue("@isReconciled", (int)isReconciled.YES);
 
                     int rowsAffected = command.ExecuteNonQuery();
 
