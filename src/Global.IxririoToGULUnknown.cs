@@ -315,18 +315,18 @@ namespace ReconciliationService
 
                         Log("approveIxririoToGULUnknown", "ERROR-Transaction RollBack. Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, "Wrong Number Of RowsAffected", DateTime.Now);
 
-                        ModuleNotification not1 = new ModuleNotification();
-                        not1.subject = "Transaction Roll Back-Ixririo To GUL Unkown";
-                        not1.body = "Wrong Number Of RowsAffected during Ixririo To GUL Unkown Transaction approval sql transaction. Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo;
-                        not1.date = DateTime.Now;
-                        not1.module_name = "RECONCILIATION";
-                        not1.priority = 1;
+                        ModuleNotification notification = new ModuleNotification();
+                        notification.subject = "Transaction Roll Back-Ixririo To GUL Unkown";
+                        notification.body = "Wrong Number Of RowsAffected during Ixririo To GUL Unkown Transaction approval sql transaction. Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo;
+                        notification.date = DateTime.Now;
+                        notification.module_name = "RECONCILIATION";
+                        notification.priority = 1;
                         // The notification result is read as text. "false" or "error" (any letter
                         // case) is logged as not notified, and any other value is logged as
                         // notified.
-                        string res1 = pushBOModuleNotification(not1);
+                        string notifyResult = pushBOModuleNotification(notification);
 
-                        if (res1.ToLower().Trim().Equals("false") || res1.ToLower().Equals("error"))
+                        if (notifyResult.ToLower().Trim().Equals("false") || notifyResult.ToLower().Equals("error"))
                         {
                             Log("approveIxririoToGULUnknown", "ERROR", "NOT NOTIFIED => Wrong Number Of RowsAffected during Ixririo To GUL Unkown Transaction approval sql transaction. Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, DateTime.Now);
                         }
@@ -354,15 +354,15 @@ namespace ReconciliationService
 
                         Log("approveIxririoToGULUnknown", "ERROR-Transaction RollBack. Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, "Exception Message : " + ex.Message, DateTime.Now);
 
-                        ModuleNotification not1 = new ModuleNotification();
-                        not1.subject = "Transaction Roll Back-Ixririo To GUL Unkown";
-                        not1.body = "Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction : " + ex.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo;
-                        not1.date = DateTime.Now;
-                        not1.module_name = "RECONCILIATION";
-                        not1.priority = 1;
-                        string res1 = pushBOModuleNotification(not1);
+                        ModuleNotification notification = new ModuleNotification();
+                        notification.subject = "Transaction Roll Back-Ixririo To GUL Unkown";
+                        notification.body = "Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction : " + ex.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo;
+                        notification.date = DateTime.Now;
+                        notification.module_name = "RECONCILIATION";
+                        notification.priority = 1;
+                        string notifyResult = pushBOModuleNotification(notification);
 
-                        if (res1.ToLower().Trim().Equals("false") || res1.ToLower().Equals("error"))
+                        if (notifyResult.ToLower().Trim().Equals("false") || notifyResult.ToLower().Equals("error"))
                         {
                             Log("approveIxririoToGULUnknown", "ERROR", "NOT NOTIFIED => Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction : " + ex.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, DateTime.Now);
                         }
@@ -382,15 +382,15 @@ namespace ReconciliationService
 
                         Log("approveIxririoToGULUnknown", "ERROR-Could Not Roll Back Transaction, Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, "Exception Message : " + ex2.Message, DateTime.Now);
 
-                        ModuleNotification not1 = new ModuleNotification();
-                        not1.subject = "Transaction Roll Back";
-                        not1.body = "Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo;
-                        not1.date = DateTime.Now;
-                        not1.module_name = "RECONCILIATION";
-                        not1.priority = 1;
-                        string res1 = pushBOModuleNotification(not1);
+                        ModuleNotification notification = new ModuleNotification();
+                        notification.subject = "Transaction Roll Back";
+                        notification.body = "Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo;
+                        notification.date = DateTime.Now;
+                        notification.module_name = "RECONCILIATION";
+                        notification.priority = 1;
+                        string notifyResult = pushBOModuleNotification(notification);
 
-                        if (res1.ToLower().Trim().Equals("false") || res1.ToLower().Equals("error"))
+                        if (notifyResult.ToLower().Trim().Equals("false") || notifyResult.ToLower().Equals("error"))
                         {
                             Log("approveIxririoToGULUnknown", "ERROR", "NOT NOTIFIED => Exception occurred during Ixririo To GUL Unkown Transaction approval sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, DateTime.Now);
                         }
@@ -709,17 +709,17 @@ namespace ReconciliationService
 
                         Log("reverseIxririoToGULUnknown", "ERROR-Transaction RollBack. Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, "Wrong Number Of RowsAffected", DateTime.Now);
 
-                        ModuleNotification not1 = new ModuleNotification();
-                        not1.subject = "Transaction Roll Back-Ixririo To GUL Unknown Reversed";
-                        not1.body = "Wrong Number Of RowsAffected during Ixririo To GUL Unknown Transaction reversal sql transaction. Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo;
-                        not1.date = DateTime.Now;
-                        not1.module_name = "RECONCILIATION";
-                        not1.priority = 1;
-                        string res1 = pushBOModuleNotification(not1);
+                        ModuleNotification notification = new ModuleNotification();
+                        notification.subject = "Transaction Roll Back-Ixririo To GUL Unknown Reversed";
+                        notification.body = "Wrong Number Of RowsAffected during Ixririo To GUL Unknown Transaction reversal sql transaction. Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo;
+                        notification.date = DateTime.Now;
+                        notification.module_name = "RECONCILIATION";
+                        notification.priority = 1;
+                        string notifyResult = pushBOModuleNotification(notification);
 
                         // As in approval, "false" or "error" from the notification call is logged
                         // as not notified, and anything else as notified.
-                        if (res1.ToLower().Trim().Equals("false") || res1.ToLower().Equals("error"))
+                        if (notifyResult.ToLower().Trim().Equals("false") || notifyResult.ToLower().Equals("error"))
                         {
                             Log("reverseIxririoToGULUnknown", "ERROR", "NOT NOTIFIED => Wrong Number Of RowsAffected during Ixririo To GUL Unknown Transaction reversal sql transaction. Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, DateTime.Now);
                         }
@@ -745,15 +745,15 @@ namespace ReconciliationService
 
                         Log("reverseIxririoToGULUnknown", "ERROR-Transaction RollBack. Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, "Exception Message : " + ex.Message, DateTime.Now);
 
-                        ModuleNotification not1 = new ModuleNotification();
-                        not1.subject = "Transaction Roll Back-Ixririo To GUL Unknown Reversed";
-                        not1.body = "Exception occurred during Ixririo To GUL Unknown Transaction reversal sql transaction : " + ex.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo;
-                        not1.date = DateTime.Now;
-                        not1.module_name = "RECONCILIATION";
-                        not1.priority = 1;
-                        string res1 = pushBOModuleNotification(not1);
+                        ModuleNotification notification = new ModuleNotification();
+                        notification.subject = "Transaction Roll Back-Ixririo To GUL Unknown Reversed";
+                        notification.body = "Exception occurred during Ixririo To GUL Unknown Transaction reversal sql transaction : " + ex.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo;
+                        notification.date = DateTime.Now;
+                        notification.module_name = "RECONCILIATION";
+                        notification.priority = 1;
+                        string notifyResult = pushBOModuleNotification(notification);
 
-                        if (res1.ToLower().Trim().Equals("false") || res1.ToLower().Equals("error"))
+                        if (notifyResult.ToLower().Trim().Equals("false") || notifyResult.ToLower().Equals("error"))
                         {
                             Log("reverseIxririoToGULUnknown", "ERROR", "NOT NOTIFIED => Exception occurred during Ixririo To GUL Unknown Transaction reversal sql transaction : " + ex.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, DateTime.Now);
                         }
@@ -774,15 +774,15 @@ namespace ReconciliationService
 
                         Log("reverseIxririoToGULUnknown", "ERROR-Could Not Roll Back Transaction, Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, "Exception Message : " + ex2.Message, DateTime.Now);
 
-                        ModuleNotification not1 = new ModuleNotification();
-                        not1.subject = "Transaction Roll Back-Ixririo To GUL Unknown Reversed";
-                        not1.body = "Exception occurred during Ixririo To GUL Unknown Transaction reversal sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo;
-                        not1.date = DateTime.Now;
-                        not1.module_name = "RECONCILIATION";
-                        not1.priority = 1;
-                        string res1 = pushBOModuleNotification(not1);
+                        ModuleNotification notification = new ModuleNotification();
+                        notification.subject = "Transaction Roll Back-Ixririo To GUL Unknown Reversed";
+                        notification.body = "Exception occurred during Ixririo To GUL Unknown Transaction reversal sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo;
+                        notification.date = DateTime.Now;
+                        notification.module_name = "RECONCILIATION";
+                        notification.priority = 1;
+                        string notifyResult = pushBOModuleNotification(notification);
 
-                        if (res1.ToLower().Trim().Equals("false") || res1.ToLower().Equals("error"))
+                        if (notifyResult.ToLower().Trim().Equals("false") || notifyResult.ToLower().Equals("error"))
                         {
                             Log("reverseIxririoToGULUnknown", "ERROR", "NOT NOTIFIED => Exception occurred during Ixririo To GUL Unknown Transaction reversal sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + transactionIxririoToGULUnknown.ReferenceNo, DateTime.Now);
                         }

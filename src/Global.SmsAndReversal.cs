@@ -255,16 +255,16 @@ namespace ReconciliationService
 
 
 
-                        ModuleNotification moduleNotificationUsr = new ModuleNotification();
-                        moduleNotificationUsr.subject = "Transaction Roll Back-Ixririo To GUL  Reversed";
-                        moduleNotificationUsr.body = "Wrong Number Of RowsAffected during Ixririo To GUL  Transaction reversal sql transaction. Reference Number : " + transactionIxririoToGUL.ReferenceNo;
-                        moduleNotificationUsr.date = DateTime.Now;
-                        moduleNotificationUsr.module_name = "RECONCILIATION";
-                        moduleNotificationUsr.priority = 1;
+                        ModuleNotification moduleNotification = new ModuleNotification();
+                        moduleNotification.subject = "Transaction Roll Back-Ixririo To GUL  Reversed";
+                        moduleNotification.body = "Wrong Number Of RowsAffected during Ixririo To GUL  Transaction reversal sql transaction. Reference Number : " + transactionIxririoToGUL.ReferenceNo;
+                        moduleNotification.date = DateTime.Now;
+                        moduleNotification.module_name = "RECONCILIATION";
+                        moduleNotification.priority = 1;
 
-                        string resMod = pushBOModuleNotification(moduleNotificationUsr);
+                        string notifyResult = pushBOModuleNotification(moduleNotification);
 
-                        if (resMod.ToLower().Trim().Equals("false") || resMod.ToLower().Equals("error"))
+                        if (notifyResult.ToLower().Trim().Equals("false") || notifyResult.ToLower().Equals("error"))
                         {
                             Log("reverseIxririoToGUL", "ERROR", "NOT NOTIFIED => Wrong Number Of RowsAffected during Ixririo To GUL  Transaction reversal sql transaction. Reference Number : " + transactionIxririoToGUL.ReferenceNo, DateTime.Now);
                         }
@@ -287,16 +287,16 @@ namespace ReconciliationService
                         Log("reverseIxririoToGUL", "ERROR-Transaction RollBack. Reference Number : " + transactionIxririoToGUL.ReferenceNo, "Exception Message : " + ex.Message, DateTime.Now);
 
 
-                        ModuleNotification moduleNotificationUsr = new ModuleNotification();
-                        moduleNotificationUsr.subject = "Transaction Roll Back-Ixririo To GUL  Reversed";
-                        moduleNotificationUsr.body = "Exception occurred during Ixririo To GUL  Transaction reversal sql transaction : " + ex.Message + ". Reference Number : " + transactionIxririoToGUL.ReferenceNo;
-                        moduleNotificationUsr.date = DateTime.Now;
-                        moduleNotificationUsr.module_name = "RECONCILIATION";
-                        moduleNotificationUsr.priority = 1;
+                        ModuleNotification moduleNotification = new ModuleNotification();
+                        moduleNotification.subject = "Transaction Roll Back-Ixririo To GUL  Reversed";
+                        moduleNotification.body = "Exception occurred during Ixririo To GUL  Transaction reversal sql transaction : " + ex.Message + ". Reference Number : " + transactionIxririoToGUL.ReferenceNo;
+                        moduleNotification.date = DateTime.Now;
+                        moduleNotification.module_name = "RECONCILIATION";
+                        moduleNotification.priority = 1;
 
-                        string resMod = pushBOModuleNotification(moduleNotificationUsr);
+                        string notifyResult = pushBOModuleNotification(moduleNotification);
 
-                        if (resMod.ToLower().Trim().Equals("false") || resMod.ToLower().Equals("error"))
+                        if (notifyResult.ToLower().Trim().Equals("false") || notifyResult.ToLower().Equals("error"))
                         {
                             Log("reverseIxririoToGUL", "ERROR", "NOT NOTIFIED => Exception occurred during Ixririo To GUL  Transaction reversal sql transaction : " + ex.Message + ". Reference Number : " + transactionIxririoToGUL.ReferenceNo, DateTime.Now);
                         }
@@ -313,16 +313,16 @@ namespace ReconciliationService
                         Conn.Close();
                         Log("reverseIxririoToGUL", "ERROR-Could Not Roll Back Transaction, Reference Number : " + transactionIxririoToGUL.ReferenceNo, "Exception Message : " + ex2.Message, DateTime.Now);
 
-                        ModuleNotification moduleNotificationUsr = new ModuleNotification();
-                        moduleNotificationUsr.subject = "Transaction Roll Back-Ixririo To GUL  Reversed";
-                        moduleNotificationUsr.body = "Exception occurred during Ixririo To GUL  Transaction reversal sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + transactionIxririoToGUL.ReferenceNo;
-                        moduleNotificationUsr.date = DateTime.Now;
-                        moduleNotificationUsr.module_name = "RECONCILIATION";
-                        moduleNotificationUsr.priority = 1;
+                        ModuleNotification moduleNotification = new ModuleNotification();
+                        moduleNotification.subject = "Transaction Roll Back-Ixririo To GUL  Reversed";
+                        moduleNotification.body = "Exception occurred during Ixririo To GUL  Transaction reversal sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + transactionIxririoToGUL.ReferenceNo;
+                        moduleNotification.date = DateTime.Now;
+                        moduleNotification.module_name = "RECONCILIATION";
+                        moduleNotification.priority = 1;
 
-                        string resMod = pushBOModuleNotification(moduleNotificationUsr);
+                        string notifyResult = pushBOModuleNotification(moduleNotification);
 
-                        if (resMod.ToLower().Trim().Equals("false") || resMod.ToLower().Equals("error"))
+                        if (notifyResult.ToLower().Trim().Equals("false") || notifyResult.ToLower().Equals("error"))
                         {
                             Log("reverseIxririoToGUL", "ERROR", "NOT NOTIFIED => Exception occurred during Ixririo To GUL  Transaction reversal sql transaction-could not roll back transaction : " + ex2.Message + ". Reference Number : " + transactionIxririoToGUL.ReferenceNo, DateTime.Now);
                         }
