@@ -14,7 +14,7 @@ namespace ReconciliationService
             InitializeComponent();
         }
 
-        private void serviceProcessInstaller1_AfterInstall(object sender, System.Configuration.Install.InstallEventArgs e)
+        private void rec_srvProcessInstaller_AfterInstall(object sender, System.Configuration.Install.InstallEventArgs e)
         {
         }
         protected override void Dispose(bool disposing)
@@ -36,7 +36,7 @@ namespace ReconciliationService
             this.rec_srvProcessInstaller.Account = System.ServiceProcess.ServiceAccount.LocalSystem;
             this.rec_srvProcessInstaller.Password = null;
             this.rec_srvProcessInstaller.Username = null;
-            this.rec_srvProcessInstaller.AfterInstall += new System.Configuration.Install.InstallEventHandler( this.serviceProcessInstaller1_AfterInstall);
+            this.rec_srvProcessInstaller.AfterInstall += new System.Configuration.Install.InstallEventHandler( this.rec_srvProcessInstaller_AfterInstall);
             // 
             // rec_srvInstaller
             // 

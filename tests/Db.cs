@@ -26,9 +26,9 @@ namespace tests
             get { return Global.getInstance(); }
         }
 
-        public static object Scalar(string database, string sql, params object[] args)
+        public static object Scalar(string connectionString, string sql, params object[] args)
         {
-            using (NpgsqlConnection connection = new NpgsqlConnection(database))
+            using (NpgsqlConnection connection = new NpgsqlConnection(connectionString))
             using (NpgsqlCommand command = new NpgsqlCommand(sql, connection))
             {
                 for (int i = 0; i < args.Length; i++)

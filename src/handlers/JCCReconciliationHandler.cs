@@ -7,7 +7,7 @@ using System.Linq;
 namespace ReconciliationService.handlers
 {
     /// <summary>
-    /// Fourth step of the tick: once the last day of the card acquirer's window has passed, the
+    /// Card step of the tick: once the last day of the card acquirer's window has passed, the
     /// staged acquirer rows of the window are matched with the card-to-wallet first legs, matched
     /// pairs are reconciled and settled in one SysPayments row, and the window moves on.
     /// </summary>

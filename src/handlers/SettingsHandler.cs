@@ -7,7 +7,7 @@ using System.Linq;
 namespace ReconciliationService.handlers
 {
     /// <summary>
-    /// First step of the tick: each settings reader of Global, then its setter; a setter whose
+    /// Settings step of the tick: each settings reader of Global, then its setter; a setter whose
     /// reader returned null is skipped, so Global keeps the values of the last good read.
     /// </summary>
     public class SettingsHandler

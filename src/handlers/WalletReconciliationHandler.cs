@@ -6,7 +6,7 @@ using System.Linq;
 namespace ReconciliationService.handlers
 {
     /// <summary>
-    /// Third step of the tick: each TranSimID of the reconciliation history gets the action
+    /// Wallet step of the tick: each TranSimID of the reconciliation history gets the action
     /// getReconciliationAction chooses for its original leg, the one with the lowest TranID.
     /// </summary>
     public class WalletReconciliationHandler
@@ -31,12 +31,12 @@ namespace ReconciliationService.handlers
                         break;
                     case "UpdateReconciliationStatusForBothLegs":
                     case "UpdateReconciliationStatusForAllLegs":
-                        global.updateTransactionReconciliationStatus(tranSimID.ToString(), 1);
+                        global.updateTransactionReconciliationStatus(tranSimID.ToString(), (int)Global.isReconciled.YES);
                         break;
                     case "DebitGL-UpdateReconciliationStatusForBothLegs":
                     case "DebitGL-UpdateReconciliationStatusForAllLegs":
-                        Transaction glToWallet = legs.First(t => t.isReconciled != 1 && t.Type.Trim().ToUpper().Equals("GLTOWALLET"));
-                        global.reconcileGL(glToWallet.Amount, "debit", tranSimID.ToString(), glToWallet.Type, glToWallet.Status, 1);
+                        Transaction glToWallet = legs.First(t => t.isReconciled != (int)Global.isReconciled.YES && t.Type.Trim().ToUpper().Equals("GLTOWALLET"));
+                        global.reconcileGL(glToWallet.Amount, "debit", tranSimID.ToString(), glToWallet.Type, glToWallet.Status, (int)Global.isReconciled.YES);
                         break;
                     case "CheckMaxBalanceToReconcile":
                         approveWithinLimits(global, original);

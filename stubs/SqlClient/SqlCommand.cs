@@ -40,15 +40,13 @@ namespace System.Data.SqlClient
         {
             using (NpgsqlCommand command = Prepare())
             {
-                object value = command.ExecuteScalar();
-                return value ?? DBNull.Value;
+                return command.ExecuteScalar() ?? DBNull.Value;
             }
         }
 
         public SqlDataReader ExecuteReader()
         {
-            NpgsqlCommand command = Prepare();
-            Connection.OpenReader = new SqlDataReader(Connection, command.ExecuteReader());
+            Connection.OpenReader = new SqlDataReader(Connection, Prepare().ExecuteReader());
             return Connection.OpenReader;
         }
 

@@ -69,19 +69,19 @@ def sms(operation, header, call):
     msg = call.find("{%s}sms" % TNS)
     if msg is None:
         raise SoapFault("soap:Client", "%s: the sms element is missing" % operation)
-    f = {k: child_text(msg, k) for k in ("phoneNumber", "message", "unicodeMessage", "sms_type_id", "senderId")}
-    numbers = [n.strip() for n in (f["phoneNumber"] or "").split(",")]
-    if any(n == "" for n in numbers) or not (f["message"] or "").strip():
+    fields = {k: child_text(msg, k) for k in ("phoneNumber", "message", "unicodeMessage", "sms_type_id", "senderId")}
+    numbers = [n.strip() for n in (fields["phoneNumber"] or "").split(",")]
+    if any(n == "" for n in numbers) or not (fields["message"] or "").strip():
         return "2#!#empty number or message"
     message_id = next_id()
-    record({"operation": operation, "numbers": numbers, "message": f["message"], "unicodeMessage": f["unicodeMessage"],
-            "sms_type_id": f["sms_type_id"], "senderId": f["senderId"], "id": message_id})
+    record({"operation": operation, "numbers": numbers, "message": fields["message"], "unicodeMessage": fields["unicodeMessage"],
+            "sms_type_id": fields["sms_type_id"], "senderId": fields["senderId"], "id": message_id})
     return "0#!#" + message_id
 
 
 def push(operation, call):
-    f = {k: child_text(call, k) for k in ("flag", "token", "text", "timestamp")}
-    record(dict(f, operation=operation))
+    fields = {k: child_text(call, k) for k in ("flag", "token", "text", "timestamp")}
+    record(dict(fields, operation=operation))
 
 
 class Handler(BaseHTTPRequestHandler):
