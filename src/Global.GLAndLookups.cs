@@ -33,7 +33,7 @@ namespace ReconciliationService
             try
             {
                 string returned = "";
-                Log("updateGLBalance", "START", "Parameters : balance = " + amount+"transferType : "+transferType+"transimID : "+tranSimID+",TRANSTATUS : "+tranStatus, DateTime.Now);
+                Log("updateGLBalance", "START", "Parameters : amount = " + amount+"transferType : "+transferType+"transimID : "+tranSimID+",TRANSTATUS : "+tranStatus, DateTime.Now);
                 con = new SqlConnection(conString);
                 #region close connection
                 if (con != null)
